@@ -108,8 +108,8 @@ internal static class Traits
         // more gives 1.
         var traits = LeashMath.Inherit(motherTraits, fatherTraits, Rolls(),
             Plugin.TraitSpread.Value, Plugin.RareCoat.Value / 100d, Plugin.CoatInherit.Value / 100d,
-            weakenRoll: System.Math.Min(1d, weak * 2), temperChange: Plugin.TemperChange.Value / 100d,
-            goodFood: food * 0.8);
+            weak: System.Math.Min(1d, weak * 2), temperChange: Plugin.TemperChange.Value / 100d,
+            boost: food * 0.8);
         // Traits are written before SetupMaxHealth and ApplyTraits, so both see the new values.
         Write(youngNv.GetZDO(), traits);
         young.SetupMaxHealth();

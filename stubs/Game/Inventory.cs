@@ -1,0 +1,173 @@
+// Stand-in for the game's Inventory (a grid of stacked items with weights), written from src/'s calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public struct Vector2i
+{
+    public int x;
+    public int y;
+
+    public Vector2i(int x, int y)
+    {
+        this.x = x;
+        this.y = y;
+    }
+
+    public override string ToString() { return "(" + x + ", " + y + ")"; }
+}
+
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    private readonly string m_name;
+    private readonly int m_width;
+    private readonly int m_height;
+
+    public Action m_onChanged;
+
+    public Inventory(string name, Sprite bkg, int w, int h)
+    {
+        m_name = name;
+        m_width = Math.Max(1, w);
+        m_height = Math.Max(1, h);
+    }
+
+    public string GetName() { return m_name; }
+    public int GetWidth() { return m_width; }
+    public int GetHeight() { return m_height; }
+    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+    public bool ContainsItem(ItemDrop.ItemData item) { return item != null && m_inventory.Contains(item); }
+
+    public ItemDrop.ItemData GetItemAt(int x, int y)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory)
+            if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
+        return null;
+    }
+
+    public int GetEmptySlots()
+    {
+        return m_width * m_height - m_inventory.Count;
+    }
+
+    public float GetTotalWeight()
+    {
+        float weight = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory) weight += item.GetWeight();
+        return weight;
+    }
+
+    // Counts by the item's shared name, as recipes do.
+    public int CountItems(string name, int quality = -1)
+    {
+        int count = 0;
+        foreach (ItemDrop.ItemData item in m_inventory)
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
+        return count;
+    }
+
+    // Adds the item: first onto matching stacks, the rest into the first free slot.
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        return item != null && Put(item) != null;
+    }
+
+    // Adds items made from the named item prefab; returns the stack the last ones went to.
+    public ItemDrop.ItemData AddItem(string name, int stack = 1, int quality = 1, int variant = 0, long crafterID = 0L, string crafterName = "", bool pickedUp = false)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        if (prefab == null && ZNetScene.instance != null) prefab = ZNetScene.instance.GetPrefab(name);
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return null;
+        ItemDrop.ItemData last = null;
+        while (stack > 0)
+        {
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_quality = Mathf.Clamp(quality, 1, Math.Max(1, item.m_shared.m_maxQuality));
+            item.m_variant = variant;
+            item.m_durability = item.GetMaxDurability();
+            item.m_crafterID = crafterID;
+            item.m_crafterName = crafterName;
+            item.m_equipped = false;
+            item.m_stack = Math.Min(stack, Math.Max(1, item.m_shared.m_maxStackSize));
+            stack -= item.m_stack;
+            ItemDrop.ItemData put = Put(item);
+            if (put == null) break;
+            last = put;
+        }
+        return last;
+    }
+
+    private ItemDrop.ItemData Put(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData last = null;
+        if (item.m_shared.m_maxStackSize > 1)
+        {
+            foreach (ItemDrop.ItemData other in m_inventory)
+            {
+                if (other == item || other.m_shared.m_name != item.m_shared.m_name || other.m_quality != item.m_quality) continue;
+                int moved = Math.Min(other.m_shared.m_maxStackSize - other.m_stack, item.m_stack);
+                if (moved <= 0) continue;
+                other.m_stack += moved;
+                item.m_stack -= moved;
+                last = other;
+                if (item.m_stack == 0)
+                {
+                    Changed();
+                    return last;
+                }
+            }
+        }
+        if (m_inventory.Contains(item)) return item;
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null)
+                {
+                    item.m_gridPos = new Vector2i(x, y);
+                    m_inventory.Add(item);
+                    Changed();
+                    return item;
+                }
+        if (last != null) Changed();
+        return null;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (item == null || !m_inventory.Remove(item)) return false;
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (item == null || !m_inventory.Contains(item)) return false;
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    // Removes the amount by shared name, from the smallest stacks first.
+    public void RemoveItem(string name, int amount, int quality = -1)
+    {
+        List<ItemDrop.ItemData> matching = m_inventory.FindAll(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality));
+        matching.Sort((a, b) => a.m_stack.CompareTo(b.m_stack));
+        foreach (ItemDrop.ItemData item in matching)
+        {
+            if (amount <= 0) break;
+            int taken = Math.Min(amount, item.m_stack);
+            item.m_stack -= taken;
+            amount -= taken;
+            if (item.m_stack <= 0) m_inventory.Remove(item);
+        }
+        Changed();
+    }
+
+    private void Changed()
+    {
+        if (m_onChanged != null) m_onChanged();
+    }
+}

@@ -1,0 +1,71 @@
+// Stand-in for the game's ZNetScene: the networked prefabs by name hash and the live instances by ZDO.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    readonly Dictionary<ZDOID, ZNetView> m_instances = new Dictionary<ZDOID, ZNetView>();
+
+    // Builds m_namedPrefabs from m_prefabs (a patch target; the host raises it at start).
+    public void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in m_prefabs)
+            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    // Each frame the owner's objects write where they are into their ZDOs.
+    void LateUpdate()
+    {
+        foreach (ZNetView view in new List<ZNetView>(m_instances.Values))
+        {
+            if (view == null || !view.IsOwner()) continue;
+            view.GetZDO().SetPosition(view.transform.position);
+            view.GetZDO().SetRotation(view.transform.rotation);
+        }
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        if (id.IsNone() || !m_instances.TryGetValue(id, out ZNetView view) || view == null) return null;
+        return view.gameObject;
+    }
+
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo.m_uid] = view;
+
+    internal void RemoveInstance(ZDO zdo)
+    {
+        if (m_instances.TryGetValue(zdo.m_uid, out ZNetView view) && (object)view != null && view.GetZDO() == zdo)
+            m_instances.Remove(zdo.m_uid);
+    }
+
+    // Removes the object and its ZDO.
+    public void Destroy(GameObject go)
+    {
+        if (go == null) return;
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null)
+        {
+            ZDO zdo = view.GetZDO();
+            m_instances.Remove(zdo.m_uid);
+            if (ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(zdo);
+            view.ResetZDO();
+        }
+        UnityEngine.Object.Destroy(go);
+    }
+}
