@@ -19,6 +19,7 @@ public class StartTests
         {
             var item = db.GetItemPrefab(name);
             Assert.NotNull(item);
+            Assert.NotNull(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0]);
             Assert.Contains(db.m_recipes, r => r.m_item != null && r.m_item.gameObject == item && r.m_resources.Length > 0);
         }
     }

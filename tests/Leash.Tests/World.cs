@@ -14,10 +14,13 @@ internal static class World
 {
     internal static string ConfigDir;
 
-    internal static Player Start(string language = "English")
+    // Settings lines ("[Section]", "Key = Value") are written into the settings file before the boot.
+    internal static Player Start(string language = "English", params string[] settings)
     {
         ConfigDir = Path.Combine(Path.GetTempPath(), "leash-tests", Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("LEASH_CONFIG_DIR", ConfigDir);
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllLines(Path.Combine(ConfigDir, Plugin.Guid + ".cfg"), settings);
         PlayerPrefs.SetString("language", language);
         // The game loads the plug-in once per process; a new boot starts the settings' language anew.
         typeof(ConfigText).GetField("applied", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
