@@ -315,6 +315,11 @@ public class PlayerController : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
+    // The camera's distance behind the player; the mouse wheel zooms it.
+    public float m_distance = 4f;
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 8f;
+    public float m_zoomSens = 10f;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -327,6 +332,7 @@ public class GameCamera : MonoBehaviour
             transform.position = p.EyePoint();
             transform.rotation = Quaternion.LookRotation(p.GetLookDir());
         }
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens, m_minDistance, m_maxDistance);
         UpdateMouseCapture();
     }
 
