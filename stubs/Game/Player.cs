@@ -90,6 +90,24 @@ public class Player : Humanoid
 
     public void SetLocalPlayer() { m_localPlayer = this; }
 
+    // The profile's save and read-back of the player's data (here only its custom data).
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> kv in m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+    }
+
     public static List<Player> GetAllPlayers() => s_players;
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
