@@ -7,6 +7,11 @@ namespace Leash.Tests;
 
 public class PetTests
 {
+    // A new game session: the plug-in's remembered list is read anew from the player's profile.
+    static void NewSession() => typeof(PetMap).GetField("pets", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+    public PetTests() => NewSession();
+
     static Minimap.PinData Pin(string name) => Minimap.instance.m_pins.SingleOrDefault(p => p.m_name == name && p.m_type == Minimap.PinType.Icon3);
 
     // Leads the boar and names it Bella from the window's Name button, then closes the window.
@@ -67,7 +72,7 @@ public class PetTests
         // Another session: a new world whose boar has no name, and the saved profile read back.
         player = World.Start();
         player.Load(new ZPackage(profile.GetArray()));
-        typeof(PetMap).GetField("pets", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        NewSession();
         World.Frames("walk -20 0", "wait 300", "LeftShift L", "wait 1");
         Assert.Contains("Bella", GUI.Drawn);
 
