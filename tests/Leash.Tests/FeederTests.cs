@@ -26,16 +26,57 @@ public class FeederTests
         Assert.NotEmpty(trough.GetComponent<Piece>().m_resources);
         Assert.Equal("$piece_workbench", trough.GetComponent<Piece>().m_craftingStation.m_name);
 
-        var boar = World.Get<Tameable>("Boar");
-        Assert.True(boar.IsHungry());
-        var built = Build(player, trough, new Vector3(1f, 0f, 3f));
+        var wolf = World.Get<Tameable>("Wolf");
+        Assert.True(wolf.IsHungry());
+        var built = Build(player, trough, new Vector3(-3f, 0f, 1f));
         var food = built.GetComponent<Container>().GetInventory();
-        food.AddItem("Carrot", 3);
+        food.AddItem("RawMeat", 3);
         World.Frames("wait 150");
 
-        Assert.False(boar.IsHungry());
-        Assert.Equal(2, food.CountItems("Carrot"));
+        Assert.False(wolf.IsHungry());
+        Assert.Equal(2, food.CountItems("Boar meat"));
         Assert.True(built.transform.Find("Fill_1").gameObject.activeSelf);
         Assert.False(built.transform.Find("Fill_3").gameObject.activeSelf);
+    }
+
+    // A square of fences from (x0, z0), three 2 m fences a side.
+    static GameObject[] Fence(Player player, float x0, float z0)
+    {
+        var fence = ZNetScene.instance.GetPrefab("wood_fence");
+        var list = new System.Collections.Generic.List<GameObject>();
+        for (int i = 0; i < 3; i++)
+        {
+            float d = 1f + 2f * i;
+            list.Add(Build(player, fence, new Vector3(x0 + d, 0f, z0)));
+            list.Add(Build(player, fence, new Vector3(x0 + d, 0f, z0 + 6f)));
+            list.Add(Build(player, fence, new Vector3(x0, 0f, z0 + d), 90f));
+            list.Add(Build(player, fence, new Vector3(x0 + 6f, 0f, z0 + d), 90f));
+        }
+        return list.ToArray();
+    }
+
+    [Fact]
+    public void FenceAroundTroughMakesPenThatFeedsOnlyItsOwn()
+    {
+        var player = World.Start();
+        World.Frames("walk -2 -2", "wait 100");
+        var trough = Build(player, Hammer.m_pieces.Single(p => p.name == Troughs.PrefabName), new Vector3(3f, 0f, 1.5f));
+        var fences = Fence(player, 0f, 0f);
+        var food = trough.GetComponent<Container>().GetInventory();
+        food.AddItem("Carrot", 3);
+        food.AddItem("RawMeat", 3);
+        World.Frames("wait 200");
+
+        Assert.True(Api.IsInPen(new Vector3(3f, 0f, 3f)));
+        Assert.False(Api.IsInPen(new Vector3(-3f, 0f, 3f)));
+        Assert.False(World.Get<Tameable>("Boar").IsHungry());
+        // The wolf is outside the fence, though within the trough's radius: its meat stays.
+        Assert.True(World.Get<Tameable>("Wolf").IsHungry());
+        Assert.Equal(3, food.CountItems("Boar meat"));
+
+        // A fence taken down opens the pen.
+        fences[0].GetComponent<WearNTear>().Remove();
+        World.Frames("wait 150");
+        Assert.False(Api.IsInPen(new Vector3(3f, 0f, 3f)));
     }
 }
