@@ -39,6 +39,25 @@ public class FeederTests
         Assert.False(built.transform.Find("Fill_3").gameObject.activeSelf);
     }
 
+    [Fact]
+    public void OpenTroughIsLeftAloneAndBaitIsEatenFirst()
+    {
+        var player = World.Start();
+        var trough = Build(player, Hammer.m_pieces.Single(p => p.name == Troughs.PrefabName), new Vector3(-3f, 0f, 1f));
+        var food = trough.GetComponent<Container>().GetInventory();
+        food.AddItem("RawMeat", 3);
+        food.AddItem("WelvotraBaitMeat", 3);
+        var bait = food.GetAllItems()[1].m_shared.m_name;
+        World.Frames("look welvotra_trough", "E", "wait 200");
+        Assert.True(World.Get<Tameable>("Wolf").IsHungry());
+        Assert.Equal(3, food.CountItems(bait));
+
+        World.Frames("E", "wait 200");
+        Assert.False(World.Get<Tameable>("Wolf").IsHungry());
+        Assert.Equal(2, food.CountItems(bait));
+        Assert.Equal(3, food.CountItems("Boar meat"));
+    }
+
     // A square of fences from (x0, z0), three 2 m fences a side.
     static GameObject[] Fence(Player player, float x0, float z0)
     {
