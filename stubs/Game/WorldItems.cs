@@ -110,14 +110,15 @@ public static class WorldItems
 
         GameObject cart = MakePiece(holder, "Cart", "Cart", new Vector3(1.6f, 1f, 2.4f), "Wood:20", true, "vehicle");
         cart.AddComponent<Rigidbody>().mass = 20f;
+        GameObject shaft = new GameObject("AttachPoint");
+        shaft.transform.SetParent(cart.transform, false);
+        shaft.transform.localPosition = new Vector3(0f, 0.8f, 1.8f);
+        // The cart itself is what is aimed at (its hover and use come first); the load is inside it.
+        Vagon vagon = cart.AddComponent<Vagon>();
         Container load = cart.AddComponent<Container>();
         load.m_name = "Cart";
         load.m_width = 6;
         load.m_height = 3;
-        GameObject shaft = new GameObject("AttachPoint");
-        shaft.transform.SetParent(cart.transform, false);
-        shaft.transform.localPosition = new Vector3(0f, 0.8f, 1.8f);
-        Vagon vagon = cart.AddComponent<Vagon>();
         vagon.m_attachPoint = shaft.transform;
         vagon.m_container = load;
         pieces.Add(cart);

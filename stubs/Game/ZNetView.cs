@@ -116,10 +116,20 @@ public class ZNetView : MonoBehaviour
     ZDO m_zdo;
     readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
+    // The ZDO that an object made again from the world's records takes (see ZNetScene's zones).
+    internal static ZDO s_useZDO;
+
     // Makes this object's ZDO (prefab hash by name) at its position and makes it findable in ZNetScene.
     void Awake()
     {
         if (ZDOMan.instance == null) return;
+        if (s_useZDO != null)
+        {
+            m_zdo = s_useZDO;
+            s_useZDO = null;
+            if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
+            return;
+        }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
