@@ -247,7 +247,7 @@ namespace Leash
             string text = "";
             bool ru = Plugin.Russian;
 
-            if (link.Wild && link.tame != null)
+            if (link.Wild && link.tame != null && Level(link.transform.position) >= 25f)
             {
                 bool rules = Plugin.On(Plugin.TamingRules);
                 // Rules off: 1. Young: 1/YoungFaster, floored at 0.01 to avoid division by zero.

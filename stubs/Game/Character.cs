@@ -267,6 +267,7 @@ public class Character : MonoBehaviour
             Vector3 step = dir * speed;
             Vector3 pos = transform.position + step * dt;
             pos.y = GroundHeight(pos);
+            if (!IsPlayer() && Blocked(transform.position, pos)) { pos = transform.position; step = Vector3.zero; }
             m_currentVel = step;
             transform.position = pos;
             if (dir.sqrMagnitude > 0.0001f && m_lookDir == Vector3.zero) transform.rotation = Quaternion.LookRotation(dir);
@@ -286,6 +287,17 @@ public class Character : MonoBehaviour
     protected virtual bool MoveSelf(float dt) => true;
 
     private static int s_groundMask = -1;
+    private static int s_wallMask = -1;
+
+    // A creature does not walk through a wall (pieces, rock, terrain) nor climb more than 1 m at once.
+    private bool Blocked(Vector3 from, Vector3 to)
+    {
+        if (s_wallMask == -1) s_wallMask = LayerMask.GetMask("piece", "static_solid", "terrain");
+        if (to.y - from.y > 1f) return true;
+        Vector3 flat = to - from;
+        flat.y = 0f;
+        return flat.sqrMagnitude > 1e-8f && Physics.Raycast(from + Vector3.up * 0.5f, flat, flat.magnitude + GetRadius(), s_wallMask, QueryTriggerInteraction.Ignore);
+    }
 
     internal static float GroundHeight(Vector3 pos)
     {
