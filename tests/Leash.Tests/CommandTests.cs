@@ -46,6 +46,8 @@ public class CommandTests
         World.Frames("wait 200");
         Assert.Equal((int)Command.Heel, CommandOf("Wolf"));
         Assert.True(Distance("Wolf", player.transform.position) < 7f);
+        // The lox wanders; it is put within the wolf's reach.
+        World.Named("Lox").transform.position = World.Named("Wolf").transform.position + new Vector3(-3f, 0f, -3f);
         Assert.Contains("msg: Get it! (1)", World.Frames("G wheel 1", "G wheel 1", "wait 1", "G", "wait 1"));
         World.Frames("wait 5");
         Assert.Equal(World.Get<Character>("Lox"), World.Get<MonsterAI>("Wolf").m_targetCreature);
