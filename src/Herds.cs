@@ -348,7 +348,7 @@ internal static class Herds
     }
 
     // Only a young one that is leashed, or has traits of its own, grows up here, and the adult takes over
-    // its leash, traits and the item that holds it. True keeps the game from growing it.
+    // its leash, name, traits and the item that holds it. True keeps the game from growing it.
     internal static bool Grow(Growup grow)
     {
         var nview = grow.GetComponent<ZNetView>();
@@ -379,6 +379,8 @@ internal static class Herds
             to.Set(Link.KLength, from.GetFloat(Link.KLength, 0f));
             foreach (var key in new[] { Link.KAnchor, Link.KGuard }) to.Set(key, from.GetVec3(key, Vector3.zero));
             to.Set(Link.KPost, from.GetZDOID(Link.KPost));
+            // Its name carries over too.
+            to.Set(ZDOVars.s_tamedName, from.GetString(ZDOVars.s_tamedName, ""));
             if (from.GetBool(Traits.KSet, false)) Traits.Write(to, Traits.GrownUp(from));
             var player = Player.m_localPlayer;
             // The local player's item that points at the young one is retagged to the adult.

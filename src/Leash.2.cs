@@ -385,6 +385,7 @@ namespace Leash
             Taming.Tick(dt);
             Pens.Tick();
             Tutorials.Tick(player, dt);
+            Breeds.Tick();
 
             // Iterates over a copy because Hold can detach or break a link during the loop.
             foreach (Link link in Link.All.ToList())

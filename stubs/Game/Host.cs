@@ -113,6 +113,10 @@ public static class Host
         Spawn("piece_chest_wood", "piece_chest_wood", new Vector3(-7f, 0f, -1f), false);
         Spawn("Cart", "Cart", new Vector3(7f, 0f, -2f), false);
         Spawn("Karve", "Karve", new Vector3(25f, 0f, -20f), false);
+        // The spawn system: now and then a wild deer near the player, up to two around.
+        GameObject spawns = new GameObject("_SpawnSystem");
+        spawns.AddComponent<SpawnSystem>().m_spawners.Add(new SpawnSystem.SpawnData
+            { m_name = "Deer", m_prefab = scene.GetPrefab("Deer"), m_spawnInterval = 120f, m_maxSpawned = 2 });
 
         for (int i = 0; i < 10; i++) Step();
         s_messages = MessageHud.Log.Count;
