@@ -144,6 +144,8 @@ public static class WorldCreatures
         go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
+        // Its look: one renderer with a plain white material, tinted by whatever paints it.
+        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
         CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
         capsule.radius = radius;
         capsule.height = Mathf.Max(height, radius * 2f);
