@@ -58,4 +58,54 @@ public class BreedTests
         var body = UnityEngine.Engine.All<Ragdoll>().Single();
         Assert.Equal(scale, body.transform.localScale.x, 3);
     }
+
+    // She was made pregnant long enough ago, and gives birth on the game's next breeding step, with the given dice.
+    static Character Birth(Character mother, int seed)
+    {
+        Zdo(mother).Set(ZDOVars.s_pregnant, (ZNet.instance.GetTime() - TimeSpan.FromSeconds(mother.GetComponent<Procreation>().m_pregnancyDuration + 1)).Ticks);
+        UnityEngine.Random.InitState(seed);
+        mother.GetComponent<Procreation>().Procreate();
+        return Character.GetAllCharacters().Last();
+    }
+
+    [Fact]
+    public void BredYoungInheritsFromBothParentsWeakerWhenTheMotherStarvedBetterWhenWellFed()
+    {
+        World.Start();
+        var mother = World.Get<Character>("Boar");
+        var father = World.Get<Character>("Boar(wild)");
+        father.GetComponent<Tameable>().Tame();
+
+        // Meals and hunger are kept per animal: the hungry mother's hunger grows, and a carrot put
+        // down by her is eaten, counted as a tier-2 meal and takes hunger off.
+        World.Frames("wait 150");
+        Assert.InRange(Traits.Hunger(Zdo(mother)), 2f, 4f);
+        UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("Carrot"), mother.transform.position + mother.transform.forward, Quaternion.identity);
+        World.Frames("wait 400");
+        Assert.Equal(2f, Traits.MealTierOf(Zdo(mother)));
+        Assert.Equal(0f, Traits.Hunger(Zdo(mother)));
+        Zdo(mother).Set(Traits.KHunger, 7200f);
+        string seen = World.Frames("walk " + mother.transform.position.x + " " + (mother.transform.position.z - 2f), "wait 100", "look Boar");
+        Assert.Contains("went hungry: 2.0 h", seen);
+        Assert.Contains("fed on: tier 2.0", seen);
+
+        Traits.Write(Zdo(mother), With(1.2, 1.2, 0));
+        Traits.Write(Zdo(father), With(0.9, 0.9, 3));
+        father.transform.position = mother.transform.position + Vector3.right * 2f;
+        World.Frames("wait 2");
+
+        // Starved for two days and poorly fed: a weak young one; it takes the father's red coat.
+        Zdo(mother).Set(Traits.KHunger, 172800f);
+        Zdo(mother).Set(Traits.KMeal, 0f);
+        var starved = Of(Birth(mother, 3));
+        Assert.Equal(3, starved.Coat);
+        Assert.Contains(MessageHud.Log, m => m.Contains("rare coat is born: red"));
+        Assert.InRange(starved.Size, 0.85, 1.2);
+
+        // The same dice with a mother fed on her best food and never hungry: a stronger one.
+        Zdo(mother).Set(Traits.KHunger, 0f);
+        Zdo(mother).Set(Traits.KMeal, 8f);
+        var fed = Of(Birth(mother, 3));
+        Assert.True(fed.Size + fed.Power + fed.Speed > starved.Size + starved.Power + starved.Speed);
+    }
 }
