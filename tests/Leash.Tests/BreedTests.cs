@@ -108,4 +108,35 @@ public class BreedTests
         var fed = Of(Birth(mother, 3));
         Assert.True(fed.Size + fed.Power + fed.Speed > starved.Size + starved.Power + starved.Speed);
     }
+
+    // The same world started again: the same settings folder, so the same world files.
+    static void Restart()
+    {
+        Environment.SetEnvironmentVariable("LEASH_CONFIG_DIR", World.ConfigDir);
+        typeof(ConfigText).GetField("applied", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        Host.Boot(typeof(Plugin));
+    }
+
+    [Fact]
+    public void BreedKeyNamesTheBreedForTheWorldSavedReadAtStartAndClearedByAnEmptyName()
+    {
+        World.Start();
+        string file = Path.Combine(World.ConfigDir, "worlds", "Meadow.leash_breeds.txt");
+        string seen = World.Frames("look Boar", "K", "text Tusker", "look Boar");
+        Assert.Contains("Breed named: \"Tusker\"", seen);
+        Assert.Contains("Breed: Tusker", seen);
+        Assert.Contains("\tTusker\t", File.ReadAllText(file));
+
+        // Another boar of the same coat and trait classes is of that breed too; a wolf is not.
+        Traits.Write(Zdo(World.Get<Character>("Boar(wild)")), Of(World.Get<Character>("Boar")));
+        Assert.Contains("Breed: Tusker", World.Frames("walk -12 12", "wait 10", "look Boar(wild)"));
+        Assert.DoesNotContain("Breed:", World.Frames("walk 0 0", "wait 10", "look Wolf"));
+
+        Restart();
+        seen = World.Frames("look Boar");
+        Assert.Contains("Breed: Tusker", seen);
+        Assert.Contains("The breed name \"Tusker\" is cleared", World.Frames("K", "text"));
+        Assert.DoesNotContain("Breed:", World.Frames("look Boar"));
+        Assert.DoesNotContain("Tusker", File.ReadAllText(file));
+    }
 }
