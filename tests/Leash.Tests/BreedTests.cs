@@ -132,7 +132,9 @@ public class BreedTests
         Assert.Contains("Breed: Tusker", World.Frames("walk -12 12", "wait 10", "look Boar(wild)"));
         Assert.DoesNotContain("Breed:", World.Frames("walk 0 0", "wait 10", "look Wolf"));
 
+        var tusker = Of(World.Get<Character>("Boar"));
         Restart();
+        Traits.Write(Zdo(World.Get<Character>("Boar")), tusker);
         seen = World.Frames("look Boar");
         Assert.Contains("Breed: Tusker", seen);
         Assert.Contains("The breed name \"Tusker\" is cleared", World.Frames("K", "text"));

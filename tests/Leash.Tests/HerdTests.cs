@@ -26,9 +26,9 @@ public class HerdTests
         Assert.True(young[0].transform.localScale.x < prefab.transform.localScale.x * 0.7f);
         Assert.True(young[0].GetMaxHealth() < mother.GetMaxHealth() * 0.5f);
 
-        // Not past the area limit: with one wild young allowed around, a second adult brings none.
+        // Not past the area limit: with one wild young allowed within 64 m, a second adult brings none.
         Plugin.HerdAreaLimit.Value = 1;
-        spawner.Spawn(spawner.m_spawners[0], new Vector3(34f, 0f, -30f), false);
+        spawner.Spawn(spawner.m_spawners[0], new Vector3(30f, 0f, 25f), false);
         Assert.Equal(young.Length, All("Deer_welvotra_young").Length);
 
         // The mother wanders off; her young one comes after her.
