@@ -65,7 +65,7 @@ internal static class Lasso
         if (c.IsTamed()) return false;
 
         if (!LeashMath.Catchable(Utils.GetPrefabName(c.gameObject), Plugin.LassoCreatures.Value,
-                c.GetMaxHealth(), Plugin.LassoMaxHealth.Value))
+                c.GetMaxHealth(), Plugin.LassoMaxHealth.Value * LeashMath.LassoLevel(lasso.m_quality)))
         {
             player.Message(MessageHud.MessageType.Center, Plugin.T("Слишком крупный для лассо", "Too big for a lasso"));
             return true;

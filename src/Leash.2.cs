@@ -577,7 +577,7 @@ namespace Leash
             {
                 return;
             }
-            float strength = Plugin.StrengthOf(link.kind).Value;
+            float strength = Plugin.StrengthOf(link.kind).Value * (link.kind == Kind.Lasso ? (float)LeashMath.LassoLevel(item.m_quality) : 1f);
             item.m_durability -= (float)LeashMath.Wear(link.Pull, strength, dt, jerk);
 
             // A wild creature on a lasso builds up strain: once it is full the lasso snaps and the creature is set free.

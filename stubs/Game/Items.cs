@@ -169,9 +169,18 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             && Physics.Raycast(from, path.normalized, out RaycastHit hit, path.magnitude + 0.05f, mask, QueryTriggerInteraction.Ignore))
         {
             transform.position = hit.point + hit.normal * 0.1f;
-            m_body.linearVelocity = Vector3.zero;
-            m_body.angularVelocity = Vector3.zero;
-            m_resting = true;
+            // A touch: the item's behaviours hear of it, then it keeps sliding along the surface
+            // (no bounce, friction halves the speed) until it is slow enough to lie still.
+            m_body.linearVelocity = velocity;
+            Touched(hit.collider, velocity);
+            Vector3 slide = m_body.linearVelocity - hit.normal * Vector3.Dot(m_body.linearVelocity, hit.normal);
+            m_body.linearVelocity = slide * 0.5f;
+            if (m_body.linearVelocity.magnitude < 0.5f)
+            {
+                m_body.linearVelocity = Vector3.zero;
+                m_body.angularVelocity = Vector3.zero;
+                m_resting = true;
+            }
         }
         else
         {
@@ -180,6 +189,19 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
         ZNetView nview = GetComponent<ZNetView>();
         if (nview != null && nview.IsValid()) nview.GetZDO().SetPosition(transform.position);
+    }
+
+    // OnCollisionEnter(Collision) on the item's own behaviours, as the engine sends it.
+    private void Touched(Collider other, Vector3 velocity)
+    {
+        Collision collision = new Collision { collider = other, relativeVelocity = velocity };
+        foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
+        {
+            System.Reflection.MethodInfo m = mb.GetType().GetMethod("OnCollisionEnter",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                null, new[] { typeof(Collision) }, null);
+            if (m != null && mb.isActiveAndEnabled) m.Invoke(mb, new object[] { collision });
+        }
     }
 
     // The local player picks up items with auto pick-up that it walks over.

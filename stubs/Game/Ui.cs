@@ -82,7 +82,7 @@ public class KeyHints : MonoBehaviour
         GameObject gamepad = Child(m_combatHints, "Gamepad");
         gamepad.SetActive(false);
         m_primaryAttackKB = Row(keyboard, "PrimaryAttack", "Mouse0", "Attack");
-        m_secondaryAttackKB = Row(keyboard, "SecondaryAttack", "Mouse1", "Secondary attack");
+        m_secondaryAttackKB = Row(keyboard, "SecondaryAttack", "Mouse2", "Secondary attack");
         m_bowDrawKB = Row(keyboard, "BowDraw", "Mouse0", "Draw bow");
         m_primaryAttackGP = Row(gamepad, "PrimaryAttack", "RB", "Attack");
         m_secondaryAttackGP = Row(gamepad, "SecondaryAttack", "RT", "Secondary attack");
@@ -131,7 +131,7 @@ public class KeyHints : MonoBehaviour
         m_bowDrawGP.SetActive(bow);
     }
 
-    // The visible rows as one line: "[Mouse0] Attack  [Mouse1] Secondary attack".
+    // The visible rows as one line: "[Mouse0] Attack  [Mouse2] Secondary attack".
     public string GetHintLine()
     {
         if (m_combatHints == null || !m_combatHints.activeInHierarchy) return "";

@@ -13,7 +13,7 @@ public class ZInput
     static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
         ["Attack"] = KeyCode.Mouse0,
-        ["SecondaryAttack"] = KeyCode.Mouse1,
+        ["SecondaryAttack"] = KeyCode.Mouse2,
         ["Use"] = KeyCode.E,
         ["Jump"] = KeyCode.Space,
         ["Forward"] = KeyCode.W,
