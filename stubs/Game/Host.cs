@@ -63,6 +63,9 @@ public static class Host
         StatusEffect puke = ScriptableObject.CreateInstance<StatusEffect>();
         puke.name = "Puke";
         puke.m_name = "$se_puke_name";
+        GameObject pukeEffect = new GameObject("vfx_Puke");
+        pukeEffect.transform.SetParent(holder.transform, false);
+        puke.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = pukeEffect } };
         db.m_StatusEffects.Add(puke);
         GameObject sceneObject = Inactive("_ZNetScene");
         ZNetScene scene = sceneObject.AddComponent<ZNetScene>();

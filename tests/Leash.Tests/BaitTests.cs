@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
@@ -60,5 +61,64 @@ public class BaitTests
         Assert.False(Bait.Calm(boar));
         World.Frames("wait 150");
         Assert.True(player.GetHealth() < player.GetMaxHealth());
+    }
+
+    [Fact]
+    public void ThrowKeyPicksAnyFoodAndOrdinaryFoodOnlyLures()
+    {
+        var player = World.Start();
+        Plugin.BaitKey.Value = KeyCode.T;
+        var boar = World.Get<Character>("Boar(wild)");
+        World.Frames("walk -8 8", "wait 80", "look Boar(wild)");
+        string seen = World.Frames("T", "T wheel -1", "T wheel -1", "T wheel -1");
+        log.WriteLine(seen);
+        Assert.Contains("‹ Carrot › — lures only", seen);
+        World.Frames("wait 1");
+        Assert.Equal(4, player.GetInventory().CountItems("Carrot"));
+        var carrot = Drop("Carrot");
+        Assert.False(carrot.m_autoPickup);
+        Until(() => carrot == null);
+        Assert.True(carrot == null);
+        Assert.False(Bait.Calm(boar));
+    }
+
+    [Fact]
+    public void HotbarFoodFeedsTheRightAnimalAndSickensTheWrongOne()
+    {
+        var player = World.Start();
+        var boar = World.Get<Tameable>("Boar");
+        Assert.True(boar.IsHungry());
+        string seen = World.Frames("look Boar", "Alpha8");
+        Assert.Contains("msg: Boar eats from your hand", seen);
+        Assert.Equal(4, player.GetInventory().CountItems("Carrot"));
+        Assert.False(boar.IsHungry());
+        Assert.True(player.GetSkillLevel(Husbandry.Type) > 0f);
+
+        // A wrong food: sick at a scare chance of 0, fleeing from the player at 100.
+        var wolf = World.Get<Link>("Wolf");
+        Plugin.WrongFoodScare.Value = 0;
+        seen = World.Frames("look Wolf", "Alpha8");
+        Assert.Contains("msg: Wolf does not eat that!", seen);
+        Assert.NotNull(World.Named("vfx_Puke(Clone)"));
+        Plugin.WrongFoodScare.Value = 100;
+        float before = Vector3.Distance(player.transform.position, wolf.transform.position);
+        World.Frames("wait 1", "Alpha8", "wait 100");
+        Assert.Equal(2, player.GetInventory().CountItems("Carrot"));
+        Assert.True(Vector3.Distance(player.transform.position, wolf.transform.position) > before + 3f);
+    }
+
+    [Fact]
+    public void BaitFedFromTheHandCalmsLongerUpToTheCap()
+    {
+        var player = World.Start();
+        var boar = World.Get<Character>("Boar(wild)");
+        World.Frames("Alpha5", "walk -12 12", "wait 80", "look Boar(wild)", "wait 80");
+        string seen = World.Frames("Mouse0", "wait 1", "E", "wait 1", "Mouse0", "wait 1", "E", "wait 1");
+        log.WriteLine(seen);
+        Assert.Equal(4, Regex.Matches(seen, "msg: Boar eats from your hand").Count);
+        Assert.Equal(1, player.GetInventory().CountItems(Sweet));
+        Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
+        float period = Plugin.CalmSeconds.Value * Traits.CalmFactor(boar);
+        Assert.InRange(Bait.CalmLeft(boar), Plugin.CalmCapTimes.Value * period - 1, Plugin.CalmCapTimes.Value * period);
     }
 }
