@@ -121,4 +121,33 @@ public class BaitTests
         float period = Plugin.CalmSeconds.Value * Traits.CalmFactor(boar);
         Assert.InRange(Bait.CalmLeft(boar), Plugin.CalmCapTimes.Value * period - 1, Plugin.CalmCapTimes.Value * period);
     }
+
+    static string Tooltip(Player player, string name)
+    {
+        var item = player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == name);
+        return ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, 1);
+    }
+
+    [Fact]
+    public void TooltipsTellWhomAndKeyHintsFollowTheBait()
+    {
+        var player = World.Start();
+        Plugin.CalmMaxHealth.Value = 500;
+        Plugin.LassoCreatures.Value = "*";
+        string grain = Tooltip(player, "$item_welvotra_bait_grain");
+        Assert.Matches("Calms:</color> [^\\n]*Lox calf", grain);
+        Assert.Matches("(?m)Only lures \\(too strong\\):</color> [^\\n]*Lox$", grain);
+        string rope = Tooltip(player, "$item_welvotra_leash");
+        Assert.Matches("Holds without wear:</color> [^\\n]*Boar", rope);
+        Assert.Matches("Stronger \\(wears it fast\\):</color> [^\\n]*Lox", rope);
+        string lasso = Tooltip(player, "$item_welvotra_lasso");
+        Assert.Matches("Catches:</color> [^\\n]*Wolf", lasso);
+        Assert.Matches("Upgraded to 3:</color> [^\\n]*Lox", lasso);
+
+        Assert.Contains("hints: [Mouse0] Set down in front  [Mouse2] Hold to throw along the arc", World.Frames("Alpha5", "wait 1"));
+        Assert.Contains("hints: [Mouse2] Release to throw", World.Frames("Mouse2", "Mouse2"));
+        // Another item in the hand gets the game's own words back.
+        player.UseItem(player.GetInventory().AddItem("Club", 1));
+        Assert.Contains("hints: [Mouse0] Attack  [Mouse2] Secondary attack", World.Frames("wait 1", "wait 1"));
+    }
 }
