@@ -1,42 +1,78 @@
 using System.Linq;
-using UnityEngine;
+using System.Reflection;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Leash.Tests;
 
 public class LassoTests
 {
-    readonly ITestOutputHelper log;
-    public LassoTests(ITestOutputHelper log) { this.log = log; }
+    const string LassoName = "$item_welvotra_lasso";
 
-    [Fact]
-    public void ExploreLasso()
+    // The throw's cooldown is kept against the game clock, which a new boot starts at 0 again.
+    static Player Start()
     {
         var player = World.Start();
+        typeof(Lasso).GetField("ready", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+        return player;
+    }
+
+    // Presses the leash key every 80 frames until the creature is held, at most six times.
+    static string ThrowUntilCaught(ZDO creature)
+    {
+        string seen = "";
+        for (int i = 0; i < 6 && creature.GetLong(Link.KHolder, 0L) == 0L; i++) seen += World.Frames("L", "wait 80");
+        return seen;
+    }
+
+    [Fact]
+    public void LeashKeyThrowsTheLassoAtAWildCreature()
+    {
+        var player = Start();
+        var lasso = player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == LassoName);
+        var boar = World.Get<Link>("Boar(wild)");
+        var zdo = boar.nview.GetZDO();
+        World.Frames("walk -12 12", "wait 80", "look Boar(wild)");
+        string seen = ThrowUntilCaught(zdo);
+        // Missed farther off at a lower chance, then caught close by: every throw cost 1.
+        Assert.Contains("msg: Missed (41%)", seen);
+        Assert.Contains("msg: Missed (72%)", seen);
+        Assert.Contains("msg: Caught: Boar!", seen);
+        Assert.Equal(player.GetPlayerID(), zdo.GetLong(Link.KHolder, 0L));
+        Assert.Equal((int)Kind.Lasso, zdo.GetInt(Link.KKind, -1));
+        Assert.Equal(57f, lasso.m_durability);
+        Assert.True(boar.Wild);
+    }
+
+    [Fact]
+    public void UpgradedLassoPaysItsOwnHidesAndCatchesStronger()
+    {
+        var player = Start();
         Plugin.LassoCreatures.Value = "*";
-        var lox = World.Get<Character>("Lox");
-        var link = lox.GetComponent<Link>();
         var inv = player.GetInventory();
-        var lasso = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_welvotra_lasso");
-        var recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_WelvotraLasso");
-        foreach (var r in recipe.m_resources) log.WriteLine(r.m_resItem.name + " " + r.m_amount + " " + r.m_amountPerLevel + " q2 " + r.GetAmount(2) + " q3 " + r.GetAmount(3) + " q4 " + r.GetAmount(4));
-        var zdo = lox.GetComponent<ZNetView>().GetZDO();
-        log.WriteLine(World.Frames("walk -12 -8", "wait 80", "look Lox", "L", "wait 80"));
-        foreach (var n in new[] { "TrollHide", "LeatherScraps", "LoxPelt", "ScaleHide", "Resin" }) inv.AddItem(n, 10);
-        World.Frames("walk -5 -2", "wait 100");
-        log.WriteLine("q2 " + CraftingStation.Craft(player, recipe, 2)?.m_quality + " " + string.Join(",", inv.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
-        log.WriteLine("q3 " + CraftingStation.Craft(player, recipe, 3)?.m_quality + " " + string.Join(",", inv.GetAllItems().Select(i => i.m_shared.m_name + i.m_stack)));
-        log.WriteLine("q4 " + CraftingStation.Craft(player, recipe, 4)?.m_quality);
-        log.WriteLine(lasso.m_quality + " dur " + lasso.m_durability + " loxhp " + lox.GetMaxHealth());
+        var lasso = inv.GetAllItems().First(i => i.m_shared.m_name == LassoName);
+        var lox = World.Get<Link>("Lox");
+        var zdo = lox.nview.GetZDO();
         World.Frames("walk -16 -11", "wait 100", "look Lox");
-        for (int i = 0; i < 6 && zdo.GetLong(Link.KHolder, 0L) == 0L; i++) log.WriteLine(World.Frames("L", "wait 80"));
-        log.WriteLine("holder " + zdo.GetLong(Link.KHolder, 0L) + " kind " + zdo.GetInt(Link.KKind, -1) + " dur " + lasso.m_durability);
-        World.Frames("look");
-        for (int i = 0; i < 30; i++)
+        Assert.Contains("msg: Too big for a lasso", World.Frames("L"));
+        Assert.Equal(60f, lasso.m_durability);
+
+        foreach (var name in new[] { "TrollHide", "LoxPelt", "ScaleHide", "LeatherScraps", "Resin" }) inv.AddItem(name, 10);
+        var recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_WelvotraLasso");
+        World.Frames("look", "walk -5 -2", "wait 100");
+        string[] hides = { "Troll hide", "Lox pelt", "Scale hide" };
+        foreach (var (quality, paid, cost) in new[] { (2, "Troll hide", 3), (3, "Lox pelt", 3), (4, "Scale hide", 4) })
         {
-            var s = World.Frames("wait 20");
-            log.WriteLine(player.transform.position + " " + lox.transform.position + " strain " + link.strain + " holder " + zdo.GetLong(Link.KHolder, 0L) + " dur " + lasso.m_durability + " " + string.Join("|", s.Split('\n').Where(l => l.StartsWith("msg"))));
+            int[] before = hides.Select(n => inv.CountItems(n)).ToArray();
+            Assert.Same(lasso, CraftingStation.Craft(player, recipe, quality));
+            Assert.Equal(hides.Select((n, i) => n == paid ? before[i] - cost : before[i]), hides.Select(n => inv.CountItems(n)));
         }
+        Assert.Equal(4, lasso.m_quality);
+
+        // The level-4 lasso takes the lox, which struggles until the lasso snaps and frees it.
+        World.Frames("walk -16 -11", "wait 100", "look Lox");
+        Assert.Contains("msg: Caught: Lox!", ThrowUntilCaught(zdo));
+        string seen = World.Frames("look", "wait 200", "wait 200");
+        Assert.Contains("msg: The lasso snapped! Lox is free.", seen);
+        Assert.Equal(0L, zdo.GetLong(Link.KHolder, 0L));
     }
 }
