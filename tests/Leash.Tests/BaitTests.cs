@@ -64,6 +64,21 @@ public class BaitTests
     }
 
     [Fact]
+    public void LeftButtonSetsBaitDownAndWalkingOverItLeavesIt()
+    {
+        var player = World.Start();
+        World.Frames("walk 0 -10", "wait 100", "Alpha5", "wait 1", "Mouse0", "wait 120");
+        var bait = Drop("WelvotraBaitSweet");
+        Assert.Equal(4, player.GetInventory().CountItems(Sweet));
+        Vector3 ahead = player.transform.position + player.transform.forward * 1.2f;
+        Assert.InRange(Vector3.Distance(bait.transform.position, ahead), 0f, 0.3f);
+        World.Frames($"walk {ahead.x} {ahead.z}", "wait 50");
+        Assert.InRange(Vector3.Distance(player.transform.position, bait.transform.position), 0f, 0.5f);
+        Assert.True(bait != null);
+        Assert.Equal(4, player.GetInventory().CountItems(Sweet));
+    }
+
+    [Fact]
     public void ThrowKeyPicksAnyFoodAndOrdinaryFoodOnlyLures()
     {
         var player = World.Start();
