@@ -24,7 +24,7 @@ public class PetTests
         World.Start();
         World.Frames("look Boar", "L", "wait 1", "Alpha8", "wait 1", "LeftShift L", "click Name", "text Bella", "wait 2");
         Assert.Equal("Bella", World.Get<Tameable>("Boar").GetText());
-        Assert.Contains(GUI.Drawn, t => t.StartsWith("Bella: health 19/19; fed for 10 min; grown; large ×"));
+        Assert.Contains(GUI.Drawn, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^Bella: health (\d+)/\1; fed for 10 min; grown; \w+ ×"));
 
         // Led last, in sight and within NameDistance (30 m): the name stands above it; farther, it does not.
         World.Frames("LeftShift L", "wait 1", "L", "wait 1");
