@@ -73,26 +73,13 @@ public class CommandTests
     }
 
     [Fact]
-    public void LeashedPetsGoForWhatIHit()
+    public void LeashedPetsGoForWhatIHitAndWhatHitsMeUnlessHelpInFightIsOff()
     {
         Player player = World.Start();
         World.Frames("look Wolf", "L", "look", "walk -13 -9", "wait 200");
         var lox = World.Get<Character>("Lox");
         var wolf = World.Get<MonsterAI>("Wolf");
         Assert.Null(wolf.m_targetCreature);
-
-        lox.Damage(Hit(player, 5f));
-        World.Frames("wait 5");
-        Assert.Equal(lox, wolf.m_targetCreature);
-    }
-
-    [Fact]
-    public void PetsJoinWhenIAmHitAndNotWithHelpInFightOff()
-    {
-        Player player = World.Start();
-        World.Frames("look Wolf", "L", "look", "walk -13 -9", "wait 200");
-        var lox = World.Get<Character>("Lox");
-        var wolf = World.Get<MonsterAI>("Wolf");
 
         Plugin.HelpInFight.Value = false;
         lox.Damage(Hit(player, 5f));
@@ -102,6 +89,13 @@ public class CommandTests
 
         Plugin.HelpInFight.Value = true;
         player.Damage(Hit(lox, 5f));
+        World.Frames("wait 5");
+        Assert.Equal(lox, wolf.m_targetCreature);
+
+        // Forgotten, then the lox is hit by me.
+        World.Get<Link>("Wolf").assist = null;
+        wolf.m_targetCreature = null;
+        lox.Damage(Hit(player, 5f));
         World.Frames("wait 5");
         Assert.Equal(lox, wolf.m_targetCreature);
     }
