@@ -1,5 +1,4 @@
 // Stand-in for BepInEx's log sources (ManualLogSource, Logger), writing to the console.
-using System;
 
 namespace BepInEx.Logging
 {
@@ -12,10 +11,7 @@ namespace BepInEx.Logging
         void Write(string level, object data) => System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
 
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 
     public static class Logger

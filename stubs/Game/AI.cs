@@ -93,6 +93,20 @@ public class BaseAI : MonoBehaviour
         return ours != theirs;
     }
 
+    // The nearest enemy in view (see IsEnemy).
+    protected Character FindThreat()
+    {
+        Character best = null;
+        float bestDistance = m_viewRange;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == null || c.IsDead() || !IsEnemy(m_character, c)) continue;
+            float d = Vector3.Distance(c.transform.position, transform.position);
+            if (d < bestDistance) { bestDistance = d; best = c; }
+        }
+        return best;
+    }
+
     public void LookTowards(Vector3 dir) { m_character.SetLookDir(dir); }
 
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
@@ -241,14 +255,7 @@ public class MonsterAI : BaseAI
         if (m_targetCreature == null && m_aggressive && !m_character.IsTamed() && m_updateTargetTimer <= 0f)
         {
             m_updateTargetTimer = 2f;
-            Character best = null;
-            float bestDistance = m_viewRange;
-            foreach (Character c in Character.GetAllCharacters())
-            {
-                if (c == null || c.IsDead() || !IsEnemy(m_character, c)) continue;
-                float d = Vector3.Distance(c.transform.position, transform.position);
-                if (d < bestDistance) { bestDistance = d; best = c; }
-            }
+            Character best = FindThreat();
             if (best != null) { m_targetCreature = best; SetAlerted(true); }
         }
         if (m_targetCreature != null) m_sinceTargetSeen = 0f;
@@ -352,20 +359,6 @@ public class AnimalAI : BaseAI
         if (IsAlerted() && m_sinceTargetSeen > m_timeToSafe) SetAlerted(false);
         IdleMovement(dt);
         return true;
-    }
-
-    // The nearest player or tame creature in view.
-    private Character FindThreat()
-    {
-        Character best = null;
-        float bestDistance = m_viewRange;
-        foreach (Character c in Character.GetAllCharacters())
-        {
-            if (c == null || c.IsDead() || !IsEnemy(m_character, c)) continue;
-            float d = Vector3.Distance(c.transform.position, transform.position);
-            if (d < bestDistance) { bestDistance = d; best = c; }
-        }
-        return best;
     }
 
     public override void OnDamaged(Character attacker)

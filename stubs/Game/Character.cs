@@ -19,7 +19,7 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
         public float GetTotalDamage() =>
             m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -28,7 +28,6 @@ public class HitData
     public DamageTypes m_damage;
     public Vector3 m_point;
     public Vector3 m_dir;
-    public float m_pushForce;
     public ZDOID m_attacker = ZDOID.None;
     private Character m_attackerCharacter;
 

@@ -33,7 +33,6 @@ public class Inventory
         m_height = Math.Max(1, h);
     }
 
-    public string GetName() { return m_name; }
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
@@ -44,11 +43,6 @@ public class Inventory
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
         return null;
-    }
-
-    public int GetEmptySlots()
-    {
-        return m_width * m_height - m_inventory.Count;
     }
 
     public float GetTotalWeight()

@@ -52,8 +52,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
-            public float m_foodBurnTime = 1800f;
-            public float m_foodRegen;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public HitData.DamageTypes m_damages;
@@ -91,20 +89,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetMaxDurability(int quality)
         {
             return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        }
-
-        public bool IsWeapon()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.Bow
-                || t == ItemType.Torch || t == ItemType.Attach_Atgeir;
-        }
-
-        public bool IsEquipable()
-        {
-            ItemType t = m_shared.m_itemType;
-            return IsWeapon() || t == ItemType.Tool || t == ItemType.Shield || t == ItemType.Helmet || t == ItemType.Chest
-                || t == ItemType.Legs || t == ItemType.Hands || t == ItemType.Shoulder || t == ItemType.Utility;
         }
 
         // The inventory tooltip: description, quality, durability, weight and stack.

@@ -1,5 +1,4 @@
 // Stand-in for the game's Localization: "$word" tokens replaced from the chosen language's word table.
-using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;

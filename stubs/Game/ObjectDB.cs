@@ -1,5 +1,4 @@
 // Stand-in for the game's ObjectDB: item prefabs, recipes and status effects, looked up by name hash.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -44,14 +43,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
 
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-                return recipe;
-        return null;
-    }
 
     public StatusEffect GetStatusEffect(int nameHash)
     {

@@ -26,7 +26,6 @@ public class Piece : MonoBehaviour
     public Sprite m_icon;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
-    public bool m_canBeRemoved = true;
 
     // Building as the player's hammer does: station in range, resources paid, piece placed.
     public static GameObject Build(Humanoid builder, GameObject prefab, Vector3 position, Quaternion rotation)
@@ -56,8 +55,6 @@ public class PieceTable : MonoBehaviour
 public class WearNTear : MonoBehaviour
 {
     public static List<WearNTear> s_allInstances = new List<WearNTear>();
-
-    public float m_health = 100f;
 
     private ZNetView m_nview;
     private Piece m_piece;

@@ -443,8 +443,6 @@ public class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skillType) => m_skillData.TryGetValue(skillType, out Skill s) ? s.m_level : 0f;
 
-    public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
-
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None || !IsSkillValid(skillType)) return;

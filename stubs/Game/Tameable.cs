@@ -1,7 +1,6 @@
 // Stand-in for the game's Tameable (taming progress and feeding in the ZDO, petting, commands, names,
 // saddles, hover text) and Sadle (riding), written from src/'s calls.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public class Tameable : MonoBehaviour, TextReceiver, Hoverable, Interactable

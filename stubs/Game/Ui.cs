@@ -229,11 +229,6 @@ public class TextInput : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public static bool IsVisible()
-    {
-        return instance != null && instance.m_visible;
-    }
-
     public void RequestText(TextReceiver sender, string topic, int charLimit)
     {
         m_queuedSign = sender;

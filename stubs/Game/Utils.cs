@@ -1,5 +1,4 @@
 // Stand-in for the game's small helpers (StringExtensionMethods, Utils, ZCursor, FileHelpers, SaveSystem).
-using System;
 using System.IO;
 using UnityEngine;
 
@@ -41,7 +40,6 @@ public class ZCursor
     }
 
     public static void Show() => Cursor.visible = true;
-    public static void Hide() => Cursor.visible = false;
 }
 
 public class FileHelpers

@@ -1,5 +1,4 @@
 // Stand-in for the game's creature and player prefabs: plain bodies with the parts the game gives them.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 // Stand-in for the game's item, piece and recipe assets: plain prefabs under the names src/ looks up.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;

@@ -39,8 +39,6 @@ public class ZDO
     readonly Dictionary<int, long> longs = new Dictionary<int, long>();
     readonly Dictionary<int, string> strings = new Dictionary<int, string>();
     readonly Dictionary<int, Vector3> vecs = new Dictionary<int, Vector3>();
-    readonly Dictionary<int, Quaternion> quats = new Dictionary<int, Quaternion>();
-    readonly Dictionary<int, byte[]> bytes = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID id, Vector3 position, int prefab, long owner)
     {
@@ -52,10 +50,7 @@ public class ZDO
 
     public bool IsValid() => m_valid;
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZNet.GetUID();
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
@@ -72,8 +67,6 @@ public class ZDO
     public void Set(int hash, bool value) => ints[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => strings[hash] = value;
     public void Set(int hash, Vector3 value) => vecs[hash] = value;
-    public void Set(int hash, Quaternion value) => quats[hash] = value;
-    public void Set(int hash, byte[] value) => bytes[hash] = value;
 
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id)
     {
@@ -87,8 +80,6 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair)
     {
@@ -131,8 +122,6 @@ public class ZDOMan
         objects.Remove(zdo.m_uid);
         zdo.m_valid = false;
     }
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(objects.Values);
 }
 
 // The hashes of the game's own ZDO keys.
@@ -142,24 +131,7 @@ public static class ZDOVars
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_tamedName = "TamedName".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
-    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
-    public static readonly int s_alert = "alert".GetStableHashCode();
-    public static readonly int s_huntPlayer = "huntplayer".GetStableHashCode();
-    public static readonly int s_patrol = "patrol".GetStableHashCode();
-    public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
-    public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
-    public static readonly int s_user = "user".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
 }

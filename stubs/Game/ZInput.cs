@@ -44,5 +44,4 @@ public class ZInput
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKey(key);
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKeyDown(key);
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKeyUp(key);
 }

@@ -1,5 +1,4 @@
 // Stand-in for the game's ZNetScene: the networked prefabs by name hash and the live instances by ZDO.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 

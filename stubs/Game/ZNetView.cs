@@ -25,33 +25,12 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(Vector3 data)
-    {
-        m_writer.Write(data.x);
-        m_writer.Write(data.y);
-        m_writer.Write(data.z);
-    }
-    public void Write(ZDOID data)
-    {
-        m_writer.Write(data.UserID);
-        m_writer.Write(data.ID);
-    }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 }
 
 // Calls a registered handler at once with the sender first; a ZPackage is delivered as a fresh copy to read.
@@ -91,8 +70,6 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name] = f;
 
     // To everybody or to this peer: run here at once. Other targets do not exist.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -109,9 +86,6 @@ public class ZRoutedRpc
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
-
-    public bool m_persistent = true;
-    public bool m_distant;
 
     ZDO m_zdo;
     readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
@@ -158,10 +132,7 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name] = f;
-    public void Unregister(string name) => m_functions.Remove(name);
 
     public void InvokeRPC(string method, params object[] parameters) =>
         RpcCall.Invoke(m_functions, method, ZNet.GetUID(), parameters);

@@ -1,5 +1,4 @@
 // Stand-in for the game's ZoneSystem: the ground height under a point, by a downward ray onto the terrain.
-using System;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour

@@ -6,9 +6,7 @@ namespace TMPro
     public class TMP_Text : MonoBehaviour
     {
         [SerializeField] private string m_text = "";
-        [SerializeField] private Color m_fontColor = Color.white;
 
         public string text { get => m_text; set => m_text = value ?? ""; }
-        public Color color { get => m_fontColor; set => m_fontColor = value; }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the engine's audio: clips holding samples, sources that "play" for the clip's length, mixer groups.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.Audio
 {
@@ -43,23 +42,12 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            int start = offsetSamples * channels;
-            int n = Math.Min(data.Length, this.data.Length - start);
-            if (n <= 0) return false;
-            Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
     }
 
     // Play starts the clip; isPlaying stays true for the clip's length in game time (always while looping).
     public sealed class AudioSource : Behaviour
     {
         [SerializeField] private AudioClip m_Clip;
-        [SerializeField] private float m_Volume = 1f;
         [SerializeField] private float m_Pitch = 1f;
         [SerializeField] private bool m_Loop;
         [SerializeField] private float m_MinDistance = 1f;
@@ -70,9 +58,6 @@ namespace UnityEngine
         private float started = -1f;
 
         public AudioClip clip { get => m_Clip; set => m_Clip = value; }
-        public float volume { get => m_Volume; set => m_Volume = value; }
-        public float pitch { get => m_Pitch; set => m_Pitch = value; }
-        public bool loop { get => m_Loop; set => m_Loop = value; }
         public float minDistance { get => m_MinDistance; set => m_MinDistance = value; }
         public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = value; }
@@ -86,9 +71,5 @@ namespace UnityEngine
         {
             started = Time.time;
         }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
-
-        public void Stop() => started = -1f;
     }
 }

@@ -117,10 +117,8 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [SerializeField] private Mesh m_Mesh;
-        [SerializeField] private bool m_Convex;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public bool convex { get => m_Convex; set => m_Convex = value; }
 
         internal override bool GetShape(out Shape s)
         {

@@ -15,19 +15,10 @@ namespace UnityEngine
         internal static readonly List<Component> components = new List<Component>();
         internal static readonly List<Object> assets = new List<Object>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        internal static readonly List<Invocation> invokes = new List<Invocation>();
         static readonly List<KeyValuePair<Object, float>> pending = new List<KeyValuePair<Object, float>>();
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
-        internal sealed class Invocation
-        {
-            internal MonoBehaviour owner;
-            internal string method;
-            internal float due;
-            internal float repeat;
-        }
-
-        // One frame: Start for new behaviours, FixedUpdate, Update, Invoke timers, coroutines, LateUpdate, OnGUI, destroys.
+        // One frame: Start for new behaviours, FixedUpdate, Update, coroutines, LateUpdate, OnGUI, destroys.
         public static void Step()
         {
             Frame++;
@@ -41,17 +32,11 @@ namespace UnityEngine
             }
             Pass(list, "FixedUpdate");
             Pass(list, "Update");
-            RunInvokes();
             RunCoroutines();
             Pass(list, "LateUpdate");
             GUI.BeginFrame();
             Pass(list, "OnGUI");
             RunDestroys();
-        }
-
-        public static void Run(int frames)
-        {
-            for (int i = 0; i < frames; i++) Step();
         }
 
         // Destroys every object and clears the loop, the clock and the random seed.
@@ -65,7 +50,6 @@ namespace UnityEngine
             components.Clear();
             assets.Clear();
             coroutines.Clear();
-            invokes.Clear();
             pending.Clear();
             Frame = 0;
             Time.time = 0f;
@@ -239,20 +223,6 @@ namespace UnityEngine
             foreach (Transform c in go.transform.children) Subtree(c.go, into);
         }
 
-        static void RunInvokes()
-        {
-            foreach (Invocation i in invokes.ToList())
-            {
-                if (i.owner.destroyed) { invokes.Remove(i); continue; }
-                if (i.due > Time.time + 1e-4f || !i.owner.go.activeInHierarchy) continue;
-                if (i.repeat > 0f) i.due += i.repeat;
-                else invokes.Remove(i);
-                MethodInfo m = Find(i.owner.GetType(), i.method);
-                if (m == null) Debug.LogError("Trying to Invoke method: " + i.owner.GetType().Name + "." + i.method + " couldn't be called.");
-                else Send(i.owner, i.method);
-            }
-        }
-
         static void RunCoroutines()
         {
             foreach (Coroutine c in coroutines.ToList())
@@ -302,10 +272,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get { return 0.02f; } }
         public static float fixedDeltaTime { get { return 0.02f; } }
-        public static float unscaledDeltaTime { get { return 0.02f; } }
-        public static float unscaledTime { get { return time; } }
-        public static float fixedTime { get { return time; } }
-        public static float realtimeSinceStartup { get { return time; } }
         public static int frameCount { get { return Engine.Frame; } }
     }
 

@@ -20,16 +20,9 @@ namespace UnityEngine
             Attach(m_transform);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) { return tag == t; }
 
         public bool activeSelf { get { return m_activeSelf; } }
 
@@ -78,18 +71,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -125,8 +106,6 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : default;
         }
 
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -145,14 +124,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.go.activeInHierarchy) list.AddRange(t.go.GetComponents<T>());
-            return list.ToArray();
         }
 
         // The first active object with this name.

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rect, Bounds, Plane, Ray and GeometryUtility (frustum culling), written from src/'s calls.
+// Stand-in for UnityEngine.Rect, Bounds, Plane and GeometryUtility (frustum culling), written from src/'s calls.
 using System;
 using System.Globalization;
 
@@ -9,21 +9,11 @@ namespace UnityEngine
         float m_x, m_y, m_width, m_height;
 
         public Rect(float x, float y, float width, float height) { m_x = x; m_y = y; m_width = width; m_height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
         public float x { get { return m_x; } set { m_x = value; } }
         public float y { get { return m_y; } set { m_y = value; } }
         public float width { get { return m_width; } set { m_width = value; } }
         public float height { get { return m_height; } set { m_height = value; } }
-        public float xMin { get { return m_x; } }
-        public float yMin { get { return m_y; } }
-        public float xMax { get { return m_x + m_width; } }
-        public float yMax { get { return m_y + m_height; } }
-        public Vector2 position { get { return new Vector2(m_x, m_y); } set { m_x = value.x; m_y = value.y; } }
-        public Vector2 size { get { return new Vector2(m_width, m_height); } set { m_width = value.x; m_height = value.y; } }
-        public Vector2 center { get { return new Vector2(m_x + m_width / 2f, m_y + m_height / 2f); } }
-
-        public bool Contains(Vector2 p) { return p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax; }
 
         public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
         public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
@@ -64,27 +54,6 @@ namespace UnityEngine
         }
 
         public void Expand(float amount) { m_extents += new Vector3(amount, amount, amount) * 0.5f; }
-        public void Expand(Vector3 amount) { m_extents += amount * 0.5f; }
-
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-
-        public bool Intersects(Bounds b)
-        {
-            Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-            return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-        }
-
-        public Vector3 ClosestPoint(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
-        }
-
-        public float SqrDistance(Vector3 p) { return (ClosestPoint(p) - p).sqrMagnitude; }
 
         public override string ToString() { return "Center: " + m_center + ", Extents: " + m_extents; }
     }
@@ -101,55 +70,13 @@ namespace UnityEngine
             m_distance = -Vector3.Dot(m_normal, inPoint);
         }
 
-        public Plane(Vector3 inNormal, float d)
-        {
-            m_normal = inNormal.normalized;
-            m_distance = d;
-        }
-
-        public Plane(Vector3 a, Vector3 b, Vector3 c) : this(Vector3.Cross(b - a, c - a), a) { }
-
         public Vector3 normal { get { return m_normal; } set { m_normal = value; } }
-        public float distance { get { return m_distance; } set { m_distance = value; } }
 
         public float GetDistanceToPoint(Vector3 point) { return Vector3.Dot(m_normal, point) + m_distance; }
-        public bool GetSide(Vector3 point) { return GetDistanceToPoint(point) > 0f; }
-        public Vector3 ClosestPointOnPlane(Vector3 point) { return point - m_normal * GetDistanceToPoint(point); }
-
-        public bool Raycast(Ray ray, out float enter)
-        {
-            float along = Vector3.Dot(ray.direction, m_normal);
-            float from = -Vector3.Dot(ray.origin, m_normal) - m_distance;
-            if (Math.Abs(along) < 1e-6f)
-            {
-                enter = 0f;
-                return false;
-            }
-            enter = from / along;
-            return enter > 0f;
-        }
-    }
-
-    public struct Ray
-    {
-        Vector3 m_origin, m_direction;
-
-        public Ray(Vector3 origin, Vector3 direction) { m_origin = origin; m_direction = direction.normalized; }
-
-        public Vector3 origin { get { return m_origin; } set { m_origin = value; } }
-        public Vector3 direction { get { return m_direction; } set { m_direction = value.normalized; } }
-        public Vector3 GetPoint(float distance) { return m_origin + m_direction * distance; }
     }
 
     public static class GeometryUtility
     {
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(camera, planes);
-            return planes;
-        }
-
         // Left, right, bottom, top, near, far; normals point inside.
         public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {

@@ -1,20 +1,14 @@
 // Stand-in for UnityEngine.Debug, KeyCode, TextAnchor, FontStyle, CursorLockMode, Cursor, Screen and PlayerPrefs (kept in memory).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace UnityEngine
 {
     // Writes to the process console (System.Console: the game's global Console would shadow it).
     public static class Debug
     {
-        public static void Log(object message) { System.Console.WriteLine(message); }
-        public static void LogWarning(object message) { System.Console.WriteLine("Warning: " + message); }
         public static void LogError(object message) { System.Console.WriteLine("Error: " + message); }
         public static void LogException(Exception exception) { System.Console.WriteLine("Exception: " + exception); }
-        public static void LogFormat(string format, params object[] args) { Log(string.Format(CultureInfo.InvariantCulture, format, args)); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     // Unity's key numbers; the names are written into settings and parsed back.
@@ -209,16 +203,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { return values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static void SetString(string key, string value) { values[key] = value; }
-        public static int GetInt(string key, int defaultValue = 0) { return values.TryGetValue(key, out object v) && v is int i ? i : defaultValue; }
-        public static void SetInt(string key, int value) { values[key] = value; }
-        public static float GetFloat(string key, float defaultValue = 0f) { return values.TryGetValue(key, out object v) && v is float f ? f : defaultValue; }
-        public static void SetFloat(string key, float value) { values[key] = value; }
-        public static bool HasKey(string key) { return values.ContainsKey(key); }
-        public static void DeleteKey(string key) { values.Remove(key); }
-        public static void DeleteAll() { values.Clear(); }
-        public static void Save() { }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the engine's navigation mesh: walkable ground found by downward raycasts onto terrain and pieces.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
@@ -24,7 +23,6 @@ namespace UnityEngine.AI
     // more than 1 m or a drop of more than 1.5 m, or where there is no ground.
     public static class NavMesh
     {
-        public const int AllAreas = -1;
         private const float StepLength = 0.25f, WallHeight = 0.5f, MaxClimb = 1f, MaxDrop = 1.5f;
 
         private static int Solid => LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");

@@ -24,8 +24,6 @@ namespace UnityEngine
         internal virtual string GetName() { return m_name; }
         internal virtual void SetName(string value) { m_name = value ?? ""; }
 
-        public int GetInstanceID() { return id; }
-
         // Unity's rule: a destroyed object compares equal to null.
         static bool IsNull(Object o) { return (object)o == null || o.destroyed; }
 

@@ -1,12 +1,9 @@
 // Stand-in for the engine's physics queries (raycasts, sphere casts, overlaps, layers) and the rigidbody/joint data holders.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     // The layer table is fixed: the game's layer names and numbers.
     public struct LayerMask
@@ -22,19 +19,11 @@ namespace UnityEngine
 
         private int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static int NameToLayer(string layerName) =>
             layerName != null && layers.TryGetValue(layerName, out int l) ? l : -1;
-
-        public static string LayerToName(int layer)
-        {
-            foreach (var kv in layers) if (kv.Value == layer) return kv.Key;
-            return "";
-        }
 
         public static int GetMask(params string[] layerNames)
         {
@@ -54,8 +43,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     // Queries run against the live, enabled colliders of active objects, nearest first.
@@ -127,16 +114,6 @@ namespace UnityEngine
             return Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hits.RemoveAll(h => h.distance <= 0f);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -158,18 +135,6 @@ namespace UnityEngine
             }
             return n;
         }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var list = new List<Collider>();
-            foreach (Collider c in Engine.All<Collider>())
-            {
-                if (!Usable(c, layerMask, queryTriggerInteraction) || !c.GetShape(out Shape s)) continue;
-                if ((Geo.Closest(s, position) - position).sqrMagnitude <= radius * radius) list.Add(c);
-            }
-            return list.ToArray();
-        }
     }
 
     // Data holder: the host does not simulate bodies. position/rotation read and write the transform.
@@ -187,21 +152,6 @@ namespace UnityEngine
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            float m = m_Mass > 0f ? m_Mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Force: linearVelocity += force * (Time.fixedDeltaTime / m); break;
-                case ForceMode.Acceleration: linearVelocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: linearVelocity += force / m; break;
-                default: linearVelocity += force; break;
-            }
-        }
     }
 
     // What OnCollisionEnter receives.
@@ -209,9 +159,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 relativeVelocity { get; internal set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
@@ -219,8 +166,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit { get; set; }
-        public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
 
     public struct SoftJointLimitSpring

@@ -21,7 +21,6 @@ namespace UnityEngine
         public Mesh() { }
 
         public Bounds bounds { get; set; }
-        public int vertexCount => m_Vertices.Length;
 
         // Arrays are copied in and out, as the engine does.
         public Vector3[] vertices
@@ -60,7 +59,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void SetTriangles(List<int> triangles, int submesh) => this.triangles = triangles.ToArray();
-        public void SetTriangles(int[] triangles, int submesh) => this.triangles = triangles;
         public void MarkDynamic() { }
 
         public void Clear()
@@ -80,19 +78,6 @@ namespace UnityEngine
             bounds = b;
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            for (int i = 0; i + 2 < m_Triangles.Length; i += 3)
-            {
-                int a = m_Triangles[i], b = m_Triangles[i + 1], c = m_Triangles[i + 2];
-                Vector3 f = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0f ? n[i].normalized : Vector3.up;
-            m_Normals = n;
-        }
-
         internal void CopyFrom(Mesh other)
         {
             m_Vertices = (Vector3[])other.m_Vertices.Clone();
@@ -108,7 +93,6 @@ namespace UnityEngine
         [SerializeField] private Mesh m_Mesh;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public class Renderer : Component
@@ -116,12 +100,10 @@ namespace UnityEngine
         [SerializeField] private bool m_Enabled = true;
         [SerializeField] private Material[] m_Materials = new Material[0];
         [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
-        [SerializeField] private bool m_ReceiveShadows = true;
         private MaterialPropertyBlock block;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
-        public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
 
         public Material sharedMaterial
         {
@@ -141,8 +123,6 @@ namespace UnityEngine
             set => m_Materials = value != null ? (Material[])value.Clone() : new Material[0];
         }
 
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
@@ -155,32 +135,6 @@ namespace UnityEngine
             properties.Clear();
             if (block != null) properties.CopyFrom(block);
         }
-
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
-
-        internal virtual Mesh ShownMesh()
-        {
-            MeshFilter f = GetComponent<MeshFilter>();
-            return f != null ? f.sharedMesh : null;
-        }
-
-        // The world box of the shown mesh's bounds.
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh m = ShownMesh();
-                if (m == null) return new Bounds(transform.position, Vector3.zero);
-                Shape s = new Shape
-                {
-                    box = true,
-                    c = transform.TransformPoint(m.bounds.center),
-                    rot = transform.rotation,
-                    half = Collider.Abs(Vector3.Scale(m.bounds.size, transform.lossyScale)) * 0.5f,
-                };
-                return Geo.Aabb(s);
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -192,8 +146,6 @@ namespace UnityEngine
         [SerializeField] private Mesh m_Mesh;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-
-        internal override Mesh ShownMesh() => m_Mesh;
 
         // The pose is the rest pose here, so the baked mesh is a copy of the shared one.
         public void BakeMesh(Mesh mesh)
@@ -212,7 +164,6 @@ namespace UnityEngine
         [SerializeField] private Color m_StartColor = Color.white;
         [SerializeField] private Color m_EndColor = Color.white;
         [SerializeField] private int m_NumCapVertices;
-        [SerializeField] private bool m_UseWorldSpace = true;
 
         public int positionCount
         {
@@ -220,13 +171,11 @@ namespace UnityEngine
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(m_Positions, p, Math.Min(p.Length, m_Positions.Length)); m_Positions = p; }
         }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
         public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
         public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
         public Color startColor { get => m_StartColor; set => m_StartColor = value; }
         public Color endColor { get => m_EndColor; set => m_EndColor = value; }
         public int numCapVertices { get => m_NumCapVertices; set => m_NumCapVertices = value; }
-        public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
     }
 
     // Any name finds a shader (one instance per name). Every shader has the usual properties of a lit shader.
@@ -297,22 +246,16 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : Color.white;
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out object v) ? v as Texture : null;
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -321,17 +264,11 @@ namespace UnityEngine
 
         public MaterialPropertyBlock() { }
 
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
 
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -350,8 +287,6 @@ namespace UnityEngine
         public float nearClipPlane { get => m_NearClip; set => m_NearClip = value; }
         public float farClipPlane { get => m_FarClip; set => m_FarClip = value; }
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         public static Camera main
         {
@@ -373,20 +308,8 @@ namespace UnityEngine
         }
     }
 
-    // Holds animation parameters; nothing is animated.
+    // Nothing is animated.
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
-
-        public float speed { get; set; } = 1f;
-
-        public void SetBool(string name, bool value) => parameters[name] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
-        public void SetFloat(string name, float value) => parameters[name] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => parameters[name] = true;
-        public void ResetTrigger(string name) => parameters.Remove(name);
     }
 }

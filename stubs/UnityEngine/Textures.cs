@@ -1,6 +1,5 @@
 // Stand-in for the engine's textures, render textures, blits, PNG loading and sprites (pixels kept in memory).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -10,8 +9,6 @@ namespace UnityEngine
 
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-
     public class Texture : Object
     {
         internal int w, h;
@@ -20,7 +17,6 @@ namespace UnityEngine
         public int width => w;
         public int height => h;
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         // Row by row from the bottom left; a new texture is white.
         internal Color[] Pixels
@@ -52,8 +48,6 @@ namespace UnityEngine
         // The bytes given to LoadImage.
         internal byte[] encoded;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             w = Math.Max(0, width);
@@ -62,14 +56,6 @@ namespace UnityEngine
             this.mipChain = mipChain;
             name = "";
         }
-
-        public Color GetPixel(int x, int y) => Pixels[Clamp(y, h) * w + Clamp(x, w)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && x < w && y >= 0 && y < h) Pixels[y * w + x] = color;
-        }
-
-        public Color[] GetPixels() => (Color[])Pixels.Clone();
 
         public void SetPixels(Color[] colors)
         {
@@ -119,8 +105,6 @@ namespace UnityEngine
             h = height;
             Pixels = null;
         }
-
-        private static int Clamp(int v, int n) => Math.Clamp(v, 0, Math.Max(0, n - 1));
     }
 
     public class RenderTexture : Texture
@@ -146,9 +130,6 @@ namespace UnityEngine
         {
             if (active == temp) active = null;
         }
-
-        public bool Create() => true;
-        public void Release() { }
     }
 
     public static class Graphics
