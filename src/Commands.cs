@@ -14,7 +14,6 @@ internal static class Commands
     /// </summary>
     internal static Command Selected = Command.Heel;
     private static bool held;
-    private static bool scrolled;
     internal static bool Reading; // suppress game UI while the keys are yours
 
     internal const string RpcName = "WelvotraLeash_Whistle";
@@ -32,8 +31,8 @@ internal static class Commands
         };
     }
 
-    // The chosen command is given on release of the command key, unless the wheel was
-    // turned while it was held; the wheel is read only while the key is held.
+    // The chosen command is given on release of the command key; the wheel is read only while
+    // the key is held.
     internal static bool Held => held;
     internal static void Reset() => held = false;
 
@@ -45,9 +44,6 @@ internal static class Commands
         if (ZInput.GetKeyDown(key, false))
         {
             held = true;
-            // Each press clears the scroll mark, so a wheel turn only swallows the release of the
-            // same hold.
-            scrolled = false;
         }
         if (!held) return null;
         // It is raised only for the wheel read.
@@ -57,7 +53,6 @@ internal static class Commands
         if (Mathf.Abs(wheel) > 0.01f)
         {
             Selected = (Command)LeashMath.Cycle((int)Selected, wheel > 0 ? -1 : 1);
-            scrolled = true;
         }
 
         // Released, or verified against the device directly: GetKeyUp can be missed
@@ -65,7 +60,7 @@ internal static class Commands
         if (ZInput.GetKeyUp(key, false) || !ZInput.GetKey(key, false))
         {
             held = false;
-            if (!scrolled) Give(player, Selected);
+            Give(player, Selected);
             // Returning null hides the hint in the same frame the key is let go.
             return null;
         }

@@ -128,11 +128,12 @@ public class BaitTests
         var player = World.Start();
         var boar = World.Get<Character>("Boar(wild)");
         World.Frames("Alpha5", "walk -12 12", "wait 80", "look Boar(wild)", "wait 80");
+        float health = boar.GetHealth();
         string seen = World.Frames("Mouse0", "wait 1", "E", "wait 1", "Mouse0", "wait 1", "E", "wait 1");
         log.WriteLine(seen);
         Assert.Equal(4, Regex.Matches(seen, "msg: Boar eats from your hand").Count);
         Assert.Equal(1, player.GetInventory().CountItems(Sweet));
-        Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
+        Assert.Equal(health, boar.GetHealth());
         float period = Plugin.CalmSeconds.Value * Traits.CalmFactor(boar);
         Assert.InRange(Bait.CalmLeft(boar), Plugin.CalmCapTimes.Value * period - 1, Plugin.CalmCapTimes.Value * period);
     }

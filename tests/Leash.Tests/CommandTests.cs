@@ -29,7 +29,7 @@ public class CommandTests
         Assert.Contains("gui: Command: ‹ heel ›", seen);
         Assert.Contains("gui: Command: ‹ stay ›", seen);
         Assert.Equal(zoom, GameCamera.instance.m_distance);
-        Assert.Contains("msg: Command: stay", World.Frames("wait 1", "G", "wait 1"));
+        Assert.Contains("msg: Command: stay", World.Frames("wait 1"));
         Assert.Equal((int)Command.Stay, CommandOf("Wolf"));
 
         // It stays on its spot while I walk away.
@@ -39,16 +39,16 @@ public class CommandTests
         Assert.True(Distance("Player", spot) > 12f);
 
         // Sent at the lox from its spot: beyond the leash.
-        Assert.Contains("msg: The target is beyond the leash", World.Frames("look Lox", "G wheel -1", "G wheel -1", "wait 1", "G", "wait 1"));
+        Assert.Contains("msg: The target is beyond the leash", World.Frames("look Lox", "G wheel -1", "G wheel -1", "wait 1"));
 
         // Back to heel, then at the lox.
-        Assert.Contains("msg: Command: heel", World.Frames("G wheel -1", "G wheel -1", "wait 1", "G", "wait 1"));
+        Assert.Contains("msg: Command: heel", World.Frames("G wheel -1", "G wheel -1", "wait 1"));
         World.Frames("wait 200");
         Assert.Equal((int)Command.Heel, CommandOf("Wolf"));
         Assert.True(Distance("Wolf", player.transform.position) < 7f);
         // The lox wanders; it is put within the wolf's reach.
         World.Named("Lox").transform.position = World.Named("Wolf").transform.position + new Vector3(-3f, 0f, -3f);
-        Assert.Contains("msg: Get it! (1)", World.Frames("G wheel 1", "G wheel 1", "wait 1", "G", "wait 1"));
+        Assert.Contains("msg: Get it! (1)", World.Frames("G wheel 1", "G wheel 1", "wait 1"));
         World.Frames("wait 5");
         Assert.Equal(World.Get<Character>("Lox"), World.Get<MonsterAI>("Wolf").m_targetCreature);
     }
@@ -58,10 +58,10 @@ public class CommandTests
     {
         World.Start();
         Commands.Selected = Command.Heel;
-        World.Frames("look Wolf", "L", "look", "G wheel -1", "wait 1", "G", "wait 1");
+        World.Frames("look Wolf", "L", "look", "G wheel -1", "wait 1");
         Assert.Equal((int)Command.Stay, CommandOf("Wolf"));
 
-        Assert.Contains("msg: Come!", World.Frames("G wheel 1", "G wheel 1", "wait 1", "G", "wait 1"));
+        Assert.Contains("msg: Come!", World.Frames("G wheel 1", "G wheel 1", "wait 1"));
         Assert.Equal((int)Command.Heel, CommandOf("Wolf"));
         // Played once here: the RPC's echo to myself is dropped.
         Assert.Single(Engine.All<AudioSource>(), s => s.clip != null && s.clip.name == "WelvotraLeashWhistle" && s.isPlaying);
