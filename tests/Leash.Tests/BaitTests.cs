@@ -2,15 +2,11 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Leash.Tests;
 
 public class BaitTests
 {
-    readonly ITestOutputHelper log;
-    public BaitTests(ITestOutputHelper log) { this.log = log; }
-
     const string Sweet = "$item_welvotra_bait_sweet";
 
     static ItemDrop Drop(string prefab) => ItemDrop.s_instances.FirstOrDefault(d => d != null && d.name.StartsWith(prefab));
@@ -37,27 +33,23 @@ public class BaitTests
         World.Frames("walk -8 8", "wait 80", "look Boar(wild)", "Alpha5", "Mouse2", "Mouse2");
         var arc = GameObject.Find("WelvotraLeashBaitArc").GetComponent<LineRenderer>();
         Assert.True(arc.enabled && arc.positionCount > 2);
-        log.WriteLine(World.Frames("wait 1"));
+        World.Frames("wait 1");
         Assert.False(arc.enabled);
         Assert.Equal(6, inv.CountItems(Sweet));
         var bait = Drop("WelvotraBaitSweet");
         Assert.False(bait.m_autoPickup);
         Assert.NotNull(bait.GetComponent<Landing>());
         Until(() => Bait.Calm(boar));
-        log.WriteLine(boar.transform.position + " calm " + Bait.CalmLeft(boar) + " bait " + (bait == null));
         Assert.True(bait == null);
         Assert.InRange(Bait.CalmLeft(boar), Plugin.CalmSeconds.Value * Traits.CalmFactor(boar) - 5, Plugin.CalmSeconds.Value * Traits.CalmFactor(boar));
 
         // Calm: it stands by the player and does not attack; holding bait, the player does not attack it.
         var p = boar.transform.position;
-        log.WriteLine(World.Frames($"walk {p.x + 1.5f} {p.z}", "wait 150"));
+        World.Frames($"walk {p.x + 1.5f} {p.z}", "wait 150");
         Assert.Equal(player.GetMaxHealth(), player.GetHealth());
         Assert.False(player.StartAttack(null, false));
         // A hit ends the calm.
-        var hit = new HitData();
-        hit.m_damage.m_damage = 1f;
-        hit.SetAttacker(player);
-        boar.Damage(hit);
+        World.Hit(boar, player, 1f);
         Assert.False(Bait.Calm(boar));
         World.Frames("wait 150");
         Assert.True(player.GetHealth() < player.GetMaxHealth());
@@ -86,7 +78,6 @@ public class BaitTests
         var boar = World.Get<Character>("Boar(wild)");
         World.Frames("walk -8 8", "wait 80", "look Boar(wild)");
         string seen = World.Frames("T", "T wheel -1", "T wheel -1", "T wheel -1");
-        log.WriteLine(seen);
         Assert.Contains("‹ Carrot › — lures only", seen);
         World.Frames("wait 1");
         Assert.Equal(4, player.GetInventory().CountItems("Carrot"));
@@ -130,7 +121,6 @@ public class BaitTests
         World.Frames("Alpha5", "walk -12 12", "wait 80", "look Boar(wild)", "wait 80");
         float health = boar.GetHealth();
         string seen = World.Frames("Mouse0", "wait 1", "E", "wait 1", "Mouse0", "wait 1", "E", "wait 1");
-        log.WriteLine(seen);
         Assert.Equal(4, Regex.Matches(seen, "msg: Boar eats from your hand").Count);
         Assert.Equal(1, player.GetInventory().CountItems(Sweet));
         Assert.Equal(health, boar.GetHealth());

@@ -8,21 +8,11 @@ namespace Leash.Tests;
 
 public class BreedTests
 {
-    static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-
-    static LeashMath.Traits Of(Component c) => Traits.Read(Zdo(c));
+    static LeashMath.Traits Of(Component c) => Traits.Read(World.Zdo(c));
 
     static LeashMath.Traits With(double size, double power, int coat) =>
         new LeashMath.Traits { Size = size, Power = power, Speed = 1, Coat = coat };
 
-    static Character Hit(Character target, Character by, float damage)
-    {
-        var hit = new HitData();
-        hit.m_damage.m_damage = damage;
-        hit.SetAttacker(by);
-        target.Damage(hit);
-        return target;
-    }
 
     [Fact]
     public void TraitsAreRolledShownAndActOnHealthDamageLootSizeColourAndCarcass()
@@ -31,7 +21,7 @@ public class BreedTests
         var boar = World.Get<Humanoid>("Boar");
         string seen = World.Frames("look Boar");
         var t = Of(boar);
-        Assert.True(Zdo(boar).GetBool(Traits.KSet));
+        Assert.True(World.Zdo(boar).GetBool(Traits.KSet));
         Assert.Contains($"×{t.Size:0.00}", seen);
         Assert.Contains("temper: " + Traits.TemperName(t.Temper), seen);
         World.Frames("wait 30");
@@ -47,14 +37,14 @@ public class BreedTests
         Assert.Equal(tint.r, block.GetColor("_Color").r, 3);
 
         // A big boar gives loot by its mass (size³): RawMeat and LeatherScraps, 1-2 each.
-        Traits.Write(Zdo(boar), With(1.25, t.Power, t.Coat));
+        Traits.Write(World.Zdo(boar), With(1.25, t.Power, t.Coat));
         var drop = boar.GetComponent<CharacterDrop>();
         double mean = Enumerable.Range(0, 400).Average(_ => drop.GenerateDropList().Sum(p => p.Value));
         Assert.InRange(mean, 3 * 1.95 - 0.4, 3 * 1.95 + 0.4);
 
         World.Frames("wait 20");
         float scale = boar.transform.localScale.x;
-        Hit(boar, player, 1000f);
+        World.Hit(boar, player, 1000f);
         var body = UnityEngine.Engine.All<Ragdoll>().Single();
         Assert.Equal(scale, body.transform.localScale.x, 3);
     }
@@ -62,7 +52,7 @@ public class BreedTests
     // She was made pregnant long enough ago, and gives birth on the game's next breeding step, with the given dice.
     static Character Birth(Character mother, int seed)
     {
-        Zdo(mother).Set(ZDOVars.s_pregnant, (ZNet.instance.GetTime() - TimeSpan.FromSeconds(mother.GetComponent<Procreation>().m_pregnancyDuration + 1)).Ticks);
+        World.Zdo(mother).Set(ZDOVars.s_pregnant, (ZNet.instance.GetTime() - TimeSpan.FromSeconds(mother.GetComponent<Procreation>().m_pregnancyDuration + 1)).Ticks);
         UnityEngine.Random.InitState(seed);
         mother.GetComponent<Procreation>().Procreate();
         return Character.GetAllCharacters().Last();
@@ -79,42 +69,34 @@ public class BreedTests
         // Meals and hunger are kept per animal: the hungry mother's hunger grows, and a carrot put
         // down by her is eaten, counted as a tier-2 meal and takes hunger off.
         World.Frames("wait 150");
-        Assert.InRange(Traits.Hunger(Zdo(mother)), 2f, 4f);
+        Assert.InRange(Traits.Hunger(World.Zdo(mother)), 2f, 4f);
         UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("Carrot"), mother.transform.position + mother.transform.forward, Quaternion.identity);
         World.Frames("wait 400");
-        Assert.Equal(2f, Traits.MealTierOf(Zdo(mother)));
-        Assert.Equal(0f, Traits.Hunger(Zdo(mother)));
-        Zdo(mother).Set(Traits.KHunger, 7200f);
+        Assert.Equal(2f, Traits.MealTierOf(World.Zdo(mother)));
+        Assert.Equal(0f, Traits.Hunger(World.Zdo(mother)));
+        World.Zdo(mother).Set(Traits.KHunger, 7200f);
         string seen = World.Frames("walk " + mother.transform.position.x + " " + (mother.transform.position.z - 2f), "wait 100", "look Boar");
         Assert.Contains("went hungry: 2.0 h", seen);
         Assert.Contains("fed on: tier 2.0", seen);
 
-        Traits.Write(Zdo(mother), With(1.2, 1.2, 0));
-        Traits.Write(Zdo(father), With(0.9, 0.9, 3));
+        Traits.Write(World.Zdo(mother), With(1.2, 1.2, 0));
+        Traits.Write(World.Zdo(father), With(0.9, 0.9, 3));
         father.transform.position = mother.transform.position + Vector3.right * 2f;
         World.Frames("wait 2");
 
         // Starved for two days and poorly fed: a weak young one; it takes the father's red coat.
-        Zdo(mother).Set(Traits.KHunger, 172800f);
-        Zdo(mother).Set(Traits.KMeal, 0f);
+        World.Zdo(mother).Set(Traits.KHunger, 172800f);
+        World.Zdo(mother).Set(Traits.KMeal, 0f);
         var starved = Of(Birth(mother, 3));
         Assert.Equal(3, starved.Coat);
         Assert.Contains(MessageHud.Log, m => m.Contains("rare coat is born: red"));
         Assert.InRange(starved.Size, 0.85, 1.2);
 
         // The same dice with a mother fed on her best food and never hungry: a stronger one.
-        Zdo(mother).Set(Traits.KHunger, 0f);
-        Zdo(mother).Set(Traits.KMeal, 8f);
+        World.Zdo(mother).Set(Traits.KHunger, 0f);
+        World.Zdo(mother).Set(Traits.KMeal, 8f);
         var fed = Of(Birth(mother, 3));
         Assert.True(fed.Size + fed.Power + fed.Speed > starved.Size + starved.Power + starved.Speed);
-    }
-
-    // The same world started again: the same settings folder, so the same world files.
-    static void Restart()
-    {
-        Environment.SetEnvironmentVariable("LEASH_CONFIG_DIR", World.ConfigDir);
-        typeof(ConfigText).GetField("applied", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-        Host.Boot(typeof(Plugin));
     }
 
     [Fact]
@@ -128,13 +110,13 @@ public class BreedTests
         Assert.Contains("\tTusker\t", File.ReadAllText(file));
 
         // Another boar of the same coat and trait classes is of that breed too; a wolf is not.
-        Traits.Write(Zdo(World.Get<Character>("Boar(wild)")), Of(World.Get<Character>("Boar")));
+        Traits.Write(World.Zdo(World.Get<Character>("Boar(wild)")), Of(World.Get<Character>("Boar")));
         Assert.Contains("Breed: Tusker", World.Frames("walk -12 12", "wait 10", "look Boar(wild)"));
         Assert.DoesNotContain("Breed:", World.Frames("walk 0 0", "wait 10", "look Wolf"));
 
         var tusker = Of(World.Get<Character>("Boar"));
-        Restart();
-        Traits.Write(Zdo(World.Get<Character>("Boar")), tusker);
+        World.Restart();
+        Traits.Write(World.Zdo(World.Get<Character>("Boar")), tusker);
         seen = World.Frames("look Boar");
         Assert.Contains("Breed: Tusker", seen);
         Assert.Contains("The breed name \"Tusker\" is cleared", World.Frames("K", "text"));

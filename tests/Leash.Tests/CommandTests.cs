@@ -9,14 +9,6 @@ public class CommandTests
 
     static float Distance(string a, Vector3 b) => Vector3.Distance(World.Named(a).transform.position, b);
 
-    static HitData Hit(Character attacker, float damage)
-    {
-        var hit = new HitData();
-        hit.m_damage.m_blunt = damage;
-        hit.SetAttacker(attacker);
-        return hit;
-    }
-
     [Fact]
     public void CommandWheelGivesTheShownCommandToLeashedPets()
     {
@@ -82,20 +74,20 @@ public class CommandTests
         Assert.Null(wolf.m_targetCreature);
 
         Plugin.HelpInFight.Value = false;
-        lox.Damage(Hit(player, 5f));
-        player.Damage(Hit(lox, 5f));
+        World.Hit(lox, player, 5f);
+        World.Hit(player, lox, 5f);
         World.Frames("wait 5");
         Assert.Null(wolf.m_targetCreature);
 
         Plugin.HelpInFight.Value = true;
-        player.Damage(Hit(lox, 5f));
+        World.Hit(player, lox, 5f);
         World.Frames("wait 5");
         Assert.Equal(lox, wolf.m_targetCreature);
 
         // Forgotten, then the lox is hit by me.
         World.Get<Link>("Wolf").assist = null;
         wolf.m_targetCreature = null;
-        lox.Damage(Hit(player, 5f));
+        World.Hit(lox, player, 5f);
         World.Frames("wait 5");
         Assert.Equal(lox, wolf.m_targetCreature);
     }

@@ -10,8 +10,6 @@ public class HerdTests
     static Character[] All(string prefab) =>
         Character.GetAllCharacters().Where(c => c != null && Utils.GetPrefabName(c.gameObject) == prefab).ToArray();
 
-    static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-
     [Fact]
     public void SpawnedAdultBringsYoungThatFollowItsMother()
     {
@@ -44,10 +42,7 @@ public class HerdTests
         var piggy = World.Get<Character>("Boar_piggy");
         var mother = World.Get<MonsterAI>("Boar(wild)");
         Assert.Null(mother.m_targetCreature);
-        var hit = new HitData();
-        hit.m_damage.m_damage = 0.5f;
-        hit.SetAttacker(player);
-        piggy.Damage(hit);
+        World.Hit(piggy, player, 0.5f);
         World.Frames("wait 5");
         Assert.Same(player, mother.m_targetCreature);
         Assert.True(mother.IsAlerted());
@@ -62,20 +57,20 @@ public class HerdTests
         World.Get<Tameable>("Boar(wild)").Tame();
         piggy.GetComponent<Tameable>().Tame();
         World.Frames("walk -11 14", "wait 200", "look Boar_piggy", "L", "LeftShift E", "text Snout", "wait 2");
-        var traits = Traits.Read(Zdo(piggy));
-        Assert.Equal(player.GetPlayerID(), Zdo(piggy).GetLong(Link.KHolder, 0L));
+        var traits = Traits.Read(World.Zdo(piggy));
+        Assert.Equal(player.GetPlayerID(), World.Zdo(piggy).GetLong(Link.KHolder, 0L));
         Assert.Equal("Snout", piggy.GetComponent<Tameable>().GetText());
 
         // Its grow time has passed (born that long ago).
-        Zdo(piggy).Set(ZDOVars.s_spawnTime, (ZNet.instance.GetTime() - TimeSpan.FromSeconds(piggy.GetComponent<Growup>().m_growTime)).Ticks);
+        World.Zdo(piggy).Set(ZDOVars.s_spawnTime, (ZNet.instance.GetTime() - TimeSpan.FromSeconds(piggy.GetComponent<Growup>().m_growTime)).Ticks);
         World.Frames("wait 300");
         Assert.True(piggy == null);
-        var grown = All("Boar").Single(b => Zdo(b).GetLong(Link.KHolder, 0L) == player.GetPlayerID());
+        var grown = All("Boar").Single(b => World.Zdo(b).GetLong(Link.KHolder, 0L) == player.GetPlayerID());
         Assert.True(grown.IsTamed());
         Assert.Equal("Snout", grown.GetComponent<Tameable>().GetText());
-        Assert.Equal(traits.Size, Traits.Read(Zdo(grown)).Size, 3);
-        Assert.Equal(traits.Coat, Traits.Read(Zdo(grown)).Coat);
-        Assert.NotNull(Item.Holding(player, Zdo(grown).m_uid));
+        Assert.Equal(traits.Size, Traits.Read(World.Zdo(grown)).Size, 3);
+        Assert.Equal(traits.Coat, Traits.Read(World.Zdo(grown)).Coat);
+        Assert.NotNull(Item.Holding(player, World.Zdo(grown).m_uid));
     }
 
     [Fact]
@@ -88,7 +83,7 @@ public class HerdTests
         Assert.True(piggy.IsTamed());
         // Its last meal was long ago: past its fed time and WildAgainSeconds.
         var ago = ZNet.instance.GetTime() - TimeSpan.FromSeconds(piggy.GetComponent<Tameable>().m_fedDuration + Plugin.WildAgainSeconds.Value + 10);
-        Zdo(piggy).Set(ZDOVars.s_tameLastFeeding, ago.Ticks);
+        World.Zdo(piggy).Set(ZDOVars.s_tameLastFeeding, ago.Ticks);
         World.Frames("wait 100");
         Assert.False(piggy.IsTamed());
         Assert.Contains(MessageHud.Log, m => m.Contains("went hungry and turned wild"));

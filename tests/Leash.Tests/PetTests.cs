@@ -52,9 +52,7 @@ public class PetTests
         World.Frames("click ShowPets", "wait 60", "LeftShift L", "wait 1");
         Assert.NotNull(Pin("Boar"));
 
-        var hit = new HitData();
-        hit.m_damage.m_damage = 1000f;
-        boar.Damage(hit);
+        World.Hit(boar, null, 1000f);
         World.Frames("wait 60");
         Assert.Null(Pin("Boar"));
     }

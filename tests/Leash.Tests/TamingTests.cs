@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -71,8 +70,7 @@ public class TamingTests
     static Player Restart(string species)
     {
         File.WriteAllText(Path.Combine(World.ConfigDir, Plugin.Guid + ".cfg"), "[Taming]\nSpecies = " + species + "\n");
-        typeof(ConfigText).GetField("applied", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        return Host.Boot(typeof(Plugin));
+        return World.Restart();
     }
 
     [Fact]
