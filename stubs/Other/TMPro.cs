@@ -5,7 +5,7 @@ namespace TMPro
 {
     public class TMP_Text : MonoBehaviour
     {
-        [SerializeField] private string m_text = "";
+        private string m_text = "";
 
         public string text { get => m_text; set => m_text = value ?? ""; }
     }

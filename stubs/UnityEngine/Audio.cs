@@ -44,28 +44,20 @@ namespace UnityEngine
         }
     }
 
-    // Play starts the clip; isPlaying stays true for the clip's length in game time (always while looping).
+    // Play starts the clip; isPlaying stays true for the clip's length in game time.
     public sealed class AudioSource : Behaviour
     {
-        [SerializeField] private AudioClip m_Clip;
-        [SerializeField] private float m_Pitch = 1f;
-        [SerializeField] private bool m_Loop;
-        [SerializeField] private float m_MinDistance = 1f;
-        [SerializeField] private float m_MaxDistance = 500f;
-        [SerializeField] private float m_SpatialBlend;
-        [SerializeField] private AudioRolloffMode m_Rolloff;
-        [SerializeField] private AudioMixerGroup m_Output;
         private float started = -1f;
 
-        public AudioClip clip { get => m_Clip; set => m_Clip = value; }
-        public float minDistance { get => m_MinDistance; set => m_MinDistance = value; }
-        public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
-        public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = value; }
-        public AudioRolloffMode rolloffMode { get => m_Rolloff; set => m_Rolloff = value; }
-        public AudioMixerGroup outputAudioMixerGroup { get => m_Output; set => m_Output = value; }
+        public AudioClip clip { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public float spatialBlend { get; set; }
+        public AudioRolloffMode rolloffMode { get; set; }
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public bool isPlaying =>
-            started >= 0f && m_Clip != null && (m_Loop || Time.time < started + m_Clip.length / Math.Max(0.01f, Math.Abs(m_Pitch)));
+            started >= 0f && clip != null && Time.time < started + clip.length;
 
         public void Play()
         {

@@ -17,11 +17,8 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        [SerializeField] private bool m_Enabled = true;
-        [SerializeField] private bool m_IsTrigger;
-
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         internal virtual bool GetShape(out Shape s) { s = default; return false; }
@@ -59,54 +56,43 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        [SerializeField] private Vector3 m_Center;
-        [SerializeField] private Vector3 m_Size = Vector3.one;
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Size; set => m_Size = value; }
-
-        internal override bool GetShape(out Shape s) { s = BoxShape(m_Center, m_Size); return true; }
+        internal override bool GetShape(out Shape s) { s = BoxShape(center, size); return true; }
     }
 
     public class SphereCollider : Collider
     {
-        [SerializeField] private Vector3 m_Center;
-        [SerializeField] private float m_Radius = 0.5f;
-
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public float radius { get => m_Radius; set => m_Radius = value; }
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
 
         internal override bool GetShape(out Shape s)
         {
             Vector3 ls = Abs(transform.lossyScale);
-            Vector3 c = transform.TransformPoint(m_Center);
-            s = new Shape { c = c, a = c, b = c, r = m_Radius * Math.Max(ls.x, Math.Max(ls.y, ls.z)) };
+            Vector3 c = transform.TransformPoint(center);
+            s = new Shape { c = c, a = c, b = c, r = radius * Math.Max(ls.x, Math.Max(ls.y, ls.z)) };
             return true;
         }
     }
 
     public class CapsuleCollider : Collider
     {
-        [SerializeField] private Vector3 m_Center;
-        [SerializeField] private float m_Radius = 0.5f;
-        [SerializeField] private float m_Height = 2f;
-        [SerializeField] private int m_Direction = 1;
-
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public float radius { get => m_Radius; set => m_Radius = value; }
-        public float height { get => m_Height; set => m_Height = value; }
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
         // 0 = x, 1 = y, 2 = z axis.
-        public int direction { get => m_Direction; set => m_Direction = value; }
+        public int direction { get; set; } = 1;
 
         internal override bool GetShape(out Shape s)
         {
             Vector3 ls = Abs(transform.lossyScale);
-            Vector3 axis = m_Direction == 0 ? Vector3.right : m_Direction == 2 ? Vector3.forward : Vector3.up;
-            float along = m_Direction == 0 ? ls.x : m_Direction == 2 ? ls.z : ls.y;
-            float across = m_Direction == 0 ? Math.Max(ls.y, ls.z) : m_Direction == 2 ? Math.Max(ls.x, ls.y) : Math.Max(ls.x, ls.z);
-            float r = m_Radius * across;
-            float halfLen = Math.Max(0f, m_Height * along * 0.5f - r);
-            Vector3 c = transform.TransformPoint(m_Center);
+            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
+            float along = direction == 0 ? ls.x : direction == 2 ? ls.z : ls.y;
+            float across = direction == 0 ? Math.Max(ls.y, ls.z) : direction == 2 ? Math.Max(ls.x, ls.y) : Math.Max(ls.x, ls.z);
+            float r = radius * across;
+            float halfLen = Math.Max(0f, height * along * 0.5f - r);
+            Vector3 c = transform.TransformPoint(center);
             Vector3 w = transform.rotation * axis;
             s = new Shape { c = c, a = c - w * halfLen, b = c + w * halfLen, r = r };
             return true;
@@ -116,15 +102,13 @@ namespace UnityEngine
     // A mesh collider acts as the box of its mesh's bounds.
     public class MeshCollider : Collider
     {
-        [SerializeField] private Mesh m_Mesh;
-
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh sharedMesh { get; set; }
 
         internal override bool GetShape(out Shape s)
         {
             s = default;
-            if (m_Mesh == null) return false;
-            Bounds b = m_Mesh.bounds;
+            if (sharedMesh == null) return false;
+            Bounds b = sharedMesh.bounds;
             s = BoxShape(b.center, b.size);
             return true;
         }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Object (null rule, Instantiate as a deep copy, Destroy), SerializeField, ScriptableObject and Resources.
+// Stand-in for UnityEngine.Object (null rule, Instantiate as a deep copy, Destroy), ScriptableObject and Resources.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -108,9 +108,6 @@ namespace UnityEngine
         internal Object ShallowCopy() { return (Object)MemberwiseClone(); }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject
@@ -202,7 +199,7 @@ namespace UnityEngine
             typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform), typeof(object)
         };
 
-        // Engine types keep all their data (as Unity's native side does); other types only their serialized fields.
+        // Engine types keep all their data (as Unity's native side does); other types only their public fields.
         static bool IsEngineType(Type t)
         {
             return t.Assembly == typeof(Object).Assembly && t.Namespace != null
@@ -217,7 +214,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                    if (!engine && !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
+                    if (!engine && !f.IsPublic) continue;
                     f.SetValue(to, CopyValue(f.GetValue(from), map));
                 }
             }

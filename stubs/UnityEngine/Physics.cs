@@ -140,15 +140,11 @@ namespace UnityEngine
     // Data holder: the host does not simulate bodies. position/rotation read and write the transform.
     public class Rigidbody : Component
     {
-        [SerializeField] private float m_Mass = 1f;
-        [SerializeField] private bool m_IsKinematic;
-        [SerializeField] private bool m_UseGravity = true;
-
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get => m_Mass; set => m_Mass = value; }
-        public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
-        public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
+        public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -176,31 +172,19 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        [SerializeField] private Rigidbody m_ConnectedBody;
-        [SerializeField] private Vector3 m_Anchor;
-        [SerializeField] private float m_BreakForce = float.PositiveInfinity;
-
-        public Rigidbody connectedBody { get => m_ConnectedBody; set => m_ConnectedBody = value; }
-        public Vector3 anchor { get => m_Anchor; set => m_Anchor = value; }
-        public float breakForce { get => m_BreakForce; set => m_BreakForce = value; }
+        public Rigidbody connectedBody { get; set; }
+        public Vector3 anchor { get; set; }
+        public float breakForce { get; set; } = float.PositiveInfinity;
     }
 
     public class ConfigurableJoint : Joint
     {
-        [SerializeField] private bool m_AutoConfigureConnectedAnchor = true;
-        [SerializeField] private Vector3 m_ConnectedAnchor;
-        [SerializeField] private SoftJointLimit m_LinearLimit;
-        [SerializeField] private SoftJointLimitSpring m_LinearLimitSpring;
-        [SerializeField] private ConfigurableJointMotion m_XMotion = ConfigurableJointMotion.Free;
-        [SerializeField] private ConfigurableJointMotion m_YMotion = ConfigurableJointMotion.Free;
-        [SerializeField] private ConfigurableJointMotion m_ZMotion = ConfigurableJointMotion.Free;
-
-        public bool autoConfigureConnectedAnchor { get => m_AutoConfigureConnectedAnchor; set => m_AutoConfigureConnectedAnchor = value; }
-        public Vector3 connectedAnchor { get => m_ConnectedAnchor; set => m_ConnectedAnchor = value; }
-        public SoftJointLimit linearLimit { get => m_LinearLimit; set => m_LinearLimit = value; }
-        public SoftJointLimitSpring linearLimitSpring { get => m_LinearLimitSpring; set => m_LinearLimitSpring = value; }
-        public ConfigurableJointMotion xMotion { get => m_XMotion; set => m_XMotion = value; }
-        public ConfigurableJointMotion yMotion { get => m_YMotion; set => m_YMotion = value; }
-        public ConfigurableJointMotion zMotion { get => m_ZMotion; set => m_ZMotion = value; }
+        public bool autoConfigureConnectedAnchor { get; set; } = true;
+        public Vector3 connectedAnchor { get; set; }
+        public SoftJointLimit linearLimit { get; set; }
+        public SoftJointLimitSpring linearLimitSpring { get; set; }
+        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
     }
 }

@@ -90,20 +90,16 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        [SerializeField] private Mesh m_Mesh;
-
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
-        [SerializeField] private bool m_Enabled = true;
-        [SerializeField] private Material[] m_Materials = new Material[0];
-        [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
+        private Material[] m_Materials = new Material[0];
         private MaterialPropertyBlock block;
 
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 
         public Material sharedMaterial
         {
@@ -143,27 +139,20 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        [SerializeField] private Mesh m_Mesh;
-
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh sharedMesh { get; set; }
 
         // The pose is the rest pose here, so the baked mesh is a copy of the shared one.
         public void BakeMesh(Mesh mesh)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
-            if (m_Mesh != null) mesh.CopyFrom(m_Mesh);
+            if (sharedMesh != null) mesh.CopyFrom(sharedMesh);
             else mesh.Clear();
         }
     }
 
     public sealed class LineRenderer : Renderer
     {
-        [SerializeField] private Vector3[] m_Positions = new Vector3[0];
-        [SerializeField] private float m_StartWidth = 1f;
-        [SerializeField] private float m_EndWidth = 1f;
-        [SerializeField] private Color m_StartColor = Color.white;
-        [SerializeField] private Color m_EndColor = Color.white;
-        [SerializeField] private int m_NumCapVertices;
+        private Vector3[] m_Positions = new Vector3[0];
 
         public int positionCount
         {
@@ -171,11 +160,11 @@ namespace UnityEngine
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(m_Positions, p, Math.Min(p.Length, m_Positions.Length)); m_Positions = p; }
         }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
-        public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
-        public Color startColor { get => m_StartColor; set => m_StartColor = value; }
-        public Color endColor { get => m_EndColor; set => m_EndColor = value; }
-        public int numCapVertices { get => m_NumCapVertices; set => m_NumCapVertices = value; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public int numCapVertices { get; set; }
     }
 
     // Any name finds a shader (one instance per name). Every shader has the usual properties of a lit shader.
@@ -279,13 +268,9 @@ namespace UnityEngine
     // Camera.main is the first live, enabled camera. Screen points come from a plain perspective projection.
     public class Camera : Behaviour
     {
-        [SerializeField] private float m_FieldOfView = 60f;
-        [SerializeField] private float m_NearClip = 0.3f;
-        [SerializeField] private float m_FarClip = 1000f;
-
-        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
-        public float nearClipPlane { get => m_NearClip; set => m_NearClip = value; }
-        public float farClipPlane { get => m_FarClip; set => m_FarClip = value; }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
 
         public static Camera main
@@ -302,7 +287,7 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float f = (float)(Screen.height * 0.5 / Math.Tan(m_FieldOfView * Math.PI / 360.0));
+            float f = (float)(Screen.height * 0.5 / Math.Tan(fieldOfView * Math.PI / 360.0));
             float z = Math.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
             return new Vector3(Screen.width * 0.5f + l.x * f / z, Screen.height * 0.5f + l.y * f / z, l.z);
         }
