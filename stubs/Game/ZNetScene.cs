@@ -24,21 +24,9 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // Each frame the owner's objects write where they are into their ZDOs; then the zones round the
-    // player are kept loaded.
-    void LateUpdate()
-    {
-        foreach (ZNetView view in new List<ZNetView>(m_instances.Values))
-        {
-            if (view == null || !view.IsOwner()) continue;
-            view.GetZDO().SetPosition(view.transform.position);
-            view.GetZDO().SetRotation(view.transform.rotation);
-        }
-        UpdateZones();
-    }
-
-    // Zones of 64 m: an object more than one zone from the player's zone is unloaded (its ZDO
-    // stays), and made again from its ZDO, under its old name, once its zone is near the player.
+    // Zones of 64 m: each frame the owner's objects write where they are into their ZDOs; an object
+    // more than one zone from the player's zone is then unloaded (its ZDO stays), and made again from
+    // its ZDO, under its old name, once its zone is near the player.
     readonly Dictionary<ZDOID, string> m_unloaded = new Dictionary<ZDOID, string>();
 
     static int Zone(float v) => Mathf.FloorToInt((v + 32f) / 64f);
@@ -46,20 +34,27 @@ public class ZNetScene : MonoBehaviour
     static bool InActiveArea(Vector3 p, Vector3 player) =>
         Mathf.Abs(Zone(p.x) - Zone(player.x)) <= 1 && Mathf.Abs(Zone(p.z) - Zone(player.z)) <= 1;
 
-    void UpdateZones()
+    void LateUpdate()
     {
         Player player = Player.m_localPlayer;
-        if (player == null || ZDOMan.instance == null) return;
-        Vector3 at = player.transform.position;
+        bool zones = player != null && ZDOMan.instance != null;
+        Vector3 at = zones ? player.transform.position : Vector3.zero;
         foreach (ZNetView view in new List<ZNetView>(m_instances.Values))
         {
-            if (view == null || view.GetZDO() == null || view.GetComponent<Player>() != null || InActiveArea(view.transform.position, at)) continue;
+            if (view == null || view.GetZDO() == null) continue;
             ZDO zdo = view.GetZDO();
+            if (view.IsOwner())
+            {
+                zdo.SetPosition(view.transform.position);
+                zdo.SetRotation(view.transform.rotation);
+            }
+            if (!zones || view.GetComponent<Player>() != null || InActiveArea(view.transform.position, at)) continue;
             m_instances.Remove(zdo.m_uid);
             m_unloaded[zdo.m_uid] = view.gameObject.name;
             view.ResetZDO();
             UnityEngine.Object.Destroy(view.gameObject);
         }
+        if (!zones) return;
         foreach (KeyValuePair<ZDOID, string> gone in new List<KeyValuePair<ZDOID, string>>(m_unloaded))
         {
             ZDO zdo = ZDOMan.instance.GetZDO(gone.Key);
