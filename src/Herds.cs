@@ -363,11 +363,6 @@ internal static class Herds
         var was = grow.GetComponent<Character>();
         var grown = UnityEngine.Object.Instantiate(grow.GetPrefab(), grow.transform.position, grow.transform.rotation);
         var now = grown.GetComponent<Character>();
-        if (was != null && now != null)
-        {
-            if (grow.m_inheritTame) now.SetTamed(was.IsTamed());
-            now.SetLevel(was.GetLevel());
-        }
         var from = nview.GetZDO();
         var to = grown.GetComponent<ZNetView>()?.GetZDO();
         if (to != null)
@@ -387,6 +382,12 @@ internal static class Herds
             // Otherwise it would point at a destroyed object.
             var item = player != null ? Item.Holding(player, from.m_uid) : null;
             if (item != null) Item.SetTag(item, Item.Id(to.m_uid));
+        }
+        // The level is set after the traits are written, so the max health it sets up sees them.
+        if (was != null && now != null)
+        {
+            if (grow.m_inheritTame) now.SetTamed(was.IsTamed());
+            now.SetLevel(was.GetLevel());
         }
         // The young one is destroyed only after everything has been copied from its ZDO.
         nview.Destroy();

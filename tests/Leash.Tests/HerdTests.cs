@@ -57,6 +57,8 @@ public class HerdTests
         World.Get<Tameable>("Boar(wild)").Tame();
         piggy.GetComponent<Tameable>().Tame();
         World.Frames("walk -11 14", "wait 200", "look Boar_piggy", "L", "LeftShift E", "text Snout", "wait 2");
+        // A strong young one: the adult's health is set up with its strength.
+        World.Zdo(piggy).Set(Traits.KPower, 1.1f);
         var traits = Traits.Read(World.Zdo(piggy));
         Assert.Equal(player.GetPlayerID(), World.Zdo(piggy).GetLong(Link.KHolder, 0L));
         Assert.Equal("Snout", piggy.GetComponent<Tameable>().GetText());
@@ -70,6 +72,9 @@ public class HerdTests
         Assert.Equal("Snout", grown.GetComponent<Tameable>().GetText());
         Assert.Equal(traits.Size, Traits.Read(World.Zdo(grown)).Size, 3);
         Assert.Equal(traits.Coat, Traits.Read(World.Zdo(grown)).Coat);
+        Assert.Equal(grown.GetMaxHealthBase() * Traits.Power(grown), grown.GetMaxHealth(), 3);
+        Assert.Equal(grown.GetMaxHealth(), grown.GetHealth(), 3);
+        Assert.True(Traits.Power(grown) > 1f);
         Assert.NotNull(Item.Holding(player, World.Zdo(grown).m_uid));
     }
 
