@@ -203,7 +203,7 @@ public class Character : MonoBehaviour
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool p4 = false)
     {
-        if (this == Player.m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg);
+        if (this == Player.m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
     // ---- hits and death

@@ -47,7 +47,7 @@ public class Console : MonoBehaviour
 
     public void Print(string text) => m_lines.Add(text);
 
-    // raiseskill <skill> <amount>, resetskill <skill>; other commands are unknown.
+    // raiseskill <skill> <amount>, resetskill <skill>, tame (the creatures within 20 m); other commands are unknown.
     public void TryRunCommand(string text)
     {
         string[] parts = (text ?? "").Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -61,6 +61,12 @@ public class Console : MonoBehaviour
         else if (command == "resetskill" && parts.Length == 2)
         {
             if (skills != null) skills.CheatResetSkill(parts[1]);
+        }
+        else if (command == "tame" && Player.m_localPlayer != null)
+        {
+            foreach (Character c in new List<Character>(Character.GetAllCharacters()))
+                if (c != null && c.GetComponent<Tameable>() != null && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) <= 20f)
+                    c.GetComponent<Tameable>().Tame();
         }
         else Print("Unknown command: " + text);
     }

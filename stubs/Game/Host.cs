@@ -103,6 +103,12 @@ public static class Host
         bag.AddItem("Raspberry", 5);
         bag.AddItem("Barley", 5);
         bag.AddItem("RawMeat", 3);
+        // The hammer, and about twice what the plug-in's recipes and pieces ask for by default: leashes,
+        // lasso and its three upgrades, baits, saddles, trough and feeder, and wood for a pen's fence.
+        bag.AddItem("Hammer", 1);
+        foreach (string pair in ("LeatherScraps:66,Resin:30,TrollHide:12,Iron:6,LoxPelt:6,ScaleHide:8,DeerHide:18,Wood:60,"
+            + "Raspberry:6,Blueberries:6,Honey:2,RawMeat:4,Dandelion:4,Cloudberry:6,Barley:6").Split(','))
+            bag.AddItem(pair.Split(':')[0], int.Parse(pair.Split(':')[1], CultureInfo.InvariantCulture));
 
         // A few creatures, pieces, a cart and a ship.
         Spawn("Boar", "Boar", new Vector3(3f, 0f, 3f), true);
@@ -163,6 +169,22 @@ public static class Host
                 break;
             case "console":
                 if (Console.instance != null) Console.instance.TryRunCommand(rest);
+                break;
+            case "craft":
+            case "upgrade":
+                if (player != null) Craft(player, rest, head == "upgrade", output);
+                break;
+            case "build":
+                if (player != null) Build(player, words, output);
+                break;
+            case "put":
+            case "take":
+                if (player != null) Move(player, words, head == "put", output);
+                break;
+            case "drop":
+            case "use":
+            case "tooltip":
+                if (player != null) Bag(player, head, rest, output);
                 break;
             default:
                 for (int i = 0; i < words.Length; i++)
@@ -228,6 +250,72 @@ public static class Host
             if (plain.Length > 0 && seen.Add(plain)) output.Add("gui: " + plain.Replace("\n", "\n     "));
         }
     }
+
+    // ---- the bag: crafting, building, containers, dropping, using and tooltips (names are prefab names)
+
+    static ItemDrop.ItemData InBag(Inventory inventory, string name) =>
+        inventory.GetAllItems().Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase));
+
+    // Crafts NAME from its recipe, or raises the quality of the NAME in the bag by one, as the crafting window does.
+    static void Craft(Player player, string name, bool upgrade, List<string> output)
+    {
+        Recipe recipe = ObjectDB.instance.m_recipes.Find(r => r != null && r.m_item != null && r.m_item.gameObject.name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        ItemDrop.ItemData item = upgrade ? InBag(player.GetInventory(), name) : null;
+        if (recipe == null) output.Add("? no recipe for " + name);
+        else if (upgrade && item == null) output.Add("? no " + name + " in the bag");
+        else if (upgrade && item.m_quality >= item.m_shared.m_maxQuality) output.Add("? " + name + " is at its highest quality");
+        else CraftingStation.Craft(player, recipe, upgrade ? item.m_quality + 1 : 1);
+    }
+
+    // Places a piece of the hammer's list at (X, 0, Z), turned by DEGREES.
+    static void Build(Player player, string[] words, List<string> output)
+    {
+        float x = 0f, z = 0f, turn = 0f;
+        if (words.Length < 4 || words.Length > 5 || !Number(words[2], out x) || !Number(words[3], out z) || words.Length == 5 && !Number(words[4], out turn))
+        {
+            output.Add("? build NAME X Z [DEGREES]");
+            return;
+        }
+        ItemDrop.ItemData hammer = player.GetInventory().GetAllItems().Find(i => i.m_shared.m_buildPieces != null);
+        GameObject piece = hammer != null ? hammer.m_shared.m_buildPieces.m_pieces.Find(p => p != null && p.name.Equals(words[1], StringComparison.OrdinalIgnoreCase)) : null;
+        if (hammer == null) output.Add("? no hammer in the bag");
+        else if (piece == null) output.Add("? the hammer has no piece " + words[1]);
+        else Piece.Build(player, piece, new Vector3(x, 0f, z), Quaternion.Euler(0f, turn, 0f));
+    }
+
+    // Moves N of NAME between the bag and the container aimed at (a chest, a trough, a feeder, the cart).
+    static void Move(Player player, string[] words, bool put, List<string> output)
+    {
+        Container container = InParents<Container>(player.GetHoverObject());
+        if (words.Length != 3 || !int.TryParse(words[2], out int amount) || amount < 1) { output.Add("? " + words[0] + " NAME N"); return; }
+        if (container == null) { output.Add("? no container aimed at"); return; }
+        Inventory from = put ? player.GetInventory() : container.GetInventory();
+        Inventory to = put ? container.GetInventory() : player.GetInventory();
+        int moved = 0;
+        for (ItemDrop.ItemData item; moved < amount && (item = InBag(from, words[1])) != null; )
+        {
+            int step = to.MoveItemToThis(from, item, amount - moved);
+            if (step == 0) break;
+            moved += step;
+        }
+        if (moved < amount) output.Add("? moved " + moved + " of " + amount + " " + words[1]);
+    }
+
+    // Drops one NAME in front of the player, uses it on what is aimed at, or shows its tooltip.
+    static void Bag(Player player, string head, string name, List<string> output)
+    {
+        ItemDrop.ItemData item = InBag(player.GetInventory(), name);
+        if (item == null) output.Add("? no " + name + " in the bag");
+        else if (head == "drop") player.DropItem(player.GetInventory(), item, 1);
+        else if (head == "use") player.UseItem(item);
+        else
+        {
+            string text = item.m_shared.m_name + "\n" + ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, 0f);
+            output.Add("tooltip: " + Plain(Localization.instance != null ? Localization.instance.Localize(text) : text).Replace("\n", "\n         "));
+        }
+    }
+
+    static bool Number(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
     static string Plain(string text) => Regex.Replace(text ?? "", "</?(color|b|i|size)(=[^>]*)?>", "");
 

@@ -128,6 +128,19 @@ public class Inventory
         return null;
     }
 
+    // Moves up to amount of the other inventory's item into this one; returns how many moved.
+    public int MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount)
+    {
+        if (item == null || fromInventory == null || !fromInventory.ContainsItem(item)) return 0;
+        ItemDrop.ItemData moved = item.Clone();
+        moved.m_stack = Math.Min(amount, item.m_stack);
+        moved.m_equipped = false;
+        int wanted = moved.m_stack;
+        int placed = AddItem(moved) ? wanted : wanted - moved.m_stack;
+        if (placed > 0) fromInventory.RemoveItem(item, placed);
+        return placed;
+    }
+
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.Remove(item)) return false;

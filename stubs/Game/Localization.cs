@@ -21,6 +21,7 @@ public class Localization
         ["hud_tamedone"] = "is tamed", ["hud_tamelove"] = "loves you", ["hud_tamestay"] = "stays", ["hud_tamefollow"] = "follows",
         ["hud_pet"] = "Pet", ["hud_ride"] = "Ride", ["hud_rename"] = "Rename", ["hud_saddle"] = "Saddle",
         ["hud_saddle_ready"] = "is saddled", ["hud_saddle_already"] = "already has a saddle", ["hud_saddle_remove"] = "Remove saddle",
+        ["item_quality"] = "Quality", ["item_durability"] = "Durability", ["item_weight"] = "Weight", ["item_quantity"] = "Quantity",
         ["msg_consumed"] = "Consumed", ["msg_inuse"] = "In use", ["msg_skillup"] = "Skill improved",
         ["skill_swords"] = "Swords", ["skill_knives"] = "Knives", ["skill_clubs"] = "Clubs", ["skill_polearms"] = "Polearms",
         ["skill_spears"] = "Spears", ["skill_blocking"] = "Blocking", ["skill_axes"] = "Axes", ["skill_bows"] = "Bows",

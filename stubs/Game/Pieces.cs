@@ -260,8 +260,11 @@ public class CraftingStation : MonoBehaviour, Hoverable
         {
             upgraded.m_quality = quality;
             upgraded.m_durability = upgraded.GetMaxDurability(quality);
+            user.Message(MessageHud.MessageType.TopLeft, "Upgraded " + upgraded.m_shared.m_name + " to quality " + quality);
             return upgraded;
         }
-        return inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount, 1, 0, 0L, "", false);
+        ItemDrop.ItemData made = inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount, 1, 0, 0L, "", false);
+        if (made != null) user.Message(MessageHud.MessageType.TopLeft, "Crafted " + made.m_shared.m_name, recipe.m_amount);
+        return made;
     }
 }

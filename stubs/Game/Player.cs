@@ -24,6 +24,17 @@ public class Humanoid : Character
     public void EquipItem(ItemDrop.ItemData item) { m_rightItem = item; }
     public void UnequipItem(ItemDrop.ItemData item) { if (m_rightItem == item) m_rightItem = null; }
 
+    // Drops items from the inventory onto the ground in front of it, as the inventory's drop does.
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (inventory == null || amount < 1 || !inventory.ContainsItem(item)) return false;
+        UnequipItem(item);
+        amount = Math.Min(amount, item.m_stack);
+        if (ItemDrop.DropItem(item, amount, transform.position + transform.forward * 2f + Vector3.up, transform.rotation) == null) return false;
+        inventory.RemoveItem(item, amount);
+        return true;
+    }
+
     // A swing at the target (or, for a player, at the creature under the crosshair within reach).
     public bool StartAttack(Character target, bool secondaryAttack)
     {

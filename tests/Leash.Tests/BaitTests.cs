@@ -22,12 +22,13 @@ public class BaitTests
     {
         var player = World.Start();
         var inv = player.GetInventory();
+        int raspberries = inv.CountItems("Raspberries");
         inv.AddItem("Blueberries", 3);
         inv.AddItem("Honey", 1);
         var recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_WelvotraBaitSweet");
         Assert.NotNull(CraftingStation.Craft(player, recipe));
         Assert.Equal(7, inv.CountItems(Sweet));
-        Assert.Equal(2, inv.CountItems("Raspberries"));
+        Assert.Equal(raspberries - 3, inv.CountItems("Raspberries"));
 
         var boar = World.Get<Character>("Boar(wild)");
         World.Frames("walk -8 8", "wait 80", "look Boar(wild)", "Alpha5", "Mouse2", "Mouse2");
