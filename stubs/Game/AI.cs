@@ -178,7 +178,15 @@ public class BaseAI : MonoBehaviour
         return true;
     }
 
-    public bool HavePath(Vector3 target) => true;
+    // The stand-in's creatures walk straight, so the way is open unless a piece or rock wall stands
+    // across the straight line (a pen's fence, the walls that shut one in).
+    public bool HavePath(Vector3 target)
+    {
+        Vector3 flat = target - transform.position;
+        flat.y = 0f;
+        return flat.sqrMagnitude < 1e-6f || !Physics.Raycast(transform.position + Vector3.up * 0.5f, flat, flat.magnitude,
+            LayerMask.GetMask("piece", "static_solid"), QueryTriggerInteraction.Ignore);
+    }
 
     // Idle: tame ones keep to their patrol point, wild ones to where they were born.
     protected void IdleMovement(float dt)

@@ -1,8 +1,10 @@
 // Stand-in for the host program's part: builds the world, loads the plug-in as the mod loader does,
-// raises the game's start events, and runs one frame per line of input.
+// raises the game's start events, and runs one frame per line of input; the player's profile and the
+// game's prefs are kept in the settings folder.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -12,6 +14,9 @@ public static class Host
     static GameObject s_look;
     static int s_messages;
     static int s_consoleLines;
+    static Dictionary<Minimap.PinData, string> s_pins = new Dictionary<Minimap.PinData, string>();
+
+    static string Profile => Path.Combine(BepInEx.Paths.ConfigPath, "player.profile");
 
     public static Player Boot(Type plugin)
     {
@@ -20,6 +25,7 @@ public static class Host
         ZInput.SetInput(null, 0f);
         s_look = null;
         Unpatch(plugin);
+        PlayerPrefs.Load(Path.Combine(BepInEx.Paths.ConfigPath, "playerprefs.cfg"));
         new ZDOMan();
         new ZRoutedRpc();
         new Localization();
@@ -104,7 +110,7 @@ public static class Host
         bag.AddItem("Barley", 5);
         bag.AddItem("RawMeat", 3);
 
-        // A few creatures, pieces, a cart and a ship.
+        // A few creatures, pieces, a cart, a ship and two portals.
         Spawn("Boar", "Boar", new Vector3(3f, 0f, 3f), true);
         Spawn("Wolf", "Wolf", new Vector3(-3f, 0f, 3f), true);
         Spawn("Boar", "Boar(wild)", new Vector3(-15f, 0f, 15f), false);
@@ -116,13 +122,18 @@ public static class Host
         Spawn("piece_chest_wood", "piece_chest_wood", new Vector3(-7f, 0f, -1f), false);
         Spawn("Cart", "Cart", new Vector3(7f, 0f, -2f), false);
         Spawn("Karve", "Karve", new Vector3(25f, 0f, -20f), false);
+        Spawn("portal_wood", "portal_wood", new Vector3(10f, 0f, -10f), false);
+        Spawn("portal_wood", "portal_wood", new Vector3(300f, 0f, 300f), false);
         // The spawn system: now and then a wild deer near the player, up to two around.
         GameObject spawns = new GameObject("_SpawnSystem");
         spawns.AddComponent<SpawnSystem>().m_spawners.Add(new SpawnSystem.SpawnData
             { m_name = "Deer", m_prefab = scene.GetPrefab("Deer"), m_spawnInterval = 120f, m_maxSpawned = 2 });
+        // A player kept from an earlier session comes back as saved.
+        if (File.Exists(Profile)) player.Load(new ZPackage(File.ReadAllBytes(Profile)));
 
         for (int i = 0; i < 10; i++) Step();
-        s_messages = MessageHud.Log.Count;
+        s_messages = 0;
+        s_pins = new Dictionary<Minimap.PinData, string>();
         s_consoleLines = Console.instance != null ? Console.instance.m_lines.Count : 0;
         return player;
     }
@@ -156,7 +167,8 @@ public static class Host
                 if (!int.TryParse(rest, out frames) || frames < 0) { frames = 1; output.Add("? wait N"); }
                 break;
             case "click":
-                GUI.Click(rest);
+                if (words.Length > 2 && int.TryParse(words[words.Length - 1], out int nth)) GUI.Click(rest.Substring(0, rest.LastIndexOf(' ')).Trim(), nth);
+                else GUI.Click(rest);
                 break;
             case "text":
                 if (TextInput.instance != null) TextInput.instance.Submit(rest);
@@ -221,12 +233,36 @@ public static class Host
             for (; s_consoleLines < Console.instance.m_lines.Count; s_consoleLines++) output.Add("console: " + Console.instance.m_lines[s_consoleLines]);
         string hints = KeyHints.instance != null ? KeyHints.instance.GetHintLine() : "";
         if (!string.IsNullOrEmpty(hints)) output.Add("hints: " + hints);
-        var seen = new HashSet<string>();
+        string last = null;
         foreach (string text in GUI.Drawn)
         {
             string plain = Plain(text);
-            if (plain.Length > 0 && seen.Add(plain)) output.Add("gui: " + plain.Replace("\n", "\n     "));
+            // A shadow and the text drawn over it come one after the other: shown once.
+            if (plain == last) { last = null; continue; }
+            last = plain;
+            if (plain.Length > 0) output.Add("gui: " + plain.Replace("\n", "\n     "));
         }
+        // The minimap's pins added, moved (or renamed) and removed since the last frame.
+        var pins = new Dictionary<Minimap.PinData, string>();
+        foreach (Minimap.PinData pin in Minimap.instance != null ? Minimap.instance.m_pins : new List<Minimap.PinData>())
+        {
+            pins[pin] = pin.m_name + " (" + pin.m_pos.x.ToString("0.0", CultureInfo.InvariantCulture) + ", " + pin.m_pos.z.ToString("0.0", CultureInfo.InvariantCulture) + ")";
+            if (!s_pins.TryGetValue(pin, out string was)) output.Add("pin added: " + pins[pin]);
+            else if (was != pins[pin]) output.Add("pin moved: " + pins[pin]);
+        }
+        foreach (KeyValuePair<Minimap.PinData, string> gone in s_pins)
+            if (!pins.ContainsKey(gone.Key)) output.Add("pin removed: " + gone.Value);
+        s_pins = pins;
+    }
+
+    // The player's profile written into the settings folder, as the game keeps a character between sessions.
+    public static void Save()
+    {
+        if (Player.m_localPlayer == null) return;
+        var pkg = new ZPackage();
+        Player.m_localPlayer.Save(pkg);
+        Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+        File.WriteAllBytes(Profile, pkg.GetArray());
     }
 
     static string Plain(string text) => Regex.Replace(text ?? "", "</?(color|b|i|size)(=[^>]*)?>", "");

@@ -160,6 +160,54 @@ public class Inventory
         Changed();
     }
 
+    // The bag in a profile: each item by its prefab name, with stack, quality, durability, slot and custom data.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_customData.Count);
+            foreach (KeyValuePair<string, string> kv in item.m_customData)
+            {
+                pkg.Write(kv.Key);
+                pkg.Write(kv.Value);
+            }
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            string name = pkg.ReadString();
+            int stack = pkg.ReadInt(), quality = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            Vector2i slot = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            var data = new Dictionary<string, string>();
+            for (int n = pkg.ReadInt(); n > 0; n--) data[pkg.ReadString()] = pkg.ReadString();
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = stack;
+            item.m_quality = quality;
+            item.m_durability = durability;
+            item.m_gridPos = slot;
+            item.m_customData = data;
+            m_inventory.Add(item);
+        }
+        Changed();
+    }
+
     private void Changed()
     {
         if (m_onChanged != null) m_onChanged();

@@ -1,4 +1,4 @@
-// Stand-in for the game's building and crafting (Piece, PieceTable, WearNTear, Container, Recipe, CraftingStation), written from src/'s calls.
+// Stand-in for the game's building and crafting (Piece, PieceTable, WearNTear, Container, Portal, Recipe, CraftingStation), written from src/'s calls.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -155,6 +155,35 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText()
     {
         string text = m_name + (m_inUse ? " (open)" : "") + "\n[<color=yellow><b>E</b></color>] Open";
+        return Localization.instance != null ? Localization.instance.Localize(text) : text;
+    }
+}
+
+// A portal: Use takes the player to the nearest other portal of the world (found by its ZDO, so it
+// may be unloaded), through Player.TeleportTo, to a point in front of it.
+public class Portal : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "Portal";
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        ZNetView nview = GetComponent<ZNetView>();
+        if (hold || !(character is Player player) || nview == null || !nview.IsValid()) return false;
+        ZDO mine = nview.GetZDO(), other = null;
+        foreach (ZDO zdo in ZDOMan.instance.WithPrefab(mine.GetPrefab()))
+            if (zdo != mine && (other == null || Vector3.Distance(zdo.GetPosition(), transform.position) < Vector3.Distance(other.GetPosition(), transform.position)))
+                other = zdo;
+        if (other == null) return false;
+        return player.TeleportTo(other.GetPosition() + other.GetRotation() * Vector3.forward * 2f, other.GetRotation(), true);
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+
+    public string GetHoverName() { return m_name; }
+
+    public string GetHoverText()
+    {
+        string text = m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Travel";
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's Humanoid, Player (hover, input, hotbar, teleport, riding), PlayerController,
+// Stand-in for the game's Humanoid, Player (hover, input, hotbar, teleport, riding, steering a ship), PlayerController,
 // GameCamera, VisEquipment and Skills, written from src/'s calls.
 using System;
 using System.Collections.Generic;
@@ -71,6 +71,7 @@ public class Player : Humanoid
     private Vector3 m_teleportPos;
     private Quaternion m_teleportRot;
     internal Sadle m_doodad;
+    internal Ship m_ship;
 
     protected override void OnAwake()
     {
@@ -90,7 +91,8 @@ public class Player : Humanoid
 
     public void SetLocalPlayer() { m_localPlayer = this; }
 
-    // The profile's save and read-back of the player's data (here only its custom data).
+    // The profile's save and read-back of the player's data: its custom data (with the raven's
+    // texts already told), skills and bag.
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
@@ -99,6 +101,8 @@ public class Player : Humanoid
             pkg.Write(kv.Key);
             pkg.Write(kv.Value);
         }
+        m_skills.Save(pkg);
+        m_inventory.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
@@ -106,6 +110,8 @@ public class Player : Humanoid
         m_customData.Clear();
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_skills.Load(pkg);
+        m_inventory.Load(pkg);
     }
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -179,6 +185,7 @@ public class Player : Humanoid
         if (ZInput.GetButtonDown("Use"))
         {
             if (m_doodad != null) { StopDoodad(); return; }
+            if (m_ship != null) { m_ship.Interact(this, false, false); return; }
             Interact(m_hovering, false, ZInput.GetKey(KeyCode.LeftShift, false));
         }
         if (ZInput.GetButtonDown("Attack")) StartAttack(null, false);
@@ -266,6 +273,13 @@ public class Player : Humanoid
             m_currentVel = Vector3.zero;
             return false;
         }
+        if (m_ship != null)
+        {
+            if (!m_ship.isActiveAndEnabled) { m_ship = null; return true; }
+            transform.position = m_ship.transform.TransformPoint(m_ship.m_helm);
+            m_currentVel = Vector3.zero;
+            return false;
+        }
         if (m_doodad != null)
         {
             if (!m_doodad.isActiveAndEnabled) { m_doodad = null; return true; }
@@ -316,6 +330,11 @@ public class PlayerController : MonoBehaviour
         if (p.m_doodad != null)
         {
             p.m_doodad.ApplyControlls(move, p.GetLookDir(), run);
+            return;
+        }
+        if (p.m_ship != null)
+        {
+            p.m_ship.ApplyControlls(move);
             return;
         }
         if (p.Walking) return;
@@ -468,6 +487,29 @@ public class Skills : MonoBehaviour
     }
 
     public void ResetSkill(SkillType skillType) { m_skillData.Remove(skillType); }
+
+    // The skills in a profile: type, level and progress to the next level.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_skillData.Count);
+        foreach (KeyValuePair<SkillType, Skill> kv in m_skillData)
+        {
+            pkg.Write((int)kv.Key);
+            pkg.Write(kv.Value.m_level);
+            pkg.Write(kv.Value.m_accumulator);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_skillData.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            Skill skill = GetSkill((SkillType)pkg.ReadInt());
+            skill.m_level = pkg.ReadSingle();
+            skill.m_accumulator = pkg.ReadSingle();
+        }
+    }
 
     public void CheatRaiseSkill(string name, float value, bool showMessage)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the game's Vagon (the cart: attach, follow what pulls it, mass from its load) and Ship, written from src/'s calls.
+// Stand-in for the game's Vagon (the cart: attach, follow what pulls it, mass from its load) and Ship (steered at its helm), written from src/'s calls.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -148,14 +148,42 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-public class Ship : MonoBehaviour, Hoverable
+// The ship sails on the flat world: Use takes the helm (the player stands at it) and lets go again;
+// at the helm, forward held sails it along its heading and the side keys turn it.
+public class Ship : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Karve";
+    public float m_sailSpeed = 6f;
+    public float m_turnSpeed = 30f;
+    public Vector3 m_helm = new Vector3(0f, 0f, -3f);
+    private Vector3 m_control;
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || !(character is Player player)) return false;
+        player.m_ship = player.m_ship == this ? null : this;
+        m_control = Vector3.zero;
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+
+    // From the helmsman's controller: z > 0 sails, x turns (degrees a second times x).
+    public void ApplyControlls(Vector3 moveDir) { m_control = moveDir; }
+
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        if (m_control.x != 0f) transform.rotation = Quaternion.Euler(0f, m_control.x * m_turnSpeed * dt, 0f) * transform.rotation;
+        if (m_control.z > 0f) transform.position += transform.forward * (m_sailSpeed * dt);
+    }
 
     public string GetHoverName() { return m_name; }
 
     public string GetHoverText()
     {
-        return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
+        Player player = Player.m_localPlayer;
+        string text = m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (player != null && player.m_ship == this ? "Let go of the helm" : "Steer");
+        return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }
 }

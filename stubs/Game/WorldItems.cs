@@ -80,7 +80,7 @@ public static class WorldItems
         return items;
     }
 
-    // The pieces: stations, chest, pole, beam, fence, wall, cart and ship; build them after Items.
+    // The pieces: stations, chest, pole, beam, fence, wall, cart, ship and portal; build them after Items.
     public static List<GameObject> Pieces(Transform holder)
     {
         stations.Clear();
@@ -126,6 +126,10 @@ public static class WorldItems
         karve.AddComponent<Rigidbody>().mass = 1000f;
         karve.AddComponent<Ship>().m_name = "Karve";
         pieces.Add(karve);
+
+        GameObject portal = MakePiece(holder, "portal_wood", "Portal", new Vector3(2f, 3f, 0.5f), "Wood:20", true);
+        portal.AddComponent<Portal>();
+        pieces.Add(portal);
 
         PieceTable table = HammerTable(holder);
         table.m_pieces.Clear();

@@ -116,6 +116,9 @@ public class ZDOMan
         return objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
+    // The ZDOs of one prefab, loaded or not.
+    internal List<ZDO> WithPrefab(int prefabHash) => new List<ZDO>(objects.Values).FindAll(z => z.GetPrefab() == prefabHash);
+
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null) return;

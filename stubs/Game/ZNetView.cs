@@ -28,9 +28,11 @@ public class ZPackage
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
+    public void Write(float data) => m_writer.Write(data);
 
     public int ReadInt() => m_reader.ReadInt32();
     public string ReadString() => m_reader.ReadString();
+    public float ReadSingle() => m_reader.ReadSingle();
 }
 
 // Calls a registered handler at once with the sender first; a ZPackage is delivered as a fresh copy to read.

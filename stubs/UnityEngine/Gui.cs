@@ -5,13 +5,13 @@ namespace UnityEngine
 {
     // Drawn: the texts of this frame in order (labels and boxes as is, buttons "[text]", toggles "[x] text" /
     // "[ ] text"). BeginFrame (called by Engine.Step before OnGUI) clears them
-    // and arms the clicks queued by Click: in that frame the button with that text returns true once,
-    // the toggle with that text returns its flipped value once. A click not used in that frame is dropped.
+    // and arms the clicks queued by Click: in that frame the Nth button with that text returns true once,
+    // the Nth toggle with that text returns its flipped value once. A click not used in that frame is dropped.
     public class GUI
     {
         public static List<string> Drawn = new List<string>();
-        private static List<string> queued = new List<string>();
-        private static List<string> armed = new List<string>();
+        private static List<KeyValuePair<string, int>> queued = new List<KeyValuePair<string, int>>();
+        private static List<KeyValuePair<string, int>> armed = new List<KeyValuePair<string, int>>();
         private static GUISkin s_Skin;
 
         public static Color color { get; set; } = Color.white;
@@ -32,21 +32,26 @@ namespace UnityEngine
         {
             Drawn = new List<string>();
             armed = queued;
-            queued = new List<string>();
+            queued = new List<KeyValuePair<string, int>>();
             changed = false;
             enabled = true;
         }
 
-        public static void Click(string text) => queued.Add(text);
+        public static void Click(string text, int nth = 1) => queued.Add(new KeyValuePair<string, int>(text, nth));
 
         internal static void Record(string text) => Drawn.Add(text ?? "");
 
-        // Takes an armed click for this control (by its text or by its recorded form).
+        // Takes an armed click for this control (by its text or by its recorded form) when it is the Nth such control.
         private static bool TakeClick(string text, string shown)
         {
             if (!enabled) return false;
-            int i = armed.FindIndex(t => t == (text ?? "") || t == shown);
+            int i = armed.FindIndex(t => t.Key == (text ?? "") || t.Key == shown);
             if (i < 0) return false;
+            if (armed[i].Value > 1)
+            {
+                armed[i] = new KeyValuePair<string, int>(armed[i].Key, armed[i].Value - 1);
+                return false;
+            }
             armed.RemoveAt(i);
             changed = true;
             return true;

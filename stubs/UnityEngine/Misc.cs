@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Debug, KeyCode, TextAnchor, FontStyle, CursorLockMode, Cursor, Screen and PlayerPrefs (kept in memory).
+// Stand-in for UnityEngine.Debug, KeyCode, TextAnchor, FontStyle, CursorLockMode, Cursor, Screen and PlayerPrefs (kept in memory, read from a plain file).
 using System;
 using System.Collections.Generic;
 
@@ -205,5 +205,16 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue) { return values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static void SetString(string key, string value) { values[key] = value; }
+
+        // The host reads the stored prefs at start: "key = value" lines; with no file the values stay as they are.
+        public static void Load(string file)
+        {
+            if (!System.IO.File.Exists(file)) return;
+            foreach (string line in System.IO.File.ReadAllLines(file))
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0) values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+            }
+        }
     }
 }

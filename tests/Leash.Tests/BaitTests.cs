@@ -71,6 +71,26 @@ public class BaitTests
     }
 
     [Fact]
+    public void BaitBehindAWallIsOutOfReach()
+    {
+        World.Start();
+        var wall = ZNetScene.instance.GetPrefab("woodwall");
+        var walls = Enumerable.Range(0, 7).Select(i => Object.Instantiate(wall, new Vector3(-23f + 2f * i, 0f, 26f), Quaternion.identity)).ToList();
+        World.Frames("walk 5 33", "wait 300", "walk -18 33", "wait 300", "Alpha5", "wait 1", "Mouse0", "wait 1", "walk 5 33", "wait 300");
+        var bait = Drop("WelvotraBaitSweet");
+        var boar = World.Named("Boar(wild)").transform;
+        // With no way to it (a wall across), the boar does not set off for it but keeps about its place.
+        for (int i = 0; i < 10; i++)
+        {
+            World.Frames("wait 100");
+            Assert.True(boar.position.z < 22f);
+        }
+        foreach (var w in walls) w.GetComponent<WearNTear>().Remove();
+        Until(() => bait == null);
+        Assert.True(bait == null);
+    }
+
+    [Fact]
     public void ThrowKeyPicksAnyFoodAndOrdinaryFoodOnlyLures()
     {
         var player = World.Start();
