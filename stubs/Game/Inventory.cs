@@ -70,15 +70,12 @@ public class Inventory
     // Adds items made from the named item prefab; returns the stack the last ones went to.
     public ItemDrop.ItemData AddItem(string name, int stack = 1, int quality = 1, int variant = 0, long crafterID = 0L, string crafterName = "", bool pickedUp = false)
     {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        if (prefab == null && ZNetScene.instance != null) prefab = ZNetScene.instance.GetPrefab(name);
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
+        ItemDrop.ItemData made = ItemOf(name);
+        if (made == null) return null;
         ItemDrop.ItemData last = null;
         while (stack > 0)
         {
-            ItemDrop.ItemData item = drop.m_itemData.Clone();
-            item.m_dropPrefab = prefab;
+            ItemDrop.ItemData item = made.Clone();
             item.m_quality = Mathf.Clamp(quality, 1, Math.Max(1, item.m_shared.m_maxQuality));
             item.m_variant = variant;
             item.m_durability = item.GetMaxDurability();
@@ -92,6 +89,18 @@ public class Inventory
             last = put;
         }
         return last;
+    }
+
+    // A new item of the named item prefab, or null when there is none.
+    private static ItemDrop.ItemData ItemOf(string name)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        if (prefab == null && ZNetScene.instance != null) prefab = ZNetScene.instance.GetPrefab(name);
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return null;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        return item;
     }
 
     private ItemDrop.ItemData Put(ItemDrop.ItemData item)
@@ -206,11 +215,8 @@ public class Inventory
             Vector2i slot = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
             var data = new Dictionary<string, string>();
             for (int n = pkg.ReadInt(); n > 0; n--) data[pkg.ReadString()] = pkg.ReadString();
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (drop == null) continue;
-            ItemDrop.ItemData item = drop.m_itemData.Clone();
-            item.m_dropPrefab = prefab;
+            ItemDrop.ItemData item = ItemOf(name);
+            if (item == null) continue;
             item.m_stack = stack;
             item.m_quality = quality;
             item.m_durability = durability;
