@@ -164,9 +164,10 @@ internal static class Breeds
     private static void Named(long sender, string profile, string name)
     {
         // Only the server decides. A request without a peer is the
-        // host's own and counts as an admin's.
+        // host's own and counts as an admin's. A key with control characters would break the
+        // file's lines and tabs, so it is refused.
         if (ZNet.instance == null || !ZNet.instance.IsServer()
-            || string.IsNullOrEmpty(profile))
+            || string.IsNullOrEmpty(profile) || profile.Any(char.IsControl))
         {
             return;
         }

@@ -155,6 +155,7 @@ namespace Leash
                 if (vagon.m_attachedObject == link.gameObject) vagon.Detach();
                 vz.GetZDO().Set(Horse, ZDOID.None);
             }
+            else ZDOMan.instance?.GetZDO(link.cart)?.Set(Horse, ZDOID.None);
             Leash.Claim(link)?.Set(Link.KCart, ZDOID.None);
             Restore(link);
             link.Refresh();

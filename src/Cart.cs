@@ -182,6 +182,11 @@ internal static class Cart
             // The horse mark is cleared even when the cart is held by something else.
             znet.GetZDO().Set(Horse, ZDOID.None);
         }
+        else
+        {
+            // A cart not loaded here has the mark cleared on its ZDO, so it can be hitched again.
+            ZDOMan.instance?.GetZDO(link.cart)?.Set(Horse, ZDOID.None);
+        }
         // Cleared even when the cart is not loaded here.
         Leash.Claim(link)?.Set(Link.KCart, ZDOID.None);
         Restore(link);

@@ -76,6 +76,7 @@ internal sealed class Collar
         {
             kind = leash;
             renderer.sharedMaterial = Rope.Material(leash);
+            UnityEngine.Object.Destroy(filter.sharedMesh);
             filter.sharedMesh = Torus(ringRadius, tube, leash);
         }
         if (go.activeSelf != on) go.SetActive(on);
@@ -107,7 +108,7 @@ internal sealed class Collar
 
     // Where the cord is tied: on the ring, away from the given up direction.
     internal Vector3 Knot(Vector3 up) => go.transform.position - up * ringRadius * 0.8f;
-    internal void Destroy() { if (go != null) UnityEngine.Object.Destroy(go); }
+    internal void Destroy() { if (go != null) { UnityEngine.Object.Destroy(filter.sharedMesh); UnityEngine.Object.Destroy(go); } }
 
     // Bakes the figure's skinned meshes in their current pose and keeps the
     // vertices in a thin slab across the neck-to-head line; the ring's radius is

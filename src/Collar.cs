@@ -72,6 +72,7 @@ internal sealed class Collar
         {
             kind = leash;
             renderer.sharedMaterial = Rope.Material(leash);
+            Object.Destroy(filter.sharedMesh);
             filter.sharedMesh = Torus(ringRadius, tube, leash);
         }
         if (go.activeSelf != on) go.SetActive(on);
@@ -167,7 +168,10 @@ internal sealed class Collar
 
     internal void Destroy()
     {
-        if (go != null) Object.Destroy(go);
+        if (go == null) return;
+        // The ring's mesh is made here, so it goes with the collar.
+        Object.Destroy(filter.sharedMesh);
+        Object.Destroy(go);
     }
 
     // A torus in the XZ plane: the ring lies round the neck, the tube follows it.

@@ -214,7 +214,7 @@ internal sealed class Feeder : MonoBehaviour
         // The cost is re-read from the recipe setting each time this runs.
         piece.m_resources = Item.Requirements(db, Plugin.FeederRecipe.Value, PrefabName);
         piece.m_craftingStation = Item.Station(db, "piece_workbench");
-        pieces.m_pieces.Remove(prefab);
+        if (!pieces.m_pieces.Contains(prefab)) pieces.m_pieces.Add(prefab);
     }
 
     // piece name and description, Russian or English

@@ -172,8 +172,9 @@ internal static class Herds
         if (c == null || body == null || ZNetScene.instance == null) return;
         var prefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(c.gameObject));
         if (prefab == null || prefab.transform.localScale.x <= 0) return;
-        // Example: a character at scale 0.55 whose prefab is at 1 gives 0.55.
-        var f = c.transform.localScale.x / prefab.transform.localScale.x;
+        // Example: a character at scale 0.55 whose body falls at 1 gives 0.55. The body's own scale
+        // is the base, since a young copy's prefab is already small but its body is the adult's.
+        var f = c.transform.localScale.x / body.transform.localScale.x;
         // A body within 2% of full size, or already at the character's scale, is left alone, so it
         // never shrinks twice.
         if (f <= 0f || Mathf.Abs(f - 1f) < 0.02f) return;

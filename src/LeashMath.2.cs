@@ -204,7 +204,9 @@ namespace Leash
                 var center = P("center");
                 if (center == null) { break; }
                 var size = P("size");
-                var euler = P("euler");
+                // An euler after the next center belongs to the next box, not to this one.
+                int next = json.IndexOf("\"center\"", from, StringComparison.Ordinal);
+                var euler = next < 0 || json.IndexOf("\"euler\"", from, StringComparison.Ordinal) < next ? P("euler") : null;
                 // A box with a center but no size ends the list; a missing euler only defaults to
                 // no rotation.
                 if (size == null) { break; }

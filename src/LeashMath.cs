@@ -438,7 +438,9 @@ internal static class LeashMath
 				break;
 			}
 			V3? value2 = Vector("size");
-			V3? value3 = Vector("euler");
+			// An euler after the next center belongs to the next box, not to this one.
+			int next = json2.IndexOf("\"center\"", from, StringComparison.Ordinal);
+			V3? value3 = (next < 0 || json2.IndexOf("\"euler\"", from, StringComparison.Ordinal) < next) ? Vector("euler") : null;
 			if (!value2.HasValue)
 			{
 				break;

@@ -790,9 +790,9 @@ static class SaddleRefused
 static class SaddleWake
 {
     /// <summary>
-    /// On error the game's Awake is skipped as well.
+    /// On error the game's Awake runs, as every other patch here falls back to the game.
     /// </summary>
-    static bool Prefix(Sadle __instance) { try { return Riding.Wake(__instance); } catch (System.Exception e) { Plugin.Warn("saddle: " + e); return false; } }
+    static bool Prefix(Sadle __instance) { try { return Riding.Wake(__instance); } catch (System.Exception e) { Plugin.Warn("saddle: " + e); return true; } }
 }
 
 /// <summary>A calm wild animal behaves: no target, no alert.</summary>

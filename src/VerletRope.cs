@@ -121,6 +121,7 @@ namespace Leash
                             continue;
                         }
                         P[i] = P[i] + up * pushUp;
+                        Prev[i] = Prev[i] + up * pushUp;
                         V3 dv = P[i] - Prev[i];
                         dv -= up * V3.Dot(dv, up);
                         // Moving Prev 60% of the way toward P keeps 40% of the sliding velocity,

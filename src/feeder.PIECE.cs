@@ -139,8 +139,8 @@ internal sealed class Feeder : MonoBehaviour
         var add = prefab.GetComponent<Piece>();
         add.m_resources = Item.Requirements(db, Plugin.FeederRecipe.Value, PrefabName);
         add.m_craftingStation = Item.Station(db, "piece_workbench");
-        // Recipe and station are set, then the piece is kept out of the hammer's list.
-        hammer.m_pieces.Remove(prefab);
+        // Recipe and station are set, then the piece is added to the hammer's list once.
+        if (!hammer.m_pieces.Contains(prefab)) hammer.m_pieces.Add(prefab);
     }
 
     private static void Make(GameObject chest, GameObject pole)

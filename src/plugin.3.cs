@@ -288,7 +288,7 @@ namespace Leash
     private static bool Prefix(Sadle __instance)
     {
       try { return Riding.Wake(__instance); }
-      catch (Exception e) { Plugin.Warn("saddle: " + e); return false; }
+      catch (Exception e) { Plugin.Warn("saddle: " + e); return true; }
     }
   }
 

@@ -71,6 +71,8 @@ public class Character : MonoBehaviour
 
     public string m_name = "Creature";
     public float m_health = 10f;
+    // The body it falls as: a ragdoll prefab, made at the size the prefab had.
+    public EffectList m_deathEffects = new EffectList();
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
@@ -230,17 +232,9 @@ public class Character : MonoBehaviour
         m_dead = true;
         m_moveDir = Vector3.zero;
         CharacterDrop drop = GetComponent<CharacterDrop>();
-        // the body falls at the size of the prefab, as a ragdoll prefab would
-        Vector3 scale = Vector3.one;
-        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
-        if (prefab != null) scale = prefab.transform.localScale;
-        GameObject body = new GameObject(Utils.GetPrefabName(gameObject) + "_ragdoll");
-        body.transform.position = transform.position;
-        body.transform.rotation = transform.rotation;
-        body.transform.localScale = scale;
-        body.AddComponent<ZNetView>();
-        Ragdoll ragdoll = body.AddComponent<Ragdoll>();
-        ragdoll.Setup(m_currentVel, 0f, 0f, 0f, drop);
+        // the body falls at its ragdoll prefab's own size
+        foreach (GameObject body in m_deathEffects.Create(transform.position, transform.rotation))
+            body.GetComponent<Ragdoll>()?.Setup(m_currentVel, 0f, 0f, 0f, drop);
         if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
         else Destroy(gameObject);
     }

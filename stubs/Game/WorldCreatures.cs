@@ -95,8 +95,15 @@ public static class WorldCreatures
                 foreach (string d in k.drops)
                     drop.m_drops.Add(new CharacterDrop.Drop { m_prefabName = d, m_prefab = items.TryGetValue(d, out ItemDrop it) ? it.gameObject : null, m_amountMin = 1, m_amountMax = 2 });
             }
+            GameObject body = new GameObject(k.name + "_ragdoll");
+            body.transform.SetParent(holder, false);
+            body.transform.localScale = go.transform.localScale;
+            body.AddComponent<ZNetView>();
+            body.AddComponent<Ragdoll>();
+            c.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body } };
             made[k.name] = go;
             list.Add(go);
+            list.Add(body);
         }
         foreach (Kind k in Kinds)
         {

@@ -47,6 +47,13 @@ public class BreedTests
         World.Hit(boar, player, 1000f);
         var body = UnityEngine.Engine.All<Ragdoll>().Single();
         Assert.Equal(scale, body.transform.localScale.x, 3);
+
+        // A young copy's prefab is already small, but it falls as its adult's body: that is brought to its size too.
+        var young = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Deer_welvotra_young"), new Vector3(8f, 0f, 8f), Quaternion.identity).GetComponent<Character>();
+        World.Frames("wait 100");
+        scale = young.transform.localScale.x;
+        World.Hit(young, player, 1000f);
+        Assert.Equal(scale, UnityEngine.Engine.All<Ragdoll>().Single().transform.localScale.x, 3);
     }
 
     // She was made pregnant long enough ago, and gives birth on the game's next breeding step, with the given dice.
@@ -108,6 +115,9 @@ public class BreedTests
         Assert.Contains("Breed named: \"Tusker\"", seen);
         Assert.Contains("Breed: Tusker", seen);
         Assert.Contains("\tTusker\t", File.ReadAllText(file));
+        // A key with a line break and tabs would be read back as a forged entry of another owner.
+        ZRoutedRpc.instance.InvokeRoutedRPC("WelvotraLeash_BreedName", "Boar:0:1:1:1\nForged\tForged\tvictim", "Tusker2");
+        Assert.DoesNotContain("Forged", File.ReadAllText(file));
 
         // Another boar of the same coat and trait classes is of that breed too; a wolf is not.
         Traits.Write(World.Zdo(World.Get<Character>("Boar(wild)")), Of(World.Get<Character>("Boar")));

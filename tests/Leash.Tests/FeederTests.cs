@@ -21,7 +21,7 @@ public class FeederTests
     {
         var player = World.Start();
         Assert.NotNull(ZNetScene.instance.GetPrefab(Feeder.PrefabName));
-        Assert.DoesNotContain(Hammer.m_pieces, p => p.name == Feeder.PrefabName);
+        Assert.Single(Hammer.m_pieces, p => p.name == Feeder.PrefabName);
         var trough = Hammer.m_pieces.Single(p => p.name == Troughs.PrefabName);
         Assert.NotEmpty(trough.GetComponent<Piece>().m_resources);
         Assert.Equal("$piece_workbench", trough.GetComponent<Piece>().m_craftingStation.m_name);

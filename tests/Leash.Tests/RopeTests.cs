@@ -26,6 +26,12 @@ public class RopeTests
         Assert.True(Vector3.Distance(rope.vertices[0], World.Named("wood_pole2").transform.position) < 2.5f);
         Assert.True(Vector3.Distance(rope.vertices[^1], neck.position) < 0.1f);
         Assert.InRange(rope.vertices.Min(v => v.y), 0f, 0.1f);
+
+        // A rope laid out sagging into the ground is lifted onto it, not thrown up by the lift.
+        var sim = new VerletRope(9);
+        for (int step = 0; step < 3; step++)
+            sim.Step(new V3(0, 0.5, 0), new V3(4, 0.5, 0), new V3(0, 1, 0), 6, 0.02, 4, 0.02, (i, p) => -p.Y);
+        Assert.All(sim.P, p => Assert.InRange(p.Y, 0, 1));
     }
 
     [Fact]
