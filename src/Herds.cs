@@ -171,7 +171,7 @@ internal static class Herds
         var c = dying;
         if (c == null || body == null || ZNetScene.instance == null) return;
         var prefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(c.gameObject));
-        if (prefab == null || prefab.transform.localScale.x <= 0) return;
+        if (prefab == null || body.transform.localScale.x <= 0) return;
         // Example: a character at scale 0.55 whose body falls at 1 gives 0.55. The body's own scale
         // is the base, since a young copy's prefab is already small but its body is the adult's.
         var f = c.transform.localScale.x / body.transform.localScale.x;
