@@ -126,9 +126,9 @@ internal static class LeashMath
 
 	internal const string DefaultLassoCreatures = "Boar,Boar_piggy,Deer,Hen,Chicken,Neck,Wolf_cub,Lox_Calf,Hare,Asksvin_hatchling,Moose_calf,Seal_Pup,Seal";
 
-	internal static readonly string[] OldSpecies = new string[2] { "Deer:Raspberry|Blueberries|Dandelion|Carrot:1500,Hare:Carrot|Turnip|Dandelion|Raspberry:1200,Neck:Fish1|Fish2|Mushroom:1200,Bjorn:Honey|Raspberry|Blueberries|RawMeat:2400,Unbjorn:Cloudberry|Honey|LoxMeat|RawMeat:3000", "Deer:Raspberry|Blueberries|Dandelion|Carrot:1500,Hare:Carrot|Turnip|Dandelion|Raspberry:1200,Neck:Fish1|Fish2|Mushroom:1200,Bjorn:Honey|Raspberry|Blueberries|Cloudberry|Mushroom|MushroomYellow|RawMeat|DeerMeat|NeckTail|HareMeat|ChickenMeat|WolfMeat|Fish1|Fish2|Fish3|Fish5:2400,Unbjorn:Cloudberry|Honey|Blueberries|Raspberry|MushroomYellow|LoxMeat|RawMeat|DeerMeat|WolfMeat|HareMeat|ChickenMeat|BugMeat|NeckTail|Fish1|Fish2|Fish6:3000" };
+	internal static readonly string[] OldSpecies = new[] { "Deer:Raspberry|Blueberries|Dandelion|Carrot:1500,Hare:Carrot|Turnip|Dandelion|Raspberry:1200,Neck:Fish1|Fish2|Mushroom:1200,Bjorn:Honey|Raspberry|Blueberries|RawMeat:2400,Unbjorn:Cloudberry|Honey|LoxMeat|RawMeat:3000", "Deer:Raspberry|Blueberries|Dandelion|Carrot:1500,Hare:Carrot|Turnip|Dandelion|Raspberry:1200,Neck:Fish1|Fish2|Mushroom:1200,Bjorn:Honey|Raspberry|Blueberries|Cloudberry|Mushroom|MushroomYellow|RawMeat|DeerMeat|NeckTail|HareMeat|ChickenMeat|WolfMeat|Fish1|Fish2|Fish3|Fish5:2400,Unbjorn:Cloudberry|Honey|Blueberries|Raspberry|MushroomYellow|LoxMeat|RawMeat|DeerMeat|WolfMeat|HareMeat|ChickenMeat|BugMeat|NeckTail|Fish1|Fish2|Fish6:3000" };
 
-	internal static readonly string[] OldHerdPairs = new string[1] { "Boar:Boar_piggy,Wolf:Wolf_cub,Lox:Lox_Calf,Asksvin:Asksvin_hatchling,Hen:Chicken,Deer:young,Hare:young,Neck:young,Bjorn:young,Unbjorn:young" };
+	internal static readonly string[] OldHerdPairs = new[] { "Boar:Boar_piggy,Wolf:Wolf_cub,Lox:Lox_Calf,Asksvin:Asksvin_hatchling,Hen:Chicken,Deer:young,Hare:young,Neck:young,Bjorn:young,Unbjorn:young" };
 
 	internal const string DefaultFoodTiers = "1:RawMeat|DeerMeat|NeckTail|Raspberry|Mushroom|Dandelion|Honey|Fish1|CookedMeat|CookedDeerMeat|NeckTailGrilled|FishCooked|BoarJerky,2:Blueberries|Carrot|MushroomYellow|Fish2|BjornMeat|CookedBjornMeat|CarrotSoup|QueensJam|Thistle,3:Turnip|Fish5|Entrails|Sausages|TurnipStew|SerpentMeat|Fish3,4:WolfMeat|CookedWolfMeat|Onion|Fish4_cave|FreezeGland,5:LoxMeat|CookedLoxMeat|Barley|Flax|Cloudberry|Bread|ChickenMeat|CookedChickenMeat|Fish6|Fish7|Fish8,6:BugMeat|CookedBugMeat|HareMeat|CookedHareMeat|MushroomMagecap|MushroomJotunPuffs|Fish9|Fish12,7:AsksvinMeat|CookedAsksvinMeat|VoltureMeat|CookedVoltureMeat|Vineberry|Fiddleheadfern|BoneMawSerpentMeat|Fish11|MushroomSmokePuff,8:Fish10";
 
@@ -174,8 +174,8 @@ internal static class LeashMath
 		}
 		// The extra length shown is 15% of the chord, at least 0.35, and never past full. For
 		// example, chord 4 and full 10 give 4.6.
-		double num = Math.Max(0.35, chord * 0.15);
-		return Math.Max(chord, Math.Min(full, chord + num));
+		double sway = Math.Max(0.35, chord * 0.15);
+		return Math.Max(chord, Math.Min(full, chord + sway));
 	}
 
 	internal static double Gauss(double u1, double u2)
@@ -191,7 +191,7 @@ internal static class LeashMath
 		// kept.
 		if (!(g >= 0.0) && !(u < weak))
 		{
-			return 0.0 - g;
+			return -g;
 		}
 		return g;
 	}
@@ -208,9 +208,9 @@ internal static class LeashMath
 		// r must hold at least Rolls (15) values, since indices 0 to 14 are read. Size, Power and
 		// Speed start from the parents' average and are scaled by a signed Gaussian deviation,
 		// then clamped to the Min/Max constants.
-		result.Size = Clamp((a.Size + b.Size) / 2.0 * (1.0 + spread * Step(Gauss(r[0], r[1]) + boost, r[7], weak)), 0.8, 1.25);
-		result.Power = Clamp((a.Power + b.Power) / 2.0 * (1.0 + spread * Step(Gauss(r[2], r[3]) + boost, r[8], weak)), 0.8, 1.35);
-		result.Speed = Clamp((Or1(a.Speed) + Or1(b.Speed)) / 2.0 * (1.0 + spread * 0.6 * Step(Gauss(r[9], r[13]) + boost, r[10], weak)), 0.85, 1.2);
+		result.Size = Clamp((a.Size + b.Size) / 2.0 * (1.0 + spread * Step(Gauss(r[0], r[1]) + boost, r[7], weak)), MinSize, MaxSize);
+		result.Power = Clamp((a.Power + b.Power) / 2.0 * (1.0 + spread * Step(Gauss(r[2], r[3]) + boost, r[8], weak)), MinPower, MaxPower);
+		result.Speed = Clamp((Or1(a.Speed) + Or1(b.Speed)) / 2.0 * (1.0 + spread * 0.6 * Step(Gauss(r[9], r[13]) + boost, r[10], weak)), MinSpeed, MaxSpeed);
 		// Shade takes an additive deviation with no Step or boost, so it can drift either way and
 		// is clamped to [-1, 1].
 		result.Shade = Clamp((a.Shade + b.Shade) / 2.0 + spread * 2.0 * Gauss(r[4], r[14]), -1.0, 1.0);
@@ -218,13 +218,13 @@ internal static class LeashMath
 		// If r[11] is below temperChange, the temper is rerolled uniformly to 0..2. Otherwise it
 		// is copied from one parent, with r[12] choosing which.
 		result.Temper = ((r[11] < temperChange) ? ((int)(r[6] * 3.0) % 3) : ((!(r[12] < 0.5)) ? b.Temper : a.Temper));
-		int num = ((a.Coat != 0) ? a.Coat : b.Coat);
+		int got = (a.Coat != 0) ? a.Coat : b.Coat;
 		// When both parents share the same nonzero coat, the inherit chance rises by 0.35, capped
 		// at 1. For example, 0.5 becomes 0.85.
-		double num2 = ((a.Coat != 0 && a.Coat == b.Coat) ? Math.Min(1.0, inheritChance + 0.35) : inheritChance);
-		if (num != 0 && r[5] < num2)
+		double chance = (a.Coat != 0 && a.Coat == b.Coat) ? Math.Min(1.0, inheritChance + 0.35) : inheritChance;
+		if (got != 0 && r[5] < chance)
 		{
-			result.Coat = ((a.Coat != 0 && b.Coat != 0 && a.Coat != b.Coat) ? ((!(r[6] < 0.5)) ? b.Coat : a.Coat) : num);
+			result.Coat = ((a.Coat != 0 && b.Coat != 0 && a.Coat != b.Coat) ? ((!(r[6] < 0.5)) ? b.Coat : a.Coat) : got);
 		}
 		else if (r[5] >= 1.0 - rareChance)
 		{
@@ -252,9 +252,9 @@ internal static class LeashMath
 	{
 		// The first hour is free, and at most 3 further hours count. For example, spread 0.05 over
 		// 3 hours gives 0.9 power and 0.94 speed.
-		double num = 1.0 - spread * Math.Min(3.0, Math.Max(0.0, hungryHours - 1.0));
-		t.Power = Clamp(t.Power * num, 0.8, 1.35);
-		t.Speed = Clamp(Or1(t.Speed) * (1.0 - (1.0 - num) * 0.6), 0.85, 1.2);
+		double factor = 1.0 - spread * Math.Min(3.0, Math.Max(0.0, hungryHours - 1.0));
+		t.Power = Clamp(t.Power * factor, MinPower, MaxPower);
+		t.Speed = Clamp(Or1(t.Speed) * (1.0 - (1.0 - factor) * 0.6), MinSpeed, MaxSpeed);
 		return t;
 	}
 
@@ -294,190 +294,180 @@ internal static class LeashMath
 
 	internal static List<ObjPart> ParseObj(string text)
 	{
-		List<ObjPart> list = new List<ObjPart>();
-		List<V3> list2 = new List<V3>();
-		List<double[]> list3 = new List<double[]>();
-		List<V3> list4 = new List<V3>();
-		ObjPart? item = null;
-		string text2 = "";
-		string[] array = text.Split('\n');
-		foreach (string text3 in array)
+		List<ObjPart> parts = new List<ObjPart>();
+		List<V3> pos = new List<V3>();
+		List<double[]> tex = new List<double[]>();
+		List<V3> nor = new List<V3>();
+		ObjPart? cur = null;
+		string material = "";
+		foreach (string raw in text.Split('\n'))
 		{
 			// Trim also removes the '\r' left at line ends by splitting on '\n'.
-			string text4 = text3.Trim();
-			if (text4.Length == 0 || text4[0] == '#')
+			string line = raw.Trim();
+			if (line.Length == 0 || line[0] == '#')
 			{
 				continue;
 			}
-			string[] tok = text4.Split(new char[2] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] tok = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 			double D(int i)
 			{
 				// Numbers are parsed with the invariant culture so a decimal point works in every
 				// locale. A malformed number throws.
 				return double.Parse(tok[i], NumberStyles.Float, CultureInfo.InvariantCulture);
 			}
-			string text5 = tok[0];
-			string text6 = text5;
-			if (!(text6 == "g") && !(text6 == "o"))
+			string keyword = tok[0];
+			if (keyword != "g" && keyword != "o")
 			{
-				if (!(text6 == "usemtl"))
+				if (keyword != "usemtl")
 				{
-					if (!(text6 == "v"))
+					if (keyword != "v")
 					{
-						if (!(text6 == "vt"))
+						if (keyword != "vt")
 						{
-							if (!(text6 == "vn"))
+							if (keyword != "vn")
 							{
-								if (text6 == "f")
+								if (keyword == "f")
 								{
 									// Faces that appear before any g or o line go into a default
 									// part named "part".
-									if (item == null)
+									if (cur == null)
 									{
-										item = new ObjPart
+										cur = new ObjPart
 										{
 											Name = "part"
 										};
-										list.Add(item);
+										parts.Add(cur);
 									}
-									List<int[]> list5 = new List<int[]>();
+									List<int[]> corners = new List<int[]>();
 									for (int j = 1; j < tok.Length; j++)
 									{
 										string[] idx = tok[j].Split('/');
-										int num = Index(0, list2.Count);
-										int num2 = Index(1, list3.Count);
-										int num3 = Index(2, list4.Count);
-										int[] item2 = new int[3] { num, num2, num3 };
-										list5.Add(item2);
+										corners.Add(new[] { Index(0, pos.Count), Index(1, tex.Count), Index(2, nor.Count) });
 										int Index(int v, int count)
 										{
 											if (v >= idx.Length || idx[v].Length == 0)
 											{
 												return -1;
 											}
-											int num4 = int.Parse(idx[v], CultureInfo.InvariantCulture);
+											int x = int.Parse(idx[v], CultureInfo.InvariantCulture);
 											// OBJ indices are 1-based, and a negative index counts
 											// back from the end of the list read so far. For
 											// example, -1 with 10 vertices gives 9. An absent or
 											// empty index gives -1.
-											return (num4 < 0) ? (count + num4) : (num4 - 1);
+											return x < 0 ? count + x : x - 1;
 										}
 									}
-									for (int k = 1; k + 1 < list5.Count; k++)
+									for (int k = 1; k + 1 < corners.Count; k++)
 									{
 										// Polygons are fan-triangulated from the first corner.
 										// Corners go in order 0, k+1, k, which reverses the
 										// winding to match the X mirror applied to positions and
 										// normals.
-										int[][] array2 = new int[3][] { list5[0], list5[k + 1], list5[k] };
-										foreach (int[] array3 in array2)
+										int[][] triangle = new[] { corners[0], corners[k + 1], corners[k] };
+										foreach (int[] corner in triangle)
 										{
-											item.Pos.Add(list2[array3[0]]);
-											item.U.Add((array3[1] >= 0) ? list3[array3[1]][0] : 0.0);
-											item.V.Add((array3[1] >= 0) ? list3[array3[1]][1] : 0.0);
+											cur.Pos.Add(pos[corner[0]]);
+											cur.U.Add(corner[1] >= 0 ? tex[corner[1]][0] : 0.0);
+											cur.V.Add(corner[1] >= 0 ? tex[corner[1]][1] : 0.0);
 											// A missing UV becomes (0, 0) and a missing normal
 											// points straight up.
-											item.Normal.Add((array3[2] >= 0) ? list4[array3[2]] : new V3(0.0, 1.0, 0.0));
+											cur.Normal.Add(corner[2] >= 0 ? nor[corner[2]] : new V3(0.0, 1.0, 0.0));
 										}
 										// One material per triangle, while Pos, U, V and Normal
 										// each gain three entries. That is why Triangles equals
 										// Material.Count.
-										item.Material.Add(text2);
+										cur.Material.Add(material);
 									}
 								}
 							}
 							else
 							{
-								list4.Add(new V3(0.0 - D(1), D(2), D(3)));
+								nor.Add(new V3(-D(1), D(2), D(3)));
 							}
 						}
 						else
 						{
-							list3.Add(new double[2] { D(1), D(2) });
+							tex.Add(new[] { D(1), D(2) });
 						}
 					}
 					else
 					{
-						list2.Add(new V3(0.0 - D(1), D(2), D(3)));
+						pos.Add(new V3(-D(1), D(2), D(3)));
 					}
 				}
 				else
 				{
-					text2 = ((tok.Length > 1) ? tok[1] : "");
+					material = tok.Length > 1 ? tok[1] : "";
 				}
 			}
 			else
 			{
-				item = new ObjPart
+				cur = new ObjPart
 				{
 					Name = ((tok.Length > 1) ? tok[1] : "part")
 				};
-				list.Add(item);
+				parts.Add(cur);
 			}
 		}
-		return list;
+		return parts;
 	}
 
 	internal static List<Box> ParseBoxes(string json)
 	{
-		string json2 = json;
-		List<Box> list = new List<Box>();
+		List<Box> boxes = new List<Box>();
 		// This is a text scan, not a JSON parse. After "colliders", it reads center, size and
 		// optional euler in order, and each match moves `from` past its closing bracket.
-		int num = json2.IndexOf("\"colliders\"", StringComparison.Ordinal);
-		if (num < 0)
+		int from = json.IndexOf("\"colliders\"", StringComparison.Ordinal);
+		if (from < 0)
 		{
-			return list;
+			return boxes;
 		}
-		int from = num;
 		while (true)
 		{
-			V3? value = Vector("center");
-			if (!value.HasValue)
+			V3? center = Vector("center");
+			if (!center.HasValue)
 			{
 				break;
 			}
-			V3? value2 = Vector("size");
+			V3? size = Vector("size");
 			// An euler after the next center belongs to the next box, not to this one.
-			int next = json2.IndexOf("\"center\"", from, StringComparison.Ordinal);
-			V3? value3 = (next < 0 || json2.IndexOf("\"euler\"", from, StringComparison.Ordinal) < next) ? Vector("euler") : null;
-			if (!value2.HasValue)
+			int next = json.IndexOf("\"center\"", from, StringComparison.Ordinal);
+			V3? euler = (next < 0 || json.IndexOf("\"euler\"", from, StringComparison.Ordinal) < next) ? Vector("euler") : null;
+			if (!size.HasValue)
 			{
 				break;
 			}
-			List<Box> list2 = list;
-			Box obj = new Box
+			Box box = new Box
 			{
-				Center = value.Value,
-				Size = value2.Value
+				Center = center.Value,
+				Size = size.Value
 			};
-			V3? obj2 = value3;
-			obj.Euler = (obj2.HasValue ? obj2.GetValueOrDefault() : new V3(0.0, 0.0, 0.0));
-			list2.Add(obj);
+			box.Euler = euler ?? new V3(0.0, 0.0, 0.0);
+			boxes.Add(box);
 		}
-		return list;
+		return boxes;
 		V3? Vector(string key)
 		{
-			int num2 = json2.IndexOf("\"" + key + "\"", from, StringComparison.Ordinal);
-			if (num2 < 0)
+			int k = json.IndexOf("\"" + key + "\"", from, StringComparison.Ordinal);
+			if (k < 0)
 			{
 				return null;
 			}
-			int num3 = json2.IndexOf('[', num2);
-			int num4 = json2.IndexOf(']', num3);
-			if (num3 < 0 || num4 < 0)
+			int o = json.IndexOf('[', k);
+			int e = json.IndexOf(']', o);
+			if (o < 0 || e < 0)
 			{
 				return null;
 			}
-			string[] array = json2.Substring(num3 + 1, num4 - num3 - 1).Split(',');
+			string[] n = json.Substring(o + 1, e - o - 1).Split(',');
 			// Only arrays with exactly three comma-separated numbers count. Anything else ends the
 			// scan.
-			if (array.Length != 3)
+			if (n.Length != 3)
 			{
 				return null;
 			}
-			from = num4;
-			return new V3(Number(array[0]), Number(array[1]), Number(array[2]));
+			from = e;
+			return new V3(Number(n[0]), Number(n[1]), Number(n[2]));
 		}
 		static double Number(string s)
 		{
@@ -491,12 +481,12 @@ internal static class LeashMath
 		{
 			return 0;
 		}
-		double num = (double)used / (double)slots;
+		double f = (double)used / (double)slots;
 		// Used/slots is split by thirds, with exact boundaries falling to the lower level. For
 		// example, 4 of 9 gives 2.
-		if (!(num <= 1.0 / 3.0))
+		if (!(f <= 1.0 / 3.0))
 		{
-			if (!(num <= 2.0 / 3.0))
+			if (!(f <= 2.0 / 3.0))
 			{
 				return 3;
 			}
@@ -512,15 +502,15 @@ internal static class LeashMath
 		{
 			return 0.0;
 		}
-		double num = Math.Sin(Math.PI * 2.0 / (double)count);
-		double num2 = 0.0;
+		double turn = Math.Sin(Math.PI * 2.0 / (double)count);
+		double a = 0.0;
 		for (int i = 0; i < count; i++)
 		{
 			// The rays are at equal angles, so each neighbour pair forms a triangle of area
 			// ½·r₁·r₂·sin(2π/n). For example, four rays of 2 give 8.
-			num2 += 0.5 * reach[i] * reach[(i + 1) % count] * num;
+			a += 0.5 * reach[i] * reach[(i + 1) % count] * turn;
 		}
-		return num2;
+		return a;
 	}
 
 	internal static double NeededArea(double radius, double minArea, double perSize)
@@ -535,16 +525,16 @@ internal static class LeashMath
 		{
 			return false;
 		}
-		int num = 0;
-		foreach (double item in above)
+		int n = 0;
+		foreach (double d in above)
 		{
-			if (item >= depth)
+			if (d >= depth)
 			{
-				num++;
+				n++;
 			}
 		}
 		// At least 75% of samples must reach depth, rounded up. For example, 6 of 8.
-		return (double)num >= Math.Ceiling((double)above.Count * 0.75);
+		return (double)n >= Math.Ceiling((double)above.Count * 0.75);
 	}
 
 	internal static double TameStep(double step, bool young, bool calm, bool trapped, bool hard, double adultSlower, double youngFaster, double slip, double scare)
@@ -553,7 +543,7 @@ internal static class LeashMath
 		// checks.
 		if (trapped)
 		{
-			return 0.0 - scare;
+			return -scare;
 		}
 		if (young)
 		{
@@ -565,7 +555,7 @@ internal static class LeashMath
 		}
 		if (!calm)
 		{
-			return 0.0 - slip;
+			return -slip;
 		}
 		// adultSlower is floored at 0.01 to avoid division by zero.
 		return step / Math.Max(adultSlower, 0.01);
@@ -595,18 +585,18 @@ internal static class LeashMath
 		step = Math.Max(0.01, step);
 		// Non-positive values count as 1. The class is 0 within ±step of 1, ±1 up to 3 steps, and
 		// ±2 beyond. For example, 1.12 with step 0.05 gives 1.
-		double num = ((!(value <= 0.0)) ? value : 1.0) - 1.0;
-		if (!(Math.Abs(num) < step))
+		double delta = ((!(value <= 0.0)) ? value : 1.0) - 1.0;
+		if (!(Math.Abs(delta) < step))
 		{
-			if (!(num > 0.0))
+			if (!(delta > 0.0))
 			{
-				if (!(num <= -3.0 * step))
+				if (!(delta <= -3.0 * step))
 				{
 					return -1;
 				}
 				return -2;
 			}
-			if (!(num >= 3.0 * step))
+			if (!(delta >= 3.0 * step))
 			{
 				return 1;
 			}
@@ -669,37 +659,37 @@ internal static class LeashMath
 
 	internal static int Fnv(string text)
 	{
-		uint num = 2166136261u;
-		string text2 = text ?? "";
-		for (int i = 0; i < text2.Length; i++)
+		uint hash = 2166136261u;
+		string s = text ?? "";
+		for (int i = 0; i < s.Length; i++)
 		{
-			char c = text2[i];
+			char c = s[i];
 			// Each UTF-16 char is xored whole, not byte by byte. The uint multiply relies on
 			// unchecked wraparound, and the result cast to int may be negative.
-			num ^= c;
-			num *= 16777619;
+			hash ^= c;
+			hash *= 16777619;
 		}
-		return (int)num;
+		return (int)hash;
 	}
 
 	internal static Dictionary<string, int> ParseTiers(string text)
 	{
-		Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-		foreach (Species item2 in ParseSpecies(text))
+		Dictionary<string, int> tiers = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+		foreach (Species entry in ParseSpecies(text))
 		{
-			if (!int.TryParse(item2.Prefab, out var result))
+			if (!int.TryParse(entry.Prefab, out var tier))
 			{
 				continue;
 			}
-			foreach (string food in item2.Foods)
+			foreach (string food in entry.Foods)
 			{
 				// Tier strings reuse the species format "tier:food|food". Non-integer tiers are
 				// skipped, tiers are clamped to 1..8, and a later listing of a food overwrites an
 				// earlier one.
-				dictionary[food] = Math.Max(1, Math.Min(8, result));
+				tiers[food] = Math.Max(1, Math.Min(8, tier));
 			}
 		}
-		return dictionary;
+		return tiers;
 	}
 
 	internal static int TierByFood(double playerHealth)
@@ -751,11 +741,11 @@ internal static class LeashMath
 	internal static List<string> PairFoods(IEnumerable<string> young, IEnumerable<string> adult)
 	{
 		List<string> list = new List<string>();
-		foreach (string item in (adult ?? Enumerable.Empty<string>()).Concat(young ?? Enumerable.Empty<string>()))
+		foreach (string food in (adult ?? Enumerable.Empty<string>()).Concat(young ?? Enumerable.Empty<string>()))
 		{
-			if (item != null && !list.Contains(item))
+			if (food != null && !list.Contains(food))
 			{
-				list.Add(item);
+				list.Add(food);
 			}
 		}
 		return list;
@@ -769,30 +759,30 @@ internal static class LeashMath
 
 	internal static string TimeText(double seconds, bool ru)
 	{
-		long num = (long)Math.Ceiling(Math.Max(0.0, seconds));
-		if (num >= 3600)
+		long total = (long)Math.Ceiling(Math.Max(0.0, seconds));
+		if (total >= 3600)
 		{
-			long num2 = (num + 59) / 60;
+			long minutes = (total + 59) / 60;
 			if (!ru)
 			{
-				return $"{num2 / 60} h {num2 % 60:00} min";
+				return $"{minutes / 60} h {minutes % 60:00} min";
 			}
-			return $"{num2 / 60} ч {num2 % 60:00} мин";
+			return $"{minutes / 60} ч {minutes % 60:00} мин";
 		}
-		if (num >= 60)
+		if (total >= 60)
 		{
-			long num3 = (num + 59) / 60;
+			long minutes = (total + 59) / 60;
 			if (!ru)
 			{
-				return $"{num3} min";
+				return $"{minutes} min";
 			}
-			return $"{num3} мин";
+			return $"{minutes} мин";
 		}
 		if (!ru)
 		{
-			return $"{num} s";
+			return $"{total} s";
 		}
-		return $"{num} с";
+		return $"{total} с";
 	}
 
 	internal static string YoungName(string adult, string young)
@@ -808,48 +798,46 @@ internal static class LeashMath
 	internal static T? FoodsFor<T>(string? name, Func<string, string?> adultOf, Func<string, T?> own) where T : class
 	{
 		// The name's own entry is tried first, then its adult's.
-		T? val = (name != null) ? own(name) : null;
-		if (val != null)
+		T? foods = (name != null) ? own(name) : null;
+		if (foods != null)
 		{
-			return val;
+			return foods;
 		}
-		string? text = ((name == null) ? null : adultOf(name));
-		if (text == null)
+		string? adult = (name == null) ? null : adultOf(name);
+		if (adult == null)
 		{
 			return null;
 		}
-		return own(text);
+		return own(adult);
 	}
 
 	internal static List<Species> ParseSpecies(string text)
 	{
 		List<Species> list = new List<Species>();
-		string[] array = (text ?? "").Split(new char[2] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-		foreach (string text2 in array)
+		foreach (string part in (text ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
 		{
-			string[] array2 = text2.Trim().Split(':');
-			if (array2.Length < 2 || array2[0].Trim().Length == 0)
+			string[] s = part.Trim().Split(':');
+			if (s.Length < 2 || s[0].Trim().Length == 0)
 			{
 				continue;
 			}
 			Species species = new Species
 			{
-				Prefab = array2[0].Trim(),
+				Prefab = s[0].Trim(),
 				Seconds = 1800.0
 			};
-			string[] array3 = array2[1].Split('|');
-			foreach (string text3 in array3)
+			foreach (string f in s[1].Split('|'))
 			{
-				if (text3.Trim().Length > 0)
+				if (f.Trim().Length > 0)
 				{
-					species.Foods.Add(text3.Trim());
+					species.Foods.Add(f.Trim());
 				}
 			}
 			// The seconds field is optional. A missing, unparsable or non-positive value keeps the
 			// 1800 default. Entries with no foods are dropped.
-			if (array2.Length >= 3 && double.TryParse(array2[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var result) && result > 0.0)
+			if (s.Length >= 3 && double.TryParse(s[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) && seconds > 0.0)
 			{
-				species.Seconds = result;
+				species.Seconds = seconds;
 			}
 			if (species.Foods.Count > 0)
 			{
@@ -862,14 +850,13 @@ internal static class LeashMath
 	internal static List<KeyValuePair<string, string>> ParsePairs(string text)
 	{
 		List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
-		string[] array = (text ?? "").Split(new char[2] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-		foreach (string text2 in array)
+		foreach (string part in (text ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
 		{
-			string[] array2 = text2.Trim().Split(':');
+			string[] s = part.Trim().Split(':');
 			// Exactly one colon is required, so "a:b:c" is skipped.
-			if (array2.Length == 2 && array2[0].Trim().Length != 0 && array2[1].Trim().Length != 0)
+			if (s.Length == 2 && s[0].Trim().Length != 0 && s[1].Trim().Length != 0)
 			{
-				list.Add(new KeyValuePair<string, string>(array2[0].Trim(), array2[1].Trim()));
+				list.Add(new KeyValuePair<string, string>(s[0].Trim(), s[1].Trim()));
 			}
 		}
 		return list;
@@ -883,8 +870,8 @@ internal static class LeashMath
 		}
 		// The further the roll falls below chance, the more young appear. For example, chance 0.4,
 		// max 3 and roll 0.3 give 1 + floor(2.25) = 3. The count is then limited by the room left.
-		int num = 1 + (int)Math.Floor(roll / Math.Max(chance, 1E-09) * (double)max);
-		return Math.Max(0, Math.Min(Math.Min(num, max), limit - already));
+		int n = 1 + (int)Math.Floor(roll / Math.Max(chance, 1E-09) * (double)max);
+		return Math.Max(0, Math.Min(Math.Min(n, max), limit - already));
 	}
 
 	internal static bool GoesWild(double hungrySeconds, double fedDuration, double grace)
@@ -901,20 +888,20 @@ internal static class LeashMath
 	{
 		// up is normalized so gravity's magnitude does not depend on the length of up.
 		up = up.Normalized;
-		V3[] array = new V3[steps + 1];
-		array[0] = from;
-		V3 vector = from;
-		V3 vector2 = velocity;
-		V3 vector3 = up * (0.0 - gravity);
+		V3[] arc = new V3[steps + 1];
+		arc[0] = from;
+		V3 p = from;
+		V3 v = velocity;
+		V3 g = up * -gravity;
 		for (int i = 1; i <= steps; i++)
 		{
 			// This is the exact constant-acceleration step, so the result does not depend on dt.
 			// There are steps + 1 points, including the start.
-			vector = vector + vector2 * dt + vector3 * (0.5 * dt * dt);
-			vector2 += vector3 * dt;
-			array[i] = vector;
+			p = p + v * dt + g * (0.5 * dt * dt);
+			v += g * dt;
+			arc[i] = p;
 		}
-		return array;
+		return arc;
 	}
 
 	internal static int UpdateEvery(double distance, double max)
@@ -976,10 +963,10 @@ internal static class LeashMath
 		{
 			return 0.0;
 		}
-		double num = pull / rating;
+		double r = pull / rating;
 		// Below the rating, wear is only 2% of the pull ratio. Above it, the full ratio applies,
 		// so wear jumps from 0.02 to 1.0 per second at the rating. A jerk triples it.
-		return ((num <= 1.0) ? (0.02 * num) : num) * dt * (double)(jerk ? 3 : 1);
+		return ((r <= 1.0) ? (0.02 * r) : r) * dt * (double)(jerk ? 3 : 1);
 	}
 
 	internal static double Strain(double strain, double pull, double rating, double dt, bool taut, bool jerk)
@@ -990,16 +977,16 @@ internal static class LeashMath
 			return Math.Max(0.0, strain - 0.4 * dt);
 		}
 		// A zero or negative rating counts as a pull ratio of 10.
-		double num = ((rating > 0.0) ? (pull / rating) : 10.0);
-		return strain + dt * num * (double)(jerk ? 2.5 : 0.35);
+		double overload = (rating > 0.0) ? (pull / rating) : 10.0;
+		return strain + dt * overload * (jerk ? 2.5 : 0.35);
 	}
 
 	internal static double LassoChance(double distance, double range, bool running, double best)
 	{
 		// The chance drops to half of best at full range, and running costs 0.15. For example,
 		// best 0.9 at 10 of 20 gives 0.675.
-		double num = best * (1.0 - 0.5 * Math.Min(distance / Math.Max(range, 1.0), 1.0)) - (running ? 0.15 : 0.0);
-		return Math.Max(0.05, Math.Min(0.95, num));
+		double chance = best * (1.0 - 0.5 * Math.Min(distance / Math.Max(range, 1.0), 1.0)) - (running ? 0.15 : 0.0);
+		return Math.Max(0.05, Math.Min(0.95, chance));
 	}
 
 	internal static bool Catchable(string prefab, string list, double health, double maxHealth)
@@ -1008,12 +995,11 @@ internal static class LeashMath
 		{
 			return false;
 		}
-		string[] array = (list ?? "").Split(new char[2] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-		foreach (string text in array)
+		foreach (string part in (list ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
 		{
-			string text2 = text.Trim();
+			string name = part.Trim();
 			// "*" matches any prefab. Animals above maxHealth never match.
-			if (text2 == "*" || string.Equals(text2, prefab, StringComparison.OrdinalIgnoreCase))
+			if (name == "*" || string.Equals(name, prefab, StringComparison.OrdinalIgnoreCase))
 			{
 				return true;
 			}
@@ -1032,18 +1018,18 @@ internal static class LeashMath
 		{
 			return 0.0;
 		}
-		double num = cartMass / capacity;
-		if (num <= 1.0)
+		double load = cartMass / capacity;
+		if (load <= 1.0)
 		{
 			return 1.0;
 		}
-		if (num >= 3.0)
+		if (load >= 3.0)
 		{
 			return 0.0;
 		}
 		// Speed falls linearly from 1 at one times capacity to 0.15 just under three times. For
 		// example, twice capacity gives 0.575. At three times or more it is 0.
-		return 1.0 - 0.85 * (num - 1.0) / 2.0;
+		return 1.0 - 0.85 * (load - 1.0) / 2.0;
 	}
 
 	internal static string SavePets(IEnumerable<Pet> pets)
@@ -1064,21 +1050,20 @@ internal static class LeashMath
 		{
 			return list;
 		}
-		string[] array = text.Split('\n');
-		foreach (string text2 in array)
+		foreach (string line in text.Split('\n'))
 		{
-			string[] array2 = text2.Split('|');
+			string[] f = line.Split('|');
 			// Lines without exactly five fields, an id and three numbers are skipped. Trailing
 			// '\r' is accepted as whitespace by the Float style.
-			if (array2.Length == 5 && array2[0].Length != 0 && double.TryParse(array2[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var result) && double.TryParse(array2[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var result2) && double.TryParse(array2[4], NumberStyles.Float, CultureInfo.InvariantCulture, out var result3))
+			if (f.Length == 5 && f[0].Length != 0 && double.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && double.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var y) && double.TryParse(f[4], NumberStyles.Float, CultureInfo.InvariantCulture, out var z))
 			{
 				list.Add(new Pet
 				{
-					Id = array2[0],
-					Name = array2[1],
-					X = result,
-					Y = result2,
-					Z = result3
+					Id = f[0],
+					Name = f[1],
+					X = x,
+					Y = y,
+					Z = z
 				});
 			}
 		}
@@ -1089,12 +1074,12 @@ internal static class LeashMath
 	{
 		// Angle 0 points along +Z and increases toward +X. The % 8 folds 360° back to sector 0.
 		// For example, dx = dz = 1 gives sector 1.
-		double num = Math.Atan2(dx, dz) * 180.0 / Math.PI;
-		if (num < 0.0)
+		double deg = Math.Atan2(dx, dz) * 180.0 / Math.PI;
+		if (deg < 0.0)
 		{
-			num += 360.0;
+			deg += 360.0;
 		}
-		return (int)Math.Round(num / 45.0) % 8;
+		return (int)Math.Round(deg / 45.0) % 8;
 	}
 
 	internal static double PlayerShare(double pull, double hold)
@@ -1118,23 +1103,23 @@ internal static class LeashMath
 			// With both ends at the same point, the rope hangs folded, half its length down.
 			return length / 2.0;
 		}
-		double num = 0.0;
-		double num2 = length / 2.0;
+		double lo = 0.0;
+		double hi = length / 2.0;
 		// Bisection over a sag range of [0, length/2] finds the sag whose parabola arc equals the
 		// rope length. Forty halvings narrow the interval to about length/2 × 2^-40.
 		for (int i = 0; i < 40; i++)
 		{
-			double num3 = (num + num2) / 2.0;
-			if (ParabolaArc(chord, num3) < length)
+			double m = (lo + hi) / 2.0;
+			if (ParabolaArc(chord, m) < length)
 			{
-				num = num3;
+				lo = m;
 			}
 			else
 			{
-				num2 = num3;
+				hi = m;
 			}
 		}
-		return (num + num2) / 2.0;
+		return (lo + hi) / 2.0;
 	}
 
 	internal static double ParabolaArc(double c, double s)
@@ -1143,47 +1128,47 @@ internal static class LeashMath
 		{
 			return c;
 		}
-		double num = Math.Sqrt(c * c + 16.0 * s * s);
+		double q = Math.Sqrt(c * c + 16.0 * s * s);
 		// This is the arc length of a parabola with span c and midpoint sag s. As s approaches 0
 		// it approaches c.
-		return num / 2.0 + c * c / (8.0 * s) * Math.Log((4.0 * s + num) / c);
+		return q / 2.0 + c * c / (8.0 * s) * Math.Log((4.0 * s + q) / c);
 	}
 
 	internal static V3[] Curve(V3 a, V3 b, V3 up, double length, int segments)
 	{
 		segments = Math.Max(segments, 1);
-		V3[] array = new V3[segments + 1];
-		double num = Sag(length, (b - a).Length);
+		V3[] pts = new V3[segments + 1];
+		double sag = Sag(length, (b - a).Length);
 		// The control point sits at twice the sag because a quadratic Bezier reaches only half the
 		// control offset at t = 0.5. The midpoint becomes (a+b)/2 − up × sag.
-		V3 v = (a + b) * 0.5 - up.Normalized * (2.0 * num);
+		V3 v = (a + b) * 0.5 - up.Normalized * (2.0 * sag);
 		for (int i = 0; i <= segments; i++)
 		{
-			double num2 = (double)i / (double)segments;
-			double num3 = 1.0 - num2;
-			array[i] = a * (num3 * num3) + v * (2.0 * num3 * num2) + b * (num2 * num2);
+			double t = (double)i / (double)segments;
+			double u = 1.0 - t;
+			pts[i] = a * (u * u) + v * (2.0 * u * t) + b * (t * t);
 		}
-		return array;
+		return pts;
 	}
 
 	internal static bool Clamp(V3 creature, V3 anchor, V3 up, double length, double slack, out V3 corrected, out bool tooHigh)
 	{
 		up = up.Normalized;
-		V3 vector = creature - anchor;
-		double num = V3.Dot(vector, up);
-		V3 vector2 = vector - up * num;
+		V3 along = creature - anchor;
+		double vertical = V3.Dot(along, up);
+		V3 horizontal = along - up * vertical;
 		// tooHigh is reported on its own and does not change corrected.
-		tooHigh = Math.Abs(num) > length + 2.0;
+		tooHigh = Math.Abs(vertical) > length + 2.0;
 		// The height offset along up is kept. The horizontal radius is limited to sqrt(length² −
 		// height²) + slack, so an anchor directly above permits little sideways drift.
-		double num2 = Math.Sqrt(Math.Max(length * length - num * num, 0.0)) + slack;
-		double length2 = vector2.Length;
-		if (length2 <= num2)
+		double reach = Math.Sqrt(Math.Max(length * length - vertical * vertical, 0.0)) + slack;
+		double hLen = horizontal.Length;
+		if (hLen <= reach)
 		{
 			corrected = creature;
 			return false;
 		}
-		corrected = anchor + up * num + vector2 * (num2 / length2);
+		corrected = anchor + up * vertical + horizontal * (reach / hLen);
 		return true;
 	}
 
@@ -1211,15 +1196,15 @@ internal static class LeashMath
 	internal static V3 Behind(V3 holder, V3 forward, V3 up, double length, int index)
 	{
 		up = up.Normalized;
-		V3 vector = (forward - up * V3.Dot(forward, up)).Normalized;
+		V3 ahead = (forward - up * V3.Dot(forward, up)).Normalized;
 		// This is the cross product of the flattened forward and up, giving a sideways axis.
-		V3 vector2 = new V3(vector.Y * up.Z - vector.Z * up.Y, vector.Z * up.X - vector.X * up.Z, vector.X * up.Y - vector.Y * up.X).Normalized;
+		V3 side = new V3(ahead.Y * up.Z - ahead.Z * up.Y, ahead.Z * up.X - ahead.X * up.Z, ahead.X * up.Y - ahead.Y * up.X).Normalized;
 		// The distance behind the holder is half the length, kept within 1 to 2.
-		double num = Math.Min(2.0, Math.Max(length * 0.5, 1.0));
+		double follow = Math.Min(2.0, Math.Max(length * 0.5, 1.0));
 		// Side offsets for indices 0, 1, 2, 3, 4 are 0, -1.5, +1.5, -3 and +3, alternating around
 		// the holder.
-		double num2 = (double)((index % 2 == 0) ? 1 : (-1)) * (double)((index + 1) / 2) * 1.5;
-		return holder - vector * num + vector2 * num2 + up * 0.5;
+		double lateral = (double)((index % 2 == 0) ? 1 : (-1)) * (double)((index + 1) / 2) * 1.5;
+		return holder - ahead * follow + side * lateral + up * 0.5;
 	}
 
 	internal static List<KeyValuePair<string, int>> ParseRecipe(string text, List<string> errors)
@@ -1229,31 +1214,30 @@ internal static class LeashMath
 		{
 			return list;
 		}
-		string[] array = text.Split(new char[2] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-		foreach (string text2 in array)
+		foreach (string part in text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
 		{
-			string text3 = text2.Trim();
-			if (text3.Length == 0)
+			string piece = part.Trim();
+			if (piece.Length == 0)
 			{
 				continue;
 			}
-			int num = text3.IndexOf(':');
-			string key = ((num < 0) ? text3 : text3.Substring(0, num)).Trim();
-			int result = 1;
+			int colon = piece.IndexOf(':');
+			string key = ((colon < 0) ? piece : piece.Substring(0, colon)).Trim();
+			int amount = 1;
 			// A count is optional and defaults to 1. Unparsable or below-1 counts are added to
 			// errors, which may be null.
-			if (num >= 0 && !int.TryParse(text3.Substring(num + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
+			if (colon >= 0 && !int.TryParse(piece.Substring(colon + 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out amount))
 			{
-				errors?.Add(text3);
+				errors?.Add(piece);
 				continue;
 			}
-			if (key.Length == 0 || result < 1)
+			if (key.Length == 0 || amount < 1)
 			{
-				errors?.Add(text3);
+				errors?.Add(piece);
 			}
 			else
 			{
-				list.Add(new KeyValuePair<string, int>(key, result));
+				list.Add(new KeyValuePair<string, int>(key, amount));
 			}
 		}
 		return list;
@@ -1261,18 +1245,18 @@ internal static class LeashMath
 
 	internal static bool Elongated(double a, double b, double c)
 	{
-		double[] array = new double[3]
+		double[] d = new[]
 		{
 			Math.Abs(a),
 			Math.Abs(b),
 			Math.Abs(c)
 		};
-		Array.Sort(array);
-		if (array[2] >= 1.0)
+		Array.Sort(d);
+		if (d[2] >= 1.0)
 		{
 			// For example, (0.3, 0.4, 1.2) is elongated because the longest side is at least 1 and
 			// 2.5 times the middle one.
-			return array[2] >= 2.5 * array[1];
+			return d[2] >= 2.5 * d[1];
 		}
 		return false;
 	}
