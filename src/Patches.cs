@@ -215,8 +215,8 @@ static class MonsterTarget
         if (target != null && !LeashMath.InReach(Planet.ToV(target.transform.position), anchor3, reach, Leash.Strike(link, target)))
             __instance.m_targetCreature = null;
 
-        StaticTarget take = __instance.m_targetStatic;
-        if (take != null && !LeashMath.InReach(Planet.ToV(take.transform.position), anchor3, reach, Leash.Strike(link, null)))
+        StaticTarget staticTarget = __instance.m_targetStatic;
+        if (staticTarget != null && !LeashMath.InReach(Planet.ToV(staticTarget.transform.position), anchor3, reach, Leash.Strike(link, null)))
             __instance.m_targetStatic = null;
     }
 }
@@ -273,11 +273,11 @@ static class Walk
         {
             if (across < link.Body + 0.6f)
             {
-                Vector3 holder = Planet.Up(anchor);
+                Vector3 up = Planet.Up(anchor);
                 Vector3 leave = link.transform.position - anchor;
                 // The part of the offset along the local up at the anchor is removed, so the step
                 // away runs along the ground.
-                leave -= holder * Vector3.Dot(leave, holder);
+                leave -= up * Vector3.Dot(leave, up);
                 // When the creature stands on or directly over the anchor the offset has no
                 // direction, so it backs off instead.
                 if (leave.sqrMagnitude < 0.01f) leave = -link.transform.forward;
@@ -621,7 +621,7 @@ static class HerdSpawn
 [HarmonyPatch]
 static class WildWalk
 {
-    static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    static IEnumerable<MethodBase> TargetMethods()
     {
         yield return AccessTools.Method(typeof(MonsterAI), nameof(MonsterAI.UpdateAI));
         yield return AccessTools.Method(typeof(AnimalAI), nameof(AnimalAI.UpdateAI));
@@ -734,10 +734,10 @@ static class TraitHealth
     static void Postfix(Character __instance)
     {
         float healthPower = Traits.Power(__instance);
-        ZNetView trView = __instance.GetComponent<ZNetView>();
+        ZNetView view = __instance.GetComponent<ZNetView>();
         // A power of 1 changes nothing, and only the owner writes max health. Example: base 100,
         // level 2, power 1.2 gives 240.
-        if (Mathf.Approximately(healthPower, 1f) || trView == null || !trView.IsValid() || !trView.IsOwner()) return;
+        if (Mathf.Approximately(healthPower, 1f) || view == null || !view.IsValid() || !view.IsOwner()) return;
         __instance.SetMaxHealth(__instance.GetMaxHealthBase() * __instance.GetLevel() * healthPower);
     }
 }

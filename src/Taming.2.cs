@@ -19,8 +19,8 @@ namespace Leash
         /// Keys into the creature's shared network data. A stable hash gives every client the same
         /// key.
         /// </summary>
-        internal static readonly int KTrapped = StringExtensionMethods.GetStableHashCode("welvotra_leash_trapped");
-        internal static readonly int KScared = StringExtensionMethods.GetStableHashCode("welvotra_leash_scared");
+        internal static readonly int KTrapped = "welvotra_leash_trapped".GetStableHashCode();
+        internal static readonly int KScared = "welvotra_leash_scared".GetStableHashCode();
 
         // added prefabs and the recipes worked out for them
         private static readonly Dictionary<string, LeashMath.Species> extra = new Dictionary<string, LeashMath.Species>();
@@ -93,7 +93,7 @@ namespace Leash
             {
                 bool young = tame.GetComponent<Growup>() != null;
                 // A leashed animal does not count as shut in here.
-                bool fear = Plugin.On(Plugin.Fear) && Trapped(c) && !(c.GetComponent<Link>()?.Leashed == true);
+                bool fear = Plugin.On(Plugin.Fear) && Trapped(c) && c.GetComponent<Link>()?.Leashed != true;
                 time = (float)LeashMath.TameStep(time, young, Bait.Calm(c), fear,
                     Plugin.On(Plugin.HardTaming), Plugin.AdultSlower.Value, Plugin.YoungFaster.Value,
                     Plugin.SlipBack.Value, Plugin.ScareBack.Value);
@@ -435,8 +435,8 @@ namespace Leash
                     .Where(d => d != null).ToList();
                 return drops.Count > 0 ? drops : null;
             }
-            GameObject p2 = ZNetScene.instance.GetPrefab(prefab);
-            MonsterAI m = p2 != null ? p2.GetComponent<MonsterAI>() : null;
+            GameObject animal = ZNetScene.instance.GetPrefab(prefab);
+            MonsterAI m = animal != null ? animal.GetComponent<MonsterAI>() : null;
             return m != null && m.m_consumeItems != null && m.m_consumeItems.Count > 0
                 ? m.m_consumeItems : null;
         }

@@ -258,11 +258,11 @@ namespace Leash
                 text += "\n" + Plugin.T("до приручения ", "tamed in ") + LeashMath.TimeText(remaining, ru) + (rules && Plugin.On(Plugin.HardTaming) && !link.Young ? Plugin.T(" (пока спокоен и сыт)", " (while calm and fed)") : Plugin.T(" (пока сыт)", " (while fed)"));
             }
 
-            Growup up = link.GetComponent<Growup>();
-            if (up != null && link.ai != null)
+            Growup growup = link.GetComponent<Growup>();
+            if (growup != null && link.ai != null)
             {
                 // Grow time minus seconds since spawn; a negative result is shown as 0.
-                double left = up.m_growTime - link.ai.GetTimeSinceSpawned().TotalSeconds;
+                double left = growup.m_growTime - link.ai.GetTimeSinceSpawned().TotalSeconds;
                 text += "\n" + Plugin.T("вырастет через ", "grows up in ") + LeashMath.TimeText(Math.Max(0, left), ru);
             }
             return text;
@@ -549,8 +549,8 @@ namespace Leash
 
             // Searched in order: scene prefabs, stations used by existing recipes, then every
             // loaded CraftingStation.
-            var scene = ZNetScene.instance?.GetPrefab(name);
-            var station = scene != null ? scene.GetComponent<CraftingStation>() : null;
+            var prefab = ZNetScene.instance?.GetPrefab(name);
+            var station = prefab != null ? prefab.GetComponent<CraftingStation>() : null;
             if (station == null)
                 station = db.m_recipes.Select(r => r != null ? r.m_craftingStation : null).FirstOrDefault(s => s != null && s.name == name);
             if (station == null)
