@@ -93,24 +93,24 @@ internal static class Cart
         link.Refresh();
         // The creature stands at the shaft, facing away from the
         // cart along the ground.
-        Vector3 out_ = vagon.m_attachPoint.position
+        Vector3 outward = vagon.m_attachPoint.position
             - vagon.transform.position;
         Vector3 up = Planet.Up(vagon.m_attachPoint.position);
         // Projected onto the ground plane by the local up, which Planet.Up gives per position.
-        out_ -= up * Vector3.Dot(out_, up);
-        if (out_.sqrMagnitude < 0.01f)
+        outward -= up * Vector3.Dot(outward, up);
+        if (outward.sqrMagnitude < 0.01f)
         {
             // The shaft sits straight above or below the centre, so there is no ground direction;
             // the cart's forward is used.
-            out_ = vagon.transform.forward;
+            outward = vagon.transform.forward;
         }
-        out_.Normalize();
+        outward.Normalize();
         // Its back at the shaft, its feet on the ground.
         Vector3 spot = vagon.m_attachPoint.position
-            + out_ * (link.character.GetRadius() * 0.9f)
+            + outward * (link.character.GetRadius() * 0.9f)
             - up * (vagon.m_attachOffset.y - 0.05f);
         Leash.Warp(link, spot);
-        link.transform.rotation = Quaternion.LookRotation(out_, up);
+        link.transform.rotation = Quaternion.LookRotation(outward, up);
         if (link.character.m_body != null)
         {
             link.character.m_body.rotation = link.transform.rotation;

@@ -149,13 +149,13 @@ internal sealed class Collar
             dist.Sort();
             // The index stays below the count: 12 points give index 8. The 1.5 cm is clearance
             // over the hide.
-            float across2 = dist[(int)(dist.Count * 0.7f)] + 0.015f;
-            across2 = Mathf.Clamp(across2, 0.04f, 1f);
+            float radius = dist[(int)(dist.Count * 0.7f)] + 0.015f;
+            radius = Mathf.Clamp(radius, 0.04f, 1f);
 
-            Plugin.Debug($"collar for {character.name}: radius {across2:0.00} m from {points.Count} points");
+            Plugin.Debug($"collar for {character.name}: radius {radius:0.00} m from {points.Count} points");
             // The radius is stored per unit scale and the centre in neck space, so one fit serves
             // larger or smaller animals of the kind and follows the neck as it moves.
-            return new Fit { radius = across2 / scale, centre = neck.InverseTransformPoint(mean) };
+            return new Fit { radius = radius / scale, centre = neck.InverseTransformPoint(mean) };
         }
         catch (System.Exception ex)
         {

@@ -80,14 +80,14 @@ namespace Leash
             // which Hook has just claimed.
             Hook(player, link, item);
             Follow(link, player);
-            Kind on = Item.Of(item).kind;
+            Kind kind = Item.Of(item).kind;
             if (message)
             {
                 string text = Plugin.T($"{Name(link)} на поводке: {Local(item)}, {link.length:0} м",
                     $"{Name(link)} is on the leash: {Local(item)}, {link.length:0} m");
                 // The warning is only shown. Attaching goes ahead anyway and Wear charges the
                 // difference later.
-                if (link.Pull > Plugin.StrengthOf(on).Value)
+                if (link.Pull > Plugin.StrengthOf(kind).Value)
                 {
                     text += Plugin.T(" — слишком сильный, поводок будет рваться", " — too strong, the leash will wear out");
                 }

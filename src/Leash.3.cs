@@ -66,11 +66,11 @@ internal static class Pens
         if (grid.wall[key] != 0) return grid.wall[key] > 0;
         // The box is centred on the cell and lifted 1.2 m along up; with a half height of 1.1 it
         // spans about 0.1 to 2.3 m above the feeder's height.
-        var size = Physics.OverlapBoxNonAlloc(grid.origin + grid.a * ((x - grid.size / 2 + 0.5f) * grid.cell)
+        var count = Physics.OverlapBoxNonAlloc(grid.origin + grid.a * ((x - grid.size / 2 + 0.5f) * grid.cell)
             + grid.b * ((y - grid.size / 2 + 0.5f) * grid.cell) + grid.up * 1.2f, grid.half, hits, grid.rot, mask,
             QueryTriggerInteraction.Ignore);
         var w = false;
-        for (var j = 0; j < size && !w; j++)
+        for (var j = 0; j < count && !w; j++)
         {
             var wear = hits[j].GetComponentInParent<WearNTear>();
             // The feeder's own piece is skipped so it does not wall in its own start cell.

@@ -161,8 +161,8 @@ internal sealed class Link : MonoBehaviour
     /// </summary>
     void Diet(LeashMath.Traits t)
     {
-        var kind = Utils.GetPrefabName(gameObject);
-        var bred = Taming.FoodsOfPrefab(kind);
+        var prefab = Utils.GetPrefabName(gameObject);
+        var bred = Taming.FoodsOfPrefab(prefab);
         // A food list with one item, or no list at all, is never trimmed.
         dietShare = Plugin.On(Plugin.PickyStrong) && bred != null && bred.Count > 1 ? LeashMath.DietShare(t.Power) : 1d;
         if (dietShare >= 1d)
@@ -174,7 +174,7 @@ internal sealed class Link : MonoBehaviour
             dietSet = false;
             return;
         }
-        dietSeed = LeashMath.Fnv(LeashMath.BreedKey(Herds.AdultOf(kind) ?? kind, t.Coat, t.Power, t.Size, t.Speed, 0.05));
+        dietSeed = LeashMath.Fnv(LeashMath.BreedKey(Herds.AdultOf(prefab) ?? prefab, t.Coat, t.Power, t.Size, t.Speed, 0.05));
         // Foods are deduplicated by shared name. Each name takes the tier of its first item.
         var bredFoods = bred.Where(f => f != null).GroupBy(f => f.m_itemData.m_shared.m_name).Select(g => new KeyValuePair<string, int>(g.Key, Traits.Tier(g.First().m_itemData))).ToList();
         var keep = new HashSet<string>(LeashMath.PickyByTier(bredFoods, dietSeed, dietShare));
@@ -243,8 +243,8 @@ internal sealed class Link : MonoBehaviour
         if (Tied) { point = PostPoint(); return true; }
         // While guarding or standing untied there is no hand end, so DrawRope hides the rope.
         if (command != Command.Heel || holderPlayer == null) return false;
-        var gun = holderPlayer.GetComponent<VisEquipment>();
-        var hand = gun != null ? gun.m_leftHand : null;
+        var equipment = holderPlayer.GetComponent<VisEquipment>();
+        var hand = equipment != null ? equipment.m_leftHand : null;
         // Without a left-hand bone, the rope end goes 1.1 above the player's pivot along the
         // planet's up.
         point = hand != null ? hand.position : holderPlayer.transform.position + Planet.Up(holderPlayer.transform.position) * 1.1f;
@@ -421,7 +421,7 @@ internal sealed class Link : MonoBehaviour
         // The length gets 0.6 of slack for the knot and hand.
         var drawLength = (float)LeashMath.Shown(Vector3.Distance(start, grip), length + 0.6, Tied);
         var mid = 0.5f * (start + grip);
-        var up2 = Planet.Up(mid);
+        var up = Planet.Up(mid);
         var gap = LeashMath.UpdateEvery(Vector3.Distance(camera, mid), Plugin.RopeDistance.Value);
 
         // слишком далеко или концы слишком разошлись - не рисовать
@@ -430,7 +430,7 @@ internal sealed class Link : MonoBehaviour
             if (rope != null) rope.Visible = false;
             return;
         }
-        if (frustum != null && !GeometryUtility.TestPlanesAABB(frustum, Rope.Around(start, grip, up2, drawLength)))
+        if (frustum != null && !GeometryUtility.TestPlanesAABB(frustum, Rope.Around(start, grip, up, drawLength)))
         {
             if (rope != null) rope.Visible = false;
             return;
@@ -452,11 +452,11 @@ internal sealed class Link : MonoBehaviour
         if (Plugin.RopePhysics.Value)
         {
             // The time step is multiplied by gap because one step stands for gap frames.
-            Simulate(start, grip, up2, drawLength, Time.deltaTime * gap, radius, q);
+            Simulate(start, grip, up, drawLength, Time.deltaTime * gap, radius, q);
             rope.FromSim();
         }
-        else rope.Curve(start, grip, up2, drawLength);
-        rope.Build(up2, drawLength, radius);
+        else rope.Curve(start, grip, up, drawLength);
+        rope.Build(up, drawLength, radius);
     }
 
     void Simulate(Vector3 hand, Vector3 neck, Vector3 up, float drawLength, float dt, float radius, int quality)
@@ -482,7 +482,7 @@ internal sealed class Link : MonoBehaviour
 
             // земля под точкой поводка (существа не в счёт)
             groundAt[i] = Physics.Raycast(pos + u * 2.5f, -u, out var hit, 4f, solidMask, QueryTriggerInteraction.Ignore)
-                && hit.collider.GetComponentInParent<Character>() == null ? (Vector3)hit.point : new Vector3(float.NaN, 0f, 0f);
+                && hit.collider.GetComponentInParent<Character>() == null ? hit.point : new Vector3(float.NaN, 0f, 0f);
         }
         var preferred = Planet.ToV(up);
         depthFn ??= Depth; // один делегат, не новый на каждый кадр
