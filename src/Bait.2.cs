@@ -494,7 +494,7 @@ internal static class Bait
         // Adding 0.3 of up lifts the throw above the camera line; the result is normalized, so
         // speed comes only from BaitSpeed.
         var dir = (cam.forward + up * 0.3f).normalized;
-        velocity = dir * (float)Plugin.BaitSpeed.Value;
+        velocity = dir * Plugin.BaitSpeed.Value;
     }
 
     // Дуга броска: шаги по 0.04 с до первого касания, в точке падения — кольцо.

@@ -465,7 +465,6 @@ internal static class Bait
         {
             return;
         }
-        _ = link.character;
         link.tame.OnConsumedItem(null);
         Traits.Meal(link, Traits.Item(itemName));
 
@@ -767,7 +766,7 @@ internal static class Bait
         // The throw is tilted upward by adding 0.3 × up to the camera's forward before
         // normalizing.
         Vector3 dir = (cam.forward + up * 0.3f).normalized;
-        velocity = dir * (float)Plugin.BaitSpeed.Value;
+        velocity = dir * Plugin.BaitSpeed.Value;
     }
 
     private static void Preview(Vector3 from, Vector3 velocity)

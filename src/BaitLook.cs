@@ -52,7 +52,7 @@ namespace Leash
             // The original renderers are switched off rather than removed, keeping the components
             // any game code may still look up; particle renderers stay on so effects still play.
             foreach (Renderer old in prefab.GetComponentsInChildren<Renderer>(true))
-                if (!(old is ParticleSystemRenderer)) old.enabled = false;
+                if (old is not ParticleSystemRenderer) old.enabled = false;
             // Without any collider the dropped item has nothing to land on, so a small sphere is
             // added only when none exists.
             if (prefab.GetComponentInChildren<Collider>(true) == null)
@@ -169,9 +169,9 @@ namespace Leash
                 {
                     float theta = 2f * Mathf.PI * k / m;
                     // scallop the rim
-                    float d2 = 0.48f + 0.22f * Mathf.Pow(Mathf.Abs(Mathf.Cos(theta * 2f)), 3f);
+                    float reach = 0.48f + 0.22f * Mathf.Pow(Mathf.Abs(Mathf.Cos(theta * 2f)), 3f);
                     // At j = 0 phi is π, the bottom pole, and it climbs upward as j grows.
-                    float phi = Mathf.PI * (1f - d2 * j / s);
+                    float phi = Mathf.PI * (1f - reach * j / s);
                     Vector3 dir = new Vector3(Mathf.Sin(phi) * Mathf.Cos(theta), Mathf.Cos(phi), Mathf.Sin(phi) * Mathf.Sin(theta));
                     v.Add(Vector3.Scale(dir * radius, new Vector3(1f, 0.82f, 1f)));
                     n.Add(dir); uv.Add(new Vector2(k / (float)m, j / (float)s));
@@ -247,7 +247,7 @@ namespace Leash
             foreach (string prop in new[] { "_BumpMap", "_MetallicGlossMap", "_EmissionMap" })
                 if (m.HasProperty(prop)) m.SetTexture(prop, null);
             m.DisableKeyword("_EMISSION");
-            materials[key = "pic_" + key] = m;
+            materials["pic_" + key] = m;
 
             return m;
         }

@@ -69,8 +69,7 @@ internal static class Breeds
             return null;
         }
         string profile = Profile(link);
-        Entry entry;
-        return profile != null && register.TryGetValue(profile, out entry)
+        return profile != null && register.TryGetValue(profile, out Entry entry)
             ? entry.Name : null;
     }
 
@@ -181,8 +180,7 @@ internal static class Breeds
         // Cleaned here as well as in SetText, so the stored name keeps Clean's rules whatever the
         // sender did.
         name = Clean(name);
-        Entry have;
-        register.TryGetValue(profile, out have);
+        register.TryGetValue(profile, out Entry have);
         // A stranger can neither rename nor clear; the reply names who holds it. An entry loaded
         // with an empty By matches no peer, so only an admin can change it.
         if (have != null && have.By != who && !admin)

@@ -106,8 +106,8 @@ internal static class Herds
     // A smaller, weaker copy of the adult, made once and registered with the scene.
     private static GameObject MakeYoung(ZNetScene scene, GameObject adult)
     {
-        var find = LeashMath.YoungName(adult.name, "young");
-        var made = scene.GetPrefab(find);
+        var youngName = LeashMath.YoungName(adult.name, "young");
+        var made = scene.GetPrefab(youngName);
         if (made != null) return made;
 
         if (holder == null)
@@ -119,7 +119,7 @@ internal static class Herds
             UnityEngine.Object.DontDestroyOnLoad(holder);
         }
         var copy = UnityEngine.Object.Instantiate(adult, holder.transform);
-        copy.name = find;
+        copy.name = youngName;
         // Example: an adult with 200 health gives a young one with 60 at 0.55 of its size.
         copy.transform.localScale = adult.transform.localScale * 0.55f;
         var c = copy.GetComponent<Character>();
@@ -135,11 +135,11 @@ internal static class Herds
         grow.m_growTime = Plugin.GrowSeconds.Value;
         grow.m_inheritTame = true;
 
-        var hash = find.GetStableHashCode();
+        var hash = youngName.GetStableHashCode();
         // Listed by name and by hash so it can be spawned and synced. The check keeps a second run
         // from adding the same hash, which Add rejects.
         if (!scene.m_namedPrefabs.ContainsKey(hash)) { scene.m_prefabs.Add(copy); scene.m_namedPrefabs.Add(hash, copy); }
-        Plugin.Log("young " + find + ": a smaller copy of " + adult.name);
+        Plugin.Log("young " + youngName + ": a smaller copy of " + adult.name);
         return copy;
     }
 
@@ -201,12 +201,12 @@ internal static class Herds
     // The young one can be tamed like the adult, and both eat the same food.
     private static void Tameable(GameObject young, GameObject adult)
     {
-        var of = adult.GetComponent<Tameable>();
+        var adultTame = adult.GetComponent<Tameable>();
         if (young.GetComponent<Tameable>() == null)
         {
             var tame = young.AddComponent<Tameable>();
-            tame.m_tamingTime = of != null ? of.m_tamingTime : 1800f;
-            tame.m_fedDuration = of != null ? of.m_fedDuration : 600f;
+            tame.m_tamingTime = adultTame != null ? adultTame.m_tamingTime : 1800f;
+            tame.m_fedDuration = adultTame != null ? adultTame.m_fedDuration : 600f;
             tame.m_commandable = true;
         }
         var ai = young.GetComponent<MonsterAI>();
@@ -234,17 +234,17 @@ internal static class Herds
         // Wild young already within 64 m count against the area limit.
         var already = Link.All.Count(l => l != null && l.Young && l.character != null && !l.character.IsTamed()
                                           && Vector3.Distance(l.transform.position, at) < 64f);
-        var chance = UnityEngine.Random.value;
-        var count = LeashMath.HerdYoung(chance, Plugin.HerdChance.Value / 100.0, Plugin.HerdMaxYoung.Value, already,
+        var roll = UnityEngine.Random.value;
+        var count = LeashMath.HerdYoung(roll, Plugin.HerdChance.Value / 100.0, Plugin.HerdMaxYoung.Value, already,
                                         Plugin.HerdAreaLimit.Value);
 
-        var center = Planet.Up(at);
+        var up = Planet.Up(at);
         // Two directions along the ground here. Right replaces forward when forward lies almost
         // along the local up and the cross product nearly vanishes.
-        var along = Vector3.Cross(center, Vector3.forward);
-        if (along.sqrMagnitude < 0.01f) along = Vector3.Cross(center, Vector3.right);
+        var along = Vector3.Cross(up, Vector3.forward);
+        if (along.sqrMagnitude < 0.01f) along = Vector3.Cross(up, Vector3.right);
         along.Normalize();
-        var across = Vector3.Cross(center, along);
+        var across = Vector3.Cross(up, along);
 
         for (var i = 0; i < count; i++)
         {
@@ -253,8 +253,8 @@ internal static class Herds
             // off it.
             var d = UnityEngine.Random.Range(1.5f, 3.5f);
             var spot = at + (along * Mathf.Cos(angle) + across * Mathf.Sin(angle)) * d;
-            if (Planet.Ground(spot + center * 5f, out var ground)) spot = ground;
-            UnityEngine.Object.Instantiate(young, spot + center * 0.3f, Quaternion.LookRotation(along, center));
+            if (Planet.Ground(spot + up * 5f, out var ground)) spot = ground;
+            UnityEngine.Object.Instantiate(young, spot + up * 0.3f, Quaternion.LookRotation(along, up));
         }
         if (count > 0) Plugin.Debug($"herd: {adult.name} with {count} young");
     }

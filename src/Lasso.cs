@@ -122,7 +122,7 @@ internal static class Lasso
             // В сторону от якоря по горизонтали: на планете под ногами не вверх, а по касательной
             // к поверхности.
             var up = Planet.Up(anchor);
-            var away = (link.transform.position - anchor);
+            var away = link.transform.position - anchor;
             away -= up * Vector3.Dot(away, up);
             // Right on the anchor there is no away direction, so the creature's facing is used.
             if (away.sqrMagnitude < 0.01f) away = link.transform.forward;

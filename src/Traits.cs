@@ -127,7 +127,7 @@ internal static class Traits
     /// <summary>Голод зверя растёт, только пока он голоден (не больше 48 часов).</summary>
     internal static void Hungry(Link link, float seconds)
     {
-        if (!Plugin.On(Plugin.TraitsOn) || !link.Owner || link.tame == null || link.tame.IsHungry() == false) return;
+        if (!Plugin.On(Plugin.TraitsOn) || !link.Owner || link.tame == null || !link.tame.IsHungry()) return;
         var zdo = link.nview.GetZDO();
         // Hunger is kept in seconds and grows only while the tame reports hunger. The cap of
         // 172800 s is 48 hours.
@@ -206,8 +206,8 @@ internal static class Traits
         var foods = Taming.FoodsOfPrefab(kind);
         // A kind with no known foods gets no boost.
         if (mother == null || foods == null || foods.Count == 0) return 0;
-        var tiers = foods.Where(f => f != null).Select(f => Tier(f.m_itemData)).ToList();
-        return tiers.Count == 0 ? 0 : LeashMath.FoodBoost(mother.GetFloat(KMeal), tiers.Min(), tiers.Max());
+        var foodTiers = foods.Where(f => f != null).Select(f => Tier(f.m_itemData)).ToList();
+        return foodTiers.Count == 0 ? 0 : LeashMath.FoodBoost(mother.GetFloat(KMeal), foodTiers.Min(), foodTiers.Max());
     }
 
     internal static float MealTierOf(ZDO? zdo) => zdo?.GetFloat(KMeal) ?? 0f;
