@@ -231,9 +231,9 @@ internal static class ConfigText
                 text = russian ? (ConfigText.russian.TryGetValue(entry.Key, out string original)
                             ? original
                             : null)
-                        : (table.TryGetValue(key, out string a)
-                            ? a
-                            : (english.TryGetValue(key, out string text1) ? text1 : null));   // a missing text reads English
+                        : (table.TryGetValue(key, out string translated)
+                            ? translated
+                            : (english.TryGetValue(key, out string fallback) ? fallback : null));   // a missing text reads English
             }
             // A setting with no text anywhere keeps its current description.
             if (string.IsNullOrEmpty(text)) continue;

@@ -105,8 +105,8 @@ internal static class Planet
                 return;
             }
             active = type.GetProperty("Active", BindingFlags.Static | BindingFlags.Public);
-            var up_ = type.GetMethod("Up", BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(Vector3) }, null);
-            if (up_ != null) up = (Func<Vector3, Vector3>)Delegate.CreateDelegate(typeof(Func<Vector3, Vector3>), up_);
+            var upMethod = type.GetMethod("Up", BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(Vector3) }, null);
+            if (upMethod != null) up = (Func<Vector3, Vector3>)Delegate.CreateDelegate(typeof(Func<Vector3, Vector3>), upMethod);
             Plugin.Log("PlanetApi found: local up from the planet");
         }
         catch (Exception e)

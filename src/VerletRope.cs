@@ -60,9 +60,9 @@ namespace Leash
             for (int i = 1; i < n - 1; i++)
             {
                 // Keeps 98% of last step's motion as damping. Only inner points integrate.
-                V3 saved = (P[i] - Prev[i]) * 0.98;
+                V3 motion = (P[i] - Prev[i]) * 0.98;
                 Prev[i] = P[i];
-                P[i] = P[i] + saved + gravity;
+                P[i] = P[i] + motion + gravity;
             }
             // Both ends are pinned to their anchors, with zero velocity.
             P[0] = a; P[n - 1] = b;
@@ -89,17 +89,17 @@ namespace Leash
                         continue;
                     }
                     V3 offset = d * ((dist - segment) / dist);
-                    bool fa = i == 0, fb = i + 1 == n - 1;
-                    if (fa && fb)
+                    bool pinnedA = i == 0, pinnedB = i + 1 == n - 1;
+                    if (pinnedA && pinnedB)
                     {
                         continue;
                     }
                     // A pinned end does not move. The free neighbour takes the whole correction.
-                    if (fa)
+                    if (pinnedA)
                     {
                         P[i + 1] = P[i + 1] - offset;
                     }
-                    else if (fb)
+                    else if (pinnedB)
                     {
                         P[i] = P[i] + offset;
                     }

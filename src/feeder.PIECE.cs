@@ -136,9 +136,9 @@ internal sealed class Feeder : MonoBehaviour
         var hammer = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces; if (hammer == null) return;
         Troughs.AddToHammer(db, hammer);
         if (prefab == null) return;
-        var add = prefab.GetComponent<Piece>();
-        add.m_resources = Item.Requirements(db, Plugin.FeederRecipe.Value, PrefabName);
-        add.m_craftingStation = Item.Station(db, "piece_workbench");
+        var piece = prefab.GetComponent<Piece>();
+        piece.m_resources = Item.Requirements(db, Plugin.FeederRecipe.Value, PrefabName);
+        piece.m_craftingStation = Item.Station(db, "piece_workbench");
         // Recipe and station are set, then the piece is added to the hammer's list once.
         if (!hammer.m_pieces.Contains(prefab)) hammer.m_pieces.Add(prefab);
     }
@@ -175,11 +175,11 @@ internal sealed class Feeder : MonoBehaviour
                 part.transform.localScale = src.transform.lossyScale;
                 part.AddComponent<MeshFilter>().sharedMesh = src.sharedMesh;
                 part.AddComponent<MeshRenderer>().sharedMaterials = render.sharedMaterials;
-                var mesh = src.sharedMesh.bounds;
+                var meshBounds = src.sharedMesh.bounds;
                 // The box is gathered in the post's space from each part's scaled, rotated mesh
                 // bounds.
-                var at = part.transform.localPosition + part.transform.localRotation * Vector3.Scale(mesh.center, part.transform.localScale);
-                var size = Vector3.Scale(mesh.size, part.transform.localScale);
+                var at = part.transform.localPosition + part.transform.localRotation * Vector3.Scale(meshBounds.center, part.transform.localScale);
+                var size = Vector3.Scale(meshBounds.size, part.transform.localScale);
                 if (!boxed) { bounds = new Bounds(at, size); boxed = true; } else bounds.Encapsulate(new Bounds(at, size));
             }
             if (boxed)

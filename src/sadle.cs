@@ -116,17 +116,17 @@ namespace Leash
 
     internal static void Register(ObjectDB db)
     {
-      bool items = false;
+      bool added = false;
       foreach (Spec s in Specs)
       {
         Ensure(s, n => db.GetItemPrefab(n));
         if (s.made == null || db.m_items.Contains(s.made)) continue;
         db.m_items.Add(s.made);
-        items = true;
+        added = true;
       }
       // UpdateRegisters is called only when an item was actually added, since it rebuilds the
       // lookup tables.
-      if (items) db.UpdateRegisters();
+      if (added) db.UpdateRegisters();
 
       foreach (Spec s in Specs.Where(x => x.made != null))
       {
@@ -246,15 +246,15 @@ namespace Leash
       if (loxSeat == null || tame == null || tame.m_saddle != null) return;
       // Only creatures listed by Augment are fitted; the entry is found by prefab name, so clones
       // without their "(Clone)" suffix still match.
-      if (!mounts.TryGetValue(Utils.GetPrefabName(tame.gameObject), out var k)) return;
+      if (!mounts.TryGetValue(Utils.GetPrefabName(tame.gameObject), out var mount)) return;
 
       // the seat's world place
-      Transform bone = tame.transform;
-      Vector3 world = bone.position + bone.rotation * k.offset;
+      Transform creature = tame.transform;
+      Vector3 world = creature.position + creature.rotation * mount.offset;
 
       // the spine bone nearest the seat, so the seat follows the body
-      Animator anim = bone.GetComponentsInChildren<Animator>(false).FirstOrDefault();
-      Transform body = anim != null ? anim.transform : bone;
+      Animator anim = creature.GetComponentsInChildren<Animator>(false).FirstOrDefault();
+      Transform body = anim != null ? anim.transform : creature;
       Transform spine = body;
       float best = float.MaxValue;
       // The seat is parented to the nearest "spine" bone so it moves with the animated body; with
@@ -266,34 +266,34 @@ namespace Leash
           if (d < best) { best = d; spine = t; }
         }
 
-      GameObject facet = UnityEngine.Object.Instantiate(loxSeat);
+      GameObject seat = UnityEngine.Object.Instantiate(loxSeat);
       // The copy is made inactive before it is placed and tuned, so its Awake runs only once it is
       // complete on the creature.
-      facet.SetActive(false);
-      facet.name = "saddle";
+      seat.SetActive(false);
+      seat.name = "saddle";
 
       // Parenting with worldPositionStays false, then setting the world pose, puts the seat at the
       // computed place whatever the bone's own transform is.
-      facet.transform.SetParent(spine, false);
-      facet.transform.SetPositionAndRotation(world, bone.rotation * k.turn);
-      Vector3 under = spine.lossyScale;
-      // Dividing by the bone's world scale makes the seat's world size equal k.scale; the 1e-3
+      seat.transform.SetParent(spine, false);
+      seat.transform.SetPositionAndRotation(world, creature.rotation * mount.turn);
+      Vector3 boneScale = spine.lossyScale;
+      // Dividing by the bone's world scale makes the seat's world size equal mount.scale; the 1e-3
       // floor keeps a zero-scaled bone from giving infinity.
-      facet.transform.localScale = new Vector3(k.scale.x / Mathf.Max(Mathf.Abs(under.x), 1e-3f),
-                                               k.scale.y / Mathf.Max(Mathf.Abs(under.y), 1e-3f),
-                                               k.scale.z / Mathf.Max(Mathf.Abs(under.z), 1e-3f));
+      seat.transform.localScale = new Vector3(mount.scale.x / Mathf.Max(Mathf.Abs(boneScale.x), 1e-3f),
+                                              mount.scale.y / Mathf.Max(Mathf.Abs(boneScale.y), 1e-3f),
+                                              mount.scale.z / Mathf.Max(Mathf.Abs(boneScale.z), 1e-3f));
 
-      Sadle sadle = facet.GetComponent<Sadle>();
+      Sadle sadle = seat.GetComponent<Sadle>();
       // A seat copy without a Sadle cannot be ridden, so it is removed rather than left on the
       // creature.
-      if (sadle == null) { UnityEngine.Object.Destroy(facet); return; }
+      if (sadle == null) { UnityEngine.Object.Destroy(seat); return; }
       // The bear gets more stamina and a slower run drain; the deer tires quickly, as its
       // description says.
-      sadle.m_maxStamina = k.bear ? 220 : 120;
-      sadle.m_runStaminaDrain = k.bear ? 9 : 14;
-      sadle.m_staminaRegen = k.bear ? 12 : 10;
+      sadle.m_maxStamina = mount.bear ? 220 : 120;
+      sadle.m_runStaminaDrain = mount.bear ? 9 : 14;
+      sadle.m_staminaRegen = mount.bear ? 12 : 10;
       tame.m_saddle = sadle;
-      tame.m_saddleItem = (k.bear ? Bear : Deer).made?.GetComponent<ItemDrop>();
+      tame.m_saddleItem = (mount.bear ? Bear : Deer).made?.GetComponent<ItemDrop>();
     }
 
     // whether t and every parent up to root are active
