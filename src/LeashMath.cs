@@ -82,7 +82,7 @@ internal static class LeashMath
 	}
 
 	/// <summary>
-	/// Cycle wraps commands with the literal 5.
+	/// Cycle wraps commands with it.
 	/// </summary>
 	internal const int Commands = 5;
 
@@ -217,7 +217,7 @@ internal static class LeashMath
 		result.Coat = 0;
 		// If r[11] is below temperChange, the temper is rerolled uniformly to 0..2. Otherwise it
 		// is copied from one parent, with r[12] choosing which.
-		result.Temper = ((r[11] < temperChange) ? ((int)(r[6] * 3.0) % 3) : ((!(r[12] < 0.5)) ? b.Temper : a.Temper));
+		result.Temper = ((r[11] < temperChange) ? ((int)(r[6] * Tempers) % Tempers) : ((!(r[12] < 0.5)) ? b.Temper : a.Temper));
 		int got = (a.Coat != 0) ? a.Coat : b.Coat;
 		// When both parents share the same nonzero coat, the inherit chance rises by 0.35, capped
 		// at 1. For example, 0.5 becomes 0.85.
@@ -943,9 +943,8 @@ internal static class LeashMath
 
 	internal static int Cycle(int command, int delta)
 	{
-		// The double modulo keeps negative deltas in 0..4. For example, 0 with -1 gives 4. The 5
-		// matches Commands.
-		return ((command + delta) % 5 + 5) % 5;
+		// The double modulo keeps negative deltas in 0..4. For example, 0 with -1 gives 4.
+		return ((command + delta) % Commands + Commands) % Commands;
 	}
 
 	internal static double Reach(Command command, double length)

@@ -46,7 +46,7 @@ internal static class Traits
 
     private static double[] Rolls()
     {
-        var a = new double[15];
+        var a = new double[LeashMath.Rolls];
         for (var i = 0; i < a.Length; i++) a[i] = Random.value;
         return a;
     }
