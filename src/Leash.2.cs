@@ -123,7 +123,7 @@ namespace Leash
             {
                 length = Mathf.Min(Plugin.DefaultLength.Value, max);
             }
-            zdo.Set(Link.KLength, Mathf.Clamp(length, (float)Plugin.MinLength.Value, (float)max));
+            zdo.Set(Link.KLength, Mathf.Clamp(length, Plugin.MinLength.Value, max));
             // The item is tagged with the creature's id. FitToLeashes and Wear find the leash in
             // the bag through this tag.
             Item.SetTag(item, Item.Id(zdo.m_uid));

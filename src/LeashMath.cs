@@ -481,7 +481,7 @@ internal static class LeashMath
 		{
 			return 0;
 		}
-		double f = (double)used / (double)slots;
+		double f = (double)used / slots;
 		// Used/slots is split by thirds, with exact boundaries falling to the lower level. For
 		// example, 4 of 9 gives 2.
 		if (!(f <= 1.0 / 3.0))
@@ -502,7 +502,7 @@ internal static class LeashMath
 		{
 			return 0.0;
 		}
-		double turn = Math.Sin(Math.PI * 2.0 / (double)count);
+		double turn = Math.Sin(Math.PI * 2.0 / count);
 		double a = 0.0;
 		for (int i = 0; i < count; i++)
 		{
@@ -534,7 +534,7 @@ internal static class LeashMath
 			}
 		}
 		// At least 75% of samples must reach depth, rounded up. For example, 6 of 8.
-		return (double)n >= Math.Ceiling((double)above.Count * 0.75);
+		return n >= Math.Ceiling(above.Count * 0.75);
 	}
 
 	internal static double TameStep(double step, bool young, bool calm, bool trapped, bool hard, double adultSlower, double youngFaster, double slip, double scare)
@@ -650,7 +650,7 @@ internal static class LeashMath
 		}
 		// Keeps ceil(count × share) names, and at least 1. For example, 5 names at share 0.5 keep
 		// 3.
-		int keep = Math.Max(1, (int)Math.Ceiling((double)names.Count * share));
+		int keep = Math.Max(1, (int)Math.Ceiling(names.Count * share));
 		// The order depends only on the seed and the names, not on input order. Ties fall back to
 		// ordinal name so results repeat.
 		return names.OrderBy((string n) => Fnv(n) ^ seed).ThenBy((string n) => n, StringComparer.Ordinal)
@@ -710,7 +710,7 @@ internal static class LeashMath
 			return (from f in foods
 				select f.Key).ToList();
 		}
-		int keep = Math.Max(1, (int)Math.Ceiling((double)foods.Count * share));
+		int keep = Math.Max(1, (int)Math.Ceiling(foods.Count * share));
 		// Higher tiers are kept first. Within a tier, the seeded hash and then the name decide.
 		return foods.OrderByDescending((KeyValuePair<string, int> f) => f.Value).ThenBy((KeyValuePair<string, int> f) => Fnv(f.Key) ^ seed).ThenBy((KeyValuePair<string, int> f) => f.Key, StringComparer.Ordinal)
 			.Take(keep)
@@ -723,7 +723,7 @@ internal static class LeashMath
 		{
 			// This is a running blend, 70% old and 30% new. For example, a 3 followed by a tier-5
 			// meal gives 3.6. The first meal (before ≤ 0) is taken as is.
-			return before * 0.7 + (double)tier * 0.3;
+			return before * 0.7 + tier * 0.3;
 		}
 		return tier;
 	}
@@ -733,7 +733,7 @@ internal static class LeashMath
 		if (!(mealTier <= 0.0) && highest > lowest)
 		{
 			// For example, a meal tier of 3.6 between tiers 1 and 8 gives 2.6 / 7 ≈ 0.37.
-			return Math.Max(0.0, Math.Min(1.0, (mealTier - (double)lowest) / (double)(highest - lowest)));
+			return Math.Max(0.0, Math.Min(1.0, (mealTier - lowest) / (highest - lowest)));
 		}
 		return 0.0;
 	}
@@ -870,7 +870,7 @@ internal static class LeashMath
 		}
 		// The further the roll falls below chance, the more young appear. For example, chance 0.4,
 		// max 3 and roll 0.3 give 1 + floor(2.25) = 3. The count is then limited by the room left.
-		int n = 1 + (int)Math.Floor(roll / Math.Max(chance, 1E-09) * (double)max);
+		int n = 1 + (int)Math.Floor(roll / Math.Max(chance, 1E-09) * max);
 		return Math.Max(0, Math.Min(Math.Min(n, max), limit - already));
 	}
 
@@ -965,7 +965,7 @@ internal static class LeashMath
 		double r = pull / rating;
 		// Below the rating, wear is only 2% of the pull ratio. Above it, the full ratio applies,
 		// so wear jumps from 0.02 to 1.0 per second at the rating. A jerk triples it.
-		return ((r <= 1.0) ? (0.02 * r) : r) * dt * (double)(jerk ? 3 : 1);
+		return ((r <= 1.0) ? (0.02 * r) : r) * dt * (jerk ? 3 : 1);
 	}
 
 	internal static double Strain(double strain, double pull, double rating, double dt, bool taut, bool jerk)
@@ -1143,7 +1143,7 @@ internal static class LeashMath
 		V3 v = (a + b) * 0.5 - up.Normalized * (2.0 * sag);
 		for (int i = 0; i <= segments; i++)
 		{
-			double t = (double)i / (double)segments;
+			double t = (double)i / segments;
 			double u = 1.0 - t;
 			pts[i] = a * (u * u) + v * (2.0 * u * t) + b * (t * t);
 		}
@@ -1202,7 +1202,7 @@ internal static class LeashMath
 		double follow = Math.Min(2.0, Math.Max(length * 0.5, 1.0));
 		// Side offsets for indices 0, 1, 2, 3, 4 are 0, -1.5, +1.5, -3 and +3, alternating around
 		// the holder.
-		double lateral = (double)((index % 2 == 0) ? 1 : (-1)) * (double)((index + 1) / 2) * 1.5;
+		double lateral = ((index % 2 == 0) ? 1 : (-1)) * ((index + 1) / 2) * 1.5;
 		return holder - ahead * follow + side * lateral + up * 0.5;
 	}
 

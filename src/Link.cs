@@ -202,7 +202,7 @@ internal sealed class Link : MonoBehaviour
         // Stored ints are clamped, so an out-of-range value still maps to a valid enum member.
         kind = (Kind)Mathf.Clamp(z.GetInt(KKind, (int)Kind.Rope), 0, (int)Kind.Chains);
         command = (Command)Mathf.Clamp(z.GetInt(KCommand, (int)Command.Heel), 0, (int)Command.Stand);
-        length = Mathf.Clamp(z.GetFloat(KLength, (float)Plugin.DefaultLength.Value), 1f, 100f);
+        length = Mathf.Clamp(z.GetFloat(KLength, Plugin.DefaultLength.Value), 1f, 100f);
         // The player list is scanned only when the holder changed or the cached player is gone.
         if (holderPlayer == null || holderPlayer.GetPlayerID() != holder)
         {
